@@ -1,0 +1,521 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using Microsoft.Win32;
+using ICSharpCode.AvalonEdit.Search;
+
+namespace GallaLin;
+
+public partial class MainWindow : Window
+{
+    private sealed partial class fw
+    {
+        /// <summary>
+        /// Shows the dialog and forces a layout pass so ActualWidth and ActualHeight are real. It
+        /// checks the dialog against the primary work area, runs bic.bhx on it, then closes it.
+        /// </summary>
+        internal void bif(Window dialog, string name)
+        {
+            dialog.Show();
+            dialog.UpdateLayout();
+            bid(dialog.ActualWidth <= SystemParameters.WorkArea.Width &&
+                                dialog.ActualHeight <= SystemParameters.WorkArea.Height,
+                "dialog fits work area " + name);
+            bic.bhx(dialog, name);
+            dialog.Close();
+        }
+
+    }
+
+    private sealed class fz
+    {
+        public Control button;
+
+        public Brush background;
+
+        public Brush border;
+
+        public InsertionHint insertion;
+
+        public bool category;
+
+        public Bucket bucket;
+
+        public MainWindow bim;
+
+        internal void bin()
+        {
+            button.Background = background;
+            button.BorderBrush = border;
+            insertion.Clear();
+        }
+
+        /// <summary>
+        /// Drag-over for a section button. A dragged section may be dropped only on another section
+        /// of the same category that is neither System nor Archived; the upper or lower half of the
+        /// button picks the insertion side. A dragged row only highlights the button.
+        /// </summary>
+        internal void bio(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(typeof(BucketTransfer)) is BucketTransfer folder)
+            {
+                // Only Move is offered. A drag source that allows only Copy gets None, so the drop
+                // handler never runs a reorder it would reject.
+                bool allowed = e.AllowedEffects.HasFlag(DragDropEffects.Move) &&
+                              folder.Category == category && folder.Id != bucket.Id &&
+                              !bucket.System && !bucket.Archived;
+                e.Effects = allowed ? DragDropEffects.Move : DragDropEffects.None;
+                if (allowed)
+                {
+                    Point position = e.GetPosition(button);
+                    // Example: on a 40-pixel-high button, Y = 20 or more shows the hint below the
+                    // target and Y = 19 shows it above. The drop handler uses the same midpoint
+                    // rule.
+                    insertion.Show(button, position.Y >= button.ActualHeight / 2);
+                }
+                else
+                {
+                    bin();
+                }
+                e.Handled = true;
+            }
+            else
+            {
+                bool allowed = e.AllowedEffects.HasFlag(DragDropEffects.Move) &&
+                              CanDrop(e.Data.GetData(typeof(RowTransfer)) as RowTransfer, bucket, category);
+                e.Effects = allowed ? DragDropEffects.Move : DragDropEffects.None;
+                if (allowed)
+                {
+                    button.Background = new SolidColorBrush(Color.FromRgb(215, 233, 255));
+                    button.BorderBrush = (Brush)bim.FindResource("Accent");
+                }
+                else
+                {
+                    bin();
+                }
+                e.Handled = true;
+            }
+        }
+
+        internal void bip(object a, DragEventArgs e)
+        {
+            bin();
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// Effects starts as None and becomes Move only inside the Run callback after the store
+        /// reports success. A failed flush, a rejected reorder or a rejected move therefore leaves
+        /// the source with None.
+        /// </summary>
+        internal void biq(object a, DragEventArgs e)
+        {
+            bin();
+            e.Effects = DragDropEffects.None;
+            e.Handled = true;
+            if (e.AllowedEffects.HasFlag(DragDropEffects.Move) &&
+                e.Data.GetData(typeof(BucketTransfer)) is BucketTransfer folder)
+            {
+                // Repeats the drag-over checks, since a drop can arrive without a fresh drag-over.
+                // Self-drop is not checked here and is left to ReorderBucket.
+                if (folder.Category != category || bucket.System || bucket.Archived) return;
+                bim.Run(() =>
+                {
+                    // Pending edits to the open note and task are saved first. If either save
+                    // fails, the reorder is abandoned so the rebuilt navigation cannot discard
+                    // unsaved text.
+                    if (!bim.FlushNote() || !bim.FlushTask()) return;
+                    bool after = e.GetPosition(button).Y >= button.ActualHeight / 2;
+                    if (bim.store.ReorderBucket(category, folder.Id, bucket.Id, after))
+                    {
+                        // Navigation is rebuilt only after a successful reorder, so the buttons
+                        // follow the stored order.
+                        bim.BuildNavigation();
+                        e.Effects = DragDropEffects.Move;
+                        bim.Status.Text = "Порядок разделов сохранён";
+                    }
+                });
+                return;
+            }
+            if (!e.AllowedEffects.HasFlag(DragDropEffects.Move) ||
+                e.Data.GetData(typeof(RowTransfer)) is not RowTransfer row ||
+                !CanDrop(row, bucket, category)) return;
+            bim.Run(() =>
+            {
+                if (bim.MoveRow(row, bucket.Id)) e.Effects = DragDropEffects.Move;
+            });
+        }
+
+    }
+
+    /// <summary>
+    /// Holds the same drop logic as the lambdas in fz.biq, with the drag data and owning fz
+    /// captured as fields.
+    /// </summary>
+    private sealed class ga
+    {
+        public BucketTransfer folder;
+
+        public DragEventArgs e;
+
+        public RowTransfer row;
+
+        public fz bir;
+
+        internal void bis()
+        {
+            if (!bir.bim.FlushNote() || !bir.bim.FlushTask()) return;
+            bool after = e.GetPosition(bir.button).Y >= bir.button.ActualHeight / 2;
+            if (bir.bim.store.ReorderBucket(bir.category, folder.Id, bir.bucket.Id, after))
+            {
+                bir.bim.BuildNavigation();
+                e.Effects = DragDropEffects.Move;
+                bir.bim.Status.Text = "Порядок разделов сохранён";
+            }
+        }
+
+        internal void bit()
+        {
+            if (bir.bim.MoveRow(row, bir.bucket.Id)) e.Effects = DragDropEffects.Move;
+        }
+
+    }
+    [StructLayout(LayoutKind.Sequential)]
+    private struct Point162
+    {
+        public int X;
+
+        public int Y;
+    }
+
+    private struct CursorInfo162
+    {
+        public int Size;
+
+        public int Flags;
+
+        public nint Cursor;
+
+        public Point162 Position;
+    }
+
+    private static class DragInput
+    {
+        [StructLayout(LayoutKind.Sequential)]
+        internal struct NativePoint
+        {
+            public int X;
+            public int Y;
+        }
+
+        [DllImport("user32.dll")]
+        internal static extern bool SetCursorPos(int x, int y);
+
+        [DllImport("user32.dll")]
+        internal static extern bool GetCursorPos(out NativePoint point);
+
+        [DllImport("user32.dll")]
+        internal static extern bool SetForegroundWindow(nint hwnd);
+
+        [DllImport("user32.dll")]
+        internal static extern nint GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        internal static extern void mouse_event(uint flags, uint x, uint y, uint data, nuint extra);
+    }
+    [StructLayout(LayoutKind.Sequential)]
+    private struct FrameMargins
+    {
+        public int Left;
+
+        public int Right;
+
+        public int Top;
+
+        public int Bottom;
+    }
+
+    /// <summary>
+    /// Self-check for the URL and PHP converters. It records each result in state.checks, then
+    /// checks the converter panes at several window widths and saves screenshots and a JSON report
+    /// to the output folder.
+    /// </summary>
+    private async Task RunTextTransformChecksAsync(string output)
+    {
+        fj state = new() { checks = [] };
+        TextTransformKind url = TextTransformKind.Url;
+        TextTransformKind php = TextTransformKind.Php;
+
+        // Form mode gives a space as + and encodes ~. Raw mode gives a space as %20 and leaves ~
+        // as is.
+        adp(TextTransforms.Apply(url, "a b+~!*()", false, true, default).Output == "a+b%2B%7E%21%2A%28%29",
+            "urlencode form rules match PHP", ref state);
+        adp(TextTransforms.Apply(url, "a b+~!*()", false, false, default).Output == "a%20b%2B~%21%2A%28%29",
+            "rawurlencode preserves tilde and encodes spaces", ref state);
+        foreach (bool form in new[] { true, false })
+        {
+            TextTransformResult encoded = TextTransforms.Apply(url, "Привет, мир! 🐈 + /?x=1&y=2\r\n", false, form, default);
+            TextTransformResult decoded = TextTransforms.Apply(url, encoded.Output, true, form, default);
+            adp(encoded.Success && decoded.Output == "Привет, мир! 🐈 + /?x=1&y=2\r\n",
+                "URL UTF-8 emoji and delimiters roundtrip: " + form, ref state);
+        }
+        adp(TextTransforms.Apply(url, "+%2B", true, true, default).Output == " +" &&
+            TextTransforms.Apply(url, "+%2B", true, false, default).Output == "++",
+            "plus decoding respects the selected mode", ref state);
+        foreach (string input in new[] { "%", "%A", "%GG", "%FF", "%C0%AF" })
+        {
+            adp(!TextTransforms.Apply(url, input, true, true, default).Success,
+                "invalid percent or UTF-8 input rejected: " + input, ref state);
+        }
+        // Example: in "ok%FF" the bad sequence starts at character index 2, so the error points to
+        // the percent sign and not to a decoded byte.
+        adp(TextTransforms.Apply(url, "ok%FF", true, true, default).ErrorOffset == 2,
+            "invalid UTF-8 points to the source percent sequence", ref state);
+        // "Привет" has 6 characters but 12 UTF-8 bytes, and the PHP length prefix counts bytes.
+        adp(TextTransforms.Apply(php, "\"Привет\"", false, true, default).Output == "s:12:\"Привет\";",
+            "PHP string length is UTF-8 bytes", ref state);
+        foreach (string json in new[] { "null", "true", "false", "-42", "1.25", "1.0", "\"text\"", "[1,\"тест\",null]", "{\"ok\":true,\"items\":[1,2]}", "{\"0\":\"zero\",\"2\":\"two\",\"01\":\"padded\"}" })
+        {
+            TextTransformResult serialized = TextTransforms.Apply(php, json, false, true, default);
+            TextTransformResult restored = TextTransforms.Apply(php, serialized.Output, true, true, default);
+            adp(serialized.Success && restored.Success && JsonNode.DeepEquals(JsonNode.Parse(json), JsonNode.Parse(restored.Output)),
+                "PHP data roundtrip: " + json, ref state);
+        }
+        adp(TextTransforms.Apply(php, "d:1;", true, true, default).Output == "1.0",
+            "PHP float type survives JSON conversion", ref state);
+        adp(TextTransforms.Apply(php, "i:-9223372036854775808;", true, true, default).Output == "-9223372036854775808",
+            "int64 lower boundary is exact", ref state);
+        // 2^63 does not fit in a PHP int, so it must fail rather than become a double.
+        adp(!TextTransforms.Apply(php, "9223372036854775808", false, true, default).Success,
+            "large JSON integer is not silently rounded", ref state);
+        foreach (string input in new[] { "s:6:\"Привет\";", "a:2:{i:0;i:1;}", "N;garbage", "b:2;", "O:3:\"Foo\":0:{}", "R:1;", "d:NAN;", "a:2:{s:1:\"x\";i:1;s:1:\"x\";i:2;}" })
+        {
+            adp(!TextTransforms.Apply(php, input, true, true, default).Success,
+                "PHP unsupported or malformed data rejected: " + input, ref state);
+        }
+        adp(!TextTransforms.Apply(php, "{\"a\":1,\"a\":2}", false, true, default).Success,
+            "duplicate JSON keys cannot be lost in PHP array", ref state);
+        adp(!TextTransforms.Apply(url, new string('x', 2097153), false, true, default).Success,
+            "input size is bounded", ref state);
+        using (CancellationTokenSource cancellation = new())
+        {
+            cancellation.Cancel();
+            bool cancelled = false;
+            try
+            {
+                TextTransforms.Apply(url, "test", false, true, cancellation.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                cancelled = true;
+            }
+            adp(cancelled, "cancelled operation stops", ref state);
+        }
+        // When the environment variable names a file, each entry in it is an expected result from
+        // real PHP. Reverse PHP output is compared as parsed JSON, because formatting may differ
+        // while the data is the same.
+        string oracle = Environment.GetEnvironmentVariable("GALLALIN_CODEC_ORACLE");
+        if (!string.IsNullOrEmpty(oracle))
+        {
+            using JsonDocument document = JsonDocument.Parse(File.ReadAllText(oracle));
+            foreach (JsonElement item in document.RootElement.EnumerateArray())
+            {
+                bool reverse = item.GetProperty("reverse").GetBoolean();
+                bool form = item.GetProperty("form").GetBoolean();
+                bool isPhp = item.GetProperty("kind").GetString() == "php";
+                TextTransformResult result = TextTransforms.Apply(isPhp ? php : url, item.GetProperty("input").GetString(), reverse, form, default);
+                string expected = item.GetProperty("output").GetString();
+                bool matches = result.Success && (isPhp && reverse
+                    ? JsonNode.DeepEquals(JsonNode.Parse(result.Output), JsonNode.Parse(expected))
+                    : result.Output == expected);
+                adp(matches, "native PHP oracle: " + item.GetProperty("label").GetString(), ref state);
+            }
+        }
+
+        ShowUtilities(this, new RoutedEventArgs());
+        foreach (TextTransformKind kind in new[] { url, php })
+        {
+            TextTransformPane pane = utilitiesPane.ShowTransformPreview(kind);
+            state.checks.AddRange(await pane.AuditTransformAsync());
+            foreach (int width in new[] { 720, 900, 1200, 1440 })
+            {
+                Width = width;
+                UpdateLayout();
+                await Task.Delay(40);
+                adp(pane.Input.ActualWidth > 100.0 && pane.Output.ActualWidth > 100.0 &&
+                    pane.Input.ActualHeight > 50.0 && pane.Output.ActualHeight > 50.0,
+                    "converter editors fit at " + width + ": " + kind, ref state);
+                // The label-overflow check runs only at widths above 950, so 720 and 900 are
+                // skipped.
+                if (width >= 950)
+                {
+                    TextBlock label = kind == url ? utilitiesPane.UrlNavigationLabel : utilitiesPane.PhpNavigationLabel;
+                    Button button = kind == url ? utilitiesPane.UrlNavigation : utilitiesPane.PhpNavigation;
+                    Point corner = label.TranslatePoint(new Point(label.ActualWidth, 0.0), button);
+                    adp(corner.X <= button.ActualWidth - 5.0,
+                        "navigation label fits without font shrinking: " + kind, ref state);
+                }
+            }
+            Width = 1200.0;
+            await pane.SeedTransformPreviewAsync();
+            UpdateLayout();
+            // Topmost is toggled off and on, then the window is activated, to bring it to the
+            // front before the screen copy. Focus is cleared so no caret or focus frame shows in
+            // the capture.
+            Topmost = false;
+            Topmost = true;
+            Activate();
+            Keyboard.ClearFocus();
+            await Task.Delay(500);
+            DpiScale dpi = VisualTreeHelper.GetDpi(this);
+            Point origin = PointToScreen(default);
+            using System.Drawing.Bitmap bitmap = new((int)(ActualWidth * dpi.DpiScaleX), (int)(ActualHeight * dpi.DpiScaleY));
+            using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                graphics.CopyFromScreen((int)origin.X, (int)origin.Y, 0, 0, bitmap.Size);
+                bitmap.Save(Path.Combine(output, kind == url ? "url-codec-wpf.png" : "php-serialize-wpf.png"),
+                    System.Drawing.Imaging.ImageFormat.Png);
+            }
+        }
+
+        TextTransformPane phpPane = utilitiesPane.ShowTransformPreview(php);
+        string draft = phpPane.Input.Text;
+        utilitiesPane.ShowTransformPreview(url);
+        utilitiesPane.ShowTransformPreview(php);
+        // The PHP pane instance is kept, and its text must be unchanged after switching to URL and
+        // back.
+        adp(phpPane.Input.Text == draft, "switching tools preserves each draft", ref state);
+        File.WriteAllText(Path.Combine(output, "text-transforms-results.json"), JsonSerializer.Serialize(new
+        {
+            ok = true,
+            checks = state.checks
+        }, new JsonSerializerOptions
+        {
+            WriteIndented = true
+        }));
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct ds
+    {
+        public List<string> checks;
+
+        public MainWindow bce;
+
+        public string output;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct dz
+    {
+        public DrawingContext dc;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct eg
+    {
+        public List<string> checks;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct ek
+    {
+        public List<string> checks;
+
+        public MainWindow bdt;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct em
+    {
+        public List<string> checks;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct es
+    {
+        public List<string> checks;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct fj
+    {
+        public List<string> checks;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct ft
+    {
+        public List<string> checks;
+    }
+
+}
+
+/// <summary>
+/// Clears the clipboard 20 seconds after a copy, but only if the clipboard still holds that copy.
+/// The sequence number tells it apart from anything copied later, by this app or another.
+/// </summary>
+internal sealed class ClipboardExpiry : IDisposable
+{
+    private uint sequence;
+
+    [DllImport("user32.dll")]
+    private static extern uint GetClipboardSequenceNumber();
+    private readonly System.Windows.Forms.Timer timer = new();
+
+    internal ClipboardExpiry() => timer.Tick += (_, _) => Clear();
+
+    internal void Schedule(uint value)
+    {
+        // A sequence number that no longer matches means something else was copied after the
+        // caller read it, so nothing is scheduled and an earlier schedule stays as it was.
+        if (value != GetClipboardSequenceNumber()) return;
+        sequence = value;
+        timer.Stop();
+        timer.Interval = 20000;
+        timer.Start();
+    }
+
+    private void Clear()
+    {
+        timer.Stop();
+        // Zero means nothing is pending. A changed sequence means the user copied something else
+        // since, and that content must not be wiped.
+        if (sequence == 0 || GetClipboardSequenceNumber() != sequence)
+        {
+            sequence = 0;
+            return;
+        }
+        try
+        {
+            System.Windows.Forms.Clipboard.Clear();
+            sequence = 0;
+        }
+        catch (System.Runtime.InteropServices.ExternalException)
+        {
+            // Clipboard.Clear throws ExternalException while another process holds the clipboard
+            // open. The same sequence is retried after one second and dropped only once the clear
+            // succeeds or the content changes.
+            timer.Interval = 1000;
+            timer.Start();
+        }
+    }
+
+    public void Dispose()
+    {
+        // Runs the pending clear at once instead of waiting for the timer, so a scheduled secret
+        // is removed on disposal if it is still on the clipboard.
+        Clear();
+        timer.Dispose();
+    }
+}

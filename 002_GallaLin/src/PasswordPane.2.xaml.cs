@@ -1,0 +1,86 @@
+using System.Diagnostics;
+using System.Security;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using System.Windows.Automation.Provider;
+using System.Windows.Controls;
+using System.Windows.Input;
+using ICSharpCode.AvalonEdit;
+using ICSharpCode.AvalonEdit.Editing;
+using ICSharpCode.AvalonEdit.Highlighting;
+using GallaLin.Passwords;
+
+namespace GallaLin;
+
+public partial class PasswordPane
+{
+    private sealed record VaultSiteTransfer(Guid Scope, int Epoch, string Domain);
+    private sealed record VaultOrderTransfer(Guid Scope, int Epoch, bool Folder, string Id);
+
+    private async Task LoadSelectedAsync(bool expand)
+    {
+        if (selectedId.Length == 0) return;
+        var current = epoch;
+        var id = selectedId;
+        var entry = await vault!.ReadAsync(id);
+        try
+        {
+        // A lock or vault switch during the read bumps epoch, so a stale entry is dropped here but
+        // still disposed by the outer finally.
+        if (current != epoch) return;
+        LoadFields(entry, expand);
+        // The flag marks this selection change as programmatic, so selection handlers can skip
+        // reloading while it is set.
+        loadingFields = true;
+        try { Rows.SelectedItem = Rows.Items.Cast<VaultSiteCard>().FirstOrDefault(card => card.Accounts.Any(row => row.Id == id)); }
+        finally { loadingFields = false; }
+        SaveStatus.Text = "Сохранено";
+        }
+        finally { entry?.Dispose(); }
+    }
+    private async Task LoadHistoryAsync()
+    {
+        if (vault is null || selectedId.Length == 0) return;
+        var id = selectedId;
+        var current = epoch; var history = await vault.HistoryAsync(id);
+        // History fetched before a lock or switch is never shown, and the dialog is skipped while
+        // a lock is in progress.
+        if (current != epoch || locking || !vault.IsOpen) return;
+        var dialog = new VaultHistoryDialog(Window.GetWindow(this), history, index => vault.ReadHistoryPasswordAsync(id, index), text => clipboard.Copy(text), () => vault.IsOpen && !locking);
+        dialog.PreviewMouseDown += (_, _) => Activity();
+        dialog.PreviewKeyDown += (_, _) => Activity();
+        secretDialog = dialog;
+        dialog.ShowDialog();
+        // ShowDialog blocks until the dialog closes, so revealed passwords are cleared only after
+        // the user is done with it.
+        dialog.ClearSecrets();
+        secretDialog = null;
+    }
+    private async Task ToggleFavoriteAsync(VaultRow row)
+    {
+        if (vault is null) return;
+        var current = epoch;
+        // Favourite applies per site: if any entry of the domain is a favourite, the toggle clears
+        // it for the whole site.
+        var snap = await vault.SetSiteFavoriteAsync(row.DomainKey, !snapshot.Entries.Any(e => e.DomainKey == row.DomainKey && e.Favorite));
+        if (current != epoch || !vault.IsOpen) return;
+        snapshot = snap; UpdateLists();
+    }
+    private IReadOnlyList<VaultSiteCard> VisibleSites()
+    {
+        IEnumerable<VaultRow> rows = snapshot.Entries;
+        if (selectedTag is { Length: > 0 }) rows = rows.Where(row => row.Tags.Contains(selectedTag, StringComparer.CurrentCultureIgnoreCase));
+        var query = Search.Text.Trim();
+        // A search ignores the folder and category filters and ranks by relevance, then newest
+        // credential, then name.
+        if (query.Length > 0) rows = rows.Select(row => new { row, relevance = VaultSearchPolicy.Relevance(row, query) }).Where(candidate => candidate.relevance is not null).OrderBy(candidate => candidate.relevance).ThenByDescending(candidate => candidate.row.CredentialDate).ThenBy(candidate => candidate.row.Name).Select(candidate => candidate.row);
+        else if (selectedFolder is { Length: > 0 }) rows = rows.Where(row => row.DomainKey == selectedFolder);
+        else if (ReferenceEquals(selectedCategory, favoriteCategory)) rows = rows.Where(row => row.Favorite);
+        else if (ReferenceEquals(selectedCategory, recentCategory)) { var since = DateTime.UtcNow.Date.AddDays(-7); rows = rows.Where(row => row.Modified.Date >= since); }
+        // Each site card sorts by its lowest SiteOrder, and ties go to the most recently modified
+        // site.
+        return rows.GroupBy(row => row.DomainKey).OrderBy(group => group.Min(row => row.SiteOrder)).ThenByDescending(group => group.Max(row => row.Modified)).Select(group => new VaultSiteCard(group.Key, group.ToArray())).ToArray();
+    }
+}

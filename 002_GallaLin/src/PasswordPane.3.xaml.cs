@@ -1,0 +1,673 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using GallaLin.Passwords;
+using Button = System.Windows.Controls.Button;
+using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;
+using ContextMenu = System.Windows.Controls.ContextMenu;
+using DataFormats = System.Windows.DataFormats;
+using DataObject = System.Windows.DataObject;
+using DragDropEffects = System.Windows.DragDropEffects;
+using DragEventArgs = System.Windows.DragEventArgs;
+using IDataObject = System.Windows.IDataObject;
+using ListBox = System.Windows.Controls.ListBox;
+using MenuItem = System.Windows.Controls.MenuItem;
+using MouseEventArgs = System.Windows.Input.MouseEventArgs;
+using Point = System.Windows.Point;
+using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
+using TextBoxBase = System.Windows.Controls.Primitives.TextBoxBase;
+using UserControl = System.Windows.Controls.UserControl;
+
+namespace GallaLin;
+
+public partial class PasswordPane : UserControl
+{
+    private async Task<bool> CopyAccountFieldAsync(string id, bool password)
+    {
+        // No copy while the vault is closed, another operation runs, locking is in progress or the
+        // pane is disposed.
+        if (!vault.IsOpen || busy || locking || disposed)
+            return false;
+        VaultRow? row = snapshot?.Entries.FirstOrDefault(r => r.Id == id);
+        if (row is null)
+            return false;
+
+        int requestEpoch = epoch;
+        // Each call bumps the counter, so only the newest copy request may finish after the await.
+        int request = ++accountCopyRequest;
+        // The owned sequence is captured before any copy; comparing it afterwards shows whether
+        // this request actually placed text on the clipboard.
+        uint sequence = clipboard.OwnedSequence;
+        Activity();
+        // The revealed secret is hidden before copying, whatever the outcome.
+        HideSecret();
+        try
+        {
+            if (!password)
+            {
+                // For the selected account the login box text is copied, so unsaved edits win over
+                // the stored login; other accounts use the snapshot value.
+                clipboard.Copy(id == selectedId ? Login.Text : row.Login);
+            }
+            else if (id == selectedId)
+            {
+                // The selected account copies what is currently in the password box, without a
+                // vault read.
+                clipboard.Copy(Secret.Password);
+            }
+            else
+            {
+                using SecureString secret = await vault.ReadPasswordAsync(id);
+                // The password read awaits, so by now the vault may have locked, another copy may
+                // have started, or something else may have written the clipboard; any of these
+                // drops this result so a late read never overwrites newer clipboard content.
+                if (requestEpoch != epoch || request != accountCopyRequest || sequence != clipboard.OwnedSequence
+                    || !vault.IsOpen || locking || disposed)
+                    return false;
+                // The secure string is expanded into unmanaged memory only for the duration of the
+                // copy, and that buffer is zeroed and freed in the finally block even if the copy
+                // throws.
+                IntPtr text = Marshal.SecureStringToGlobalAllocUnicode(secret);
+                try
+                {
+                    // A null from the pointer conversion becomes an empty string, so the copy call
+                    // never receives null.
+                    clipboard.Copy(Marshal.PtrToStringUni(text) ?? "");
+                }
+                finally
+                {
+                    Marshal.ZeroFreeGlobalAllocUnicode(text);
+                }
+            }
+
+            // An unchanged owned sequence means none of the copy calls took ownership, so no
+            // success status is shown for a copy that did not happen.
+            if (clipboard.OwnedSequence == sequence)
+                return false;
+            SaveStatus.Text = (password ? "Пароль" : "Логин") + " скопирован · очистка через 20 секунд";
+            return true;
+        }
+        catch
+        {
+            // The error note is shown only if the pane is still on the same epoch and open, so a
+            // failure after locking leaves the locked screen's status alone.
+            if (requestEpoch == epoch && vault.IsOpen && !locking)
+                SaveStatus.Text = "Не удалось скопировать. Повторите попытку.";
+            return false;
+        }
+    }
+
+    private sealed partial class ht
+    {
+        internal DragEventArgs RaiseFolderDrag(object payload, RoutedEvent routedEvent)
+        {
+            // A site transfer is wrapped under its own type so the handlers that read that type
+            // see it; anything else goes in as Unicode text, which those handlers reject.
+            IDataObject data = payload is VaultSiteTransfer transfer
+                ? new DataObject(typeof(VaultSiteTransfer), transfer)
+                : new DataObject(DataFormats.UnicodeText, payload);
+            // The drag arguments constructor is not public, so it is invoked through reflection
+            // with the data, left-button state, Move effect, the folder item as target and a fixed
+            // point.
+            var args = (DragEventArgs)Activator.CreateInstance(
+                typeof(DragEventArgs),
+                BindingFlags.Instance | BindingFlags.NonPublic,
+                null,
+                new object[] { data, DragDropKeyStates.LeftMouseButton, DragDropEffects.Move, folderItem, new Point(10, 10) },
+                null)!;
+            args.RoutedEvent = routedEvent;
+            folderItem.RaiseEvent(args);
+            return args;
+        }
+
+        internal bool AllRowsInDestination()
+        {
+            return !bvb.busy && bvb.snapshot.Entries.All(bvc ??= RowInDestination);
+        }
+
+        internal bool RowInDestination(VaultRow row)
+        {
+            return row.GroupId == destination.Id;
+        }
+
+        internal bool IsDestinationGroup(VaultGroup g)
+        {
+            return g.Id == destination.Id;
+        }
+
+        internal bool IsDestinationFolder(VaultGroup g)
+        {
+            return g.Id == destination.Id;
+        }
+
+        internal bool EntryInDestination(VaultRow e)
+        {
+            return e.GroupId == destination.Id;
+        }
+
+        internal bool MatchesDestination(VaultGroup g)
+        {
+            return g.Id == destination.Id;
+        }
+
+        internal bool FolderRowIsTall(object item)
+        {
+            // A folder row counts as tall at 42 device-independent pixels or more.
+            return ((ListBoxItem)bvb.Folders.ItemContainerGenerator.ContainerFromItem(item)).ActualHeight >= 42;
+        }
+
+        internal bool SiteHasTemporaryAccount(VaultSiteCard s)
+        {
+            return s.Accounts.Any(bvd ??= IsTemporaryAccount);
+        }
+
+        internal bool IsTemporaryAccount(VaultRow account)
+        {
+            return account.Id == temporaryId;
+        }
+
+        internal bool HistoryDialogOpen()
+        {
+            return bvb.secretDialog is VaultHistoryDialog;
+        }
+
+        internal bool HistorySecretVisible()
+        {
+            return historySecret.Visibility == Visibility.Visible;
+        }
+
+        internal bool FirstIdle()
+        {
+            return !bvb.busy;
+        }
+
+        internal bool SecondIdle()
+        {
+            return !bvb.busy;
+        }
+
+        internal void CountCopy(object sender, ExecutedRoutedEventArgs e)
+        {
+            copyHits++;
+        }
+
+        internal void PressPinKey(string key)
+        {
+            // Exactly one keypad button must carry the tag; Single throws otherwise.
+            bvb.PinKeypad.Children.Cast<Button>()
+                .Single(b => (string)b.Tag == key)
+                .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        }
+
+        internal bool ThirdIdle()
+        {
+            return !bvb.busy;
+        }
+
+        internal bool FourthIdle()
+        {
+            return !bvb.busy;
+        }
+
+        internal bool FifthIdle()
+        {
+            return !bvb.busy;
+        }
+
+        internal bool SixthIdle()
+        {
+            return !bvb.busy;
+        }
+
+        internal async Task ReopenWithMasterAsync()
+        {
+            // Fixed master password used by the built-in checks to reopen the vault.
+            bvb.Master.Password = "test-123";
+            bvb.Unlock(bvb, new RoutedEventArgs());
+            await PasswordPane.afu(() => !bvb.busy);
+            bvf(bvb.vault.IsOpen, "master reopens locked vault");
+        }
+
+        internal bool SeventhIdle()
+        {
+            return !bvb.busy;
+        }
+
+        internal bool FirstLocked()
+        {
+            return !bvb.vault.IsOpen && !bvb.locking;
+        }
+
+        internal bool SecondLocked()
+        {
+            return !bvb.vault.IsOpen && !bvb.locking;
+        }
+
+        internal bool ThirdLocked()
+        {
+            return !bvb.vault.IsOpen && !bvb.locking;
+        }
+
+        internal bool FirstNotLocking()
+        {
+            return !bvb.locking;
+        }
+
+        internal bool FourthLocked()
+        {
+            return !bvb.vault.IsOpen && !bvb.locking;
+        }
+
+        internal bool FifthLocked()
+        {
+            return !bvb.vault.IsOpen && !bvb.locking;
+        }
+
+        internal bool SecondNotLocking()
+        {
+            return !bvb.locking;
+        }
+
+        internal bool IdleAndHidden()
+        {
+            return !bvb.busy && !bvb.IsVisible;
+        }
+    }
+
+    /// <summary>
+    /// Holds what the move checks compare against: the destination folder id and the dragged site.
+    /// </summary>
+    private sealed class SelfTestMoveScope
+    {
+        public string destinationId;
+        public VaultSiteCard siteSource;
+        public ht test;
+
+        internal bool FolderMovedToTop()
+        {
+            // True once the pane is idle and the destination folder is first in the snapshot.
+            return !test.bvb.busy && test.bvb.snapshot.Groups[0].Id == destinationId;
+        }
+
+        internal bool SiteMovedToTop()
+        {
+            // True once the pane is idle and the first list item is the dragged site.
+            return !test.bvb.busy && ((VaultSiteCard)test.bvb.Rows.Items[0]).Key == siteSource.Key;
+        }
+    }
+
+    private sealed class SelfTestReadyScope
+    {
+        public TaskCompletionSource readyFrame;
+        public ht test;
+
+        internal void OnRendering(object sender, EventArgs e)
+        {
+            // The ready signal fires on the first rendered frame where the pane is idle, open and
+            // its workspace is visible; TrySetResult keeps later frames harmless.
+            if (!test.bvb.busy && test.bvb.vault.IsOpen && test.bvb.Workspace.IsVisible)
+                readyFrame.TrySetResult();
+        }
+    }
+
+    private sealed class SiteDragScope
+    {
+        public MainWindow.InsertionHint siteHint;
+        public PasswordPane pane;
+
+        internal void SiteDragOver(object sender, DragEventArgs e)
+        {
+            HandleSiteDrag(e, false);
+        }
+
+        internal void SiteDrop(object sender, DragEventArgs e)
+        {
+            HandleSiteDrag(e, true);
+        }
+
+        internal void SiteDragLeave(object sender, DragEventArgs e)
+        {
+            siteHint.Clear();
+        }
+
+        internal void HandleSiteDrag(DragEventArgs e, bool drop)
+        {
+            if (e.Data.GetData(typeof(VaultSiteTransfer)) is not VaultSiteTransfer transfer)
+                return;
+            e.Handled = true;
+            e.Effects = DragDropEffects.None;
+            // Any refusal leaves Effects at None and clears the hint, which covers a copy-only
+            // drag, a stale transfer, a busy pane, a point outside any row and a drop onto the
+            // site itself.
+            if (!e.AllowedEffects.HasFlag(DragDropEffects.Move) || !pane.AcceptTransfer(transfer) || pane.busy
+                || ItemsControl.ContainerFromElement(pane.Rows, e.OriginalSource as DependencyObject) is not ListBoxItem item
+                || item.Content is not VaultSiteCard target
+                || target.Key == transfer.Domain)
+            {
+                siteHint.Clear();
+                return;
+            }
+
+            // The drop goes after the target when the pointer is in its lower half; for a 40-pixel
+            // row, a Y of 20 or more means after.
+            bool after = e.GetPosition(item).Y >= item.ActualHeight / 2;
+            e.Effects = DragDropEffects.Move;
+            if (!drop)
+            {
+                siteHint.Show(item, after);
+                return;
+            }
+            siteHint.Clear();
+            pane.ReorderSiteAsync(transfer, target.Key, after);
+        }
+
+        internal void SiteMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            pane.dragStart = e.GetPosition(pane.Rows);
+            // Only a single click on a site row arms a drag; a double click leaves the row to its
+            // default handling.
+            pane.dragSite = e.ClickCount == 1
+                && ItemsControl.ContainerFromElement(pane.Rows, e.OriginalSource as DependencyObject) is ListBoxItem item
+                && item.Content is VaultSiteCard site
+                    ? site
+                    : null;
+            // Marking the press handled keeps the list from selecting on mouse down; selection
+            // happens on mouse up only if the same site is released.
+            if (pane.dragSite is not null)
+                e.Handled = true;
+        }
+
+        internal void SiteMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            VaultSiteCard? pressed = pane.dragSite;
+            pane.dragSite = null;
+            if (pressed is null || pane.busy || pane.locking || !pane.vault.IsOpen)
+                return;
+            if (ItemsControl.ContainerFromElement(pane.Rows, e.OriginalSource as DependencyObject) is ListBoxItem item
+                && item.Content is VaultSiteCard site
+                && pressed.Key == site.Key)
+            {
+                e.Handled = true;
+                item.Focus();
+                pane.Rows.SelectedItem = site;
+            }
+        }
+
+        internal void SiteMouseMove(object sender, MouseEventArgs e)
+        {
+            if (pane.dragSite is null || e.LeftButton != MouseButtonState.Pressed || pane.busy || pane.locking || !pane.vault.IsOpen)
+                return;
+            Point position = e.GetPosition(pane.Rows);
+            // The drag starts once either axis passes the system drag threshold; smaller moves
+            // stay a click.
+            if (Math.Abs(position.X - pane.dragStart.X) < SystemParameters.MinimumHorizontalDragDistance
+                && Math.Abs(position.Y - pane.dragStart.Y) < SystemParameters.MinimumVerticalDragDistance)
+                return;
+
+            // The transfer records the drag scope and current epoch so a drop after a relock or on
+            // another pane can be refused.
+            var transfer = new VaultSiteTransfer(pane.dragScope, pane.epoch, pane.dragSite.Key);
+            pane.dragSite = null;
+            pane.HideSecret();
+            e.Handled = true;
+            // Mouse capture is released before the modal drag loop starts.
+            Mouse.Capture(null);
+            try
+            {
+                DragDrop.DoDragDrop(pane.Rows, new DataObject(typeof(VaultSiteTransfer), transfer), DragDropEffects.Move);
+            }
+            finally
+            {
+                // The drag loop has ended however it finished, so the hint and any folder drop
+                // menu are removed.
+                siteHint.Clear();
+                pane.folderDropMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
+                pane.folderDropMenu = null;
+            }
+        }
+
+        internal void GroupButtonDragOver(object sender, DragEventArgs e)
+        {
+            e.Handled = true;
+            e.Effects = DragDropEffects.None;
+            if (!pane.AcceptTransfer(e.Data.GetData(typeof(VaultSiteTransfer)) as VaultSiteTransfer)
+                || pane.folderDropMenu?.IsOpen == true)
+                return;
+
+            // A new folder menu is built only when none is open, so repeated drag-over events do
+            // not stack menus.
+            pane.folderDropMenu = new ContextMenu();
+            foreach (VaultGroup group in pane.snapshot.Groups)
+            {
+                var item = new MenuItem
+                {
+                    Header = group.Name,
+                    Tag = group,
+                    AllowDrop = true
+                };
+                // Each folder entry is its own drop target, which lets a site be dropped straight
+                // onto a folder from the menu.
+                item.DragOver += pane.FolderDragOver;
+                item.DragLeave += pane.FolderDragLeave;
+                item.Drop += pane.FolderDrop;
+                pane.folderDropMenu.Items.Add(item);
+            }
+            PasswordPane.Show(pane.folderDropMenu, pane.GroupButton);
+        }
+    }
+
+    private sealed class OrderDragScope
+    {
+        public ListBox list;
+        public bool folder;
+        public string? pending;
+        public Point start;
+        public PasswordPane pane;
+        public MainWindow.InsertionHint hint;
+        public long lastScroll;
+
+        internal ListBoxItem? RowFrom(DependencyObject? source)
+        {
+            if (source is null)
+                return null;
+            return ItemsControl.ContainerFromElement(list, source) as ListBoxItem;
+        }
+
+        internal FrameworkElement? DropTarget(ListBoxItem row)
+        {
+            if (folder)
+                return row;
+            return row.Template.FindName("AccountDragHeader", row) as FrameworkElement;
+        }
+
+        internal bool CanStartDrag(DependencyObject? source, ListBoxItem item)
+        {
+            // The walk climbs from the clicked element to its row; visual parents are used where
+            // they exist, logical ones otherwise.
+            for (DependencyObject? current = source;
+                 current is not null && current != item;
+                 current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
+            {
+                // In the accounts list only the header button starts a drag; in the folders list
+                // any button blocks it.
+                if (current is Button button)
+                    return !folder && button.Name == "AccountDragHeader";
+                // Text fields, password boxes and scroll bars keep their own mouse handling and
+                // never start a drag.
+                if (current is TextBoxBase or PasswordBox or ScrollBar)
+                    return false;
+            }
+            // With no blocking element on the path, folder rows drag from anywhere and account
+            // rows do not.
+            return folder;
+        }
+
+        internal void ListMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            var source = e.OriginalSource as DependencyObject;
+            ListBoxItem? item = RowFrom(source);
+            pending = e.ClickCount == 1 && item is not null && CanStartDrag(source, item) ? PasswordPane.aed(item) : null;
+            start = e.GetPosition(list);
+        }
+
+        internal void ListMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            pending = null;
+        }
+
+        internal void ListMouseMove(object sender, MouseEventArgs e)
+        {
+            if (pending is null || e.LeftButton != MouseButtonState.Pressed)
+            {
+                pending = null;
+                return;
+            }
+            // The order transfer is rebuilt on every move and checked before the threshold, so a
+            // pane that became unable to reorder never starts a drag.
+            var transfer = new VaultOrderTransfer(pane.dragScope, pane.epoch, folder, pending);
+            if (!pane.AcceptOrder(transfer, folder))
+                return;
+            Point position = e.GetPosition(list);
+            if (Math.Abs(position.X - start.X) < SystemParameters.MinimumHorizontalDragDistance
+                && Math.Abs(position.Y - start.Y) < SystemParameters.MinimumVerticalDragDistance)
+                return;
+
+            pending = null;
+            e.Handled = true;
+            pane.HideSecret();
+            Mouse.Capture(null);
+            try
+            {
+                DragDrop.DoDragDrop(list, new DataObject(typeof(VaultOrderTransfer), transfer), DragDropEffects.Move);
+            }
+            finally
+            {
+                hint.Clear();
+            }
+        }
+
+        internal void ListDragLeave(object sender, DragEventArgs e)
+        {
+            hint.Clear();
+        }
+
+        internal void ListDragOver(object sender, DragEventArgs e)
+        {
+            HandleOrderDrag(e, false);
+        }
+
+        internal void ListDrop(object sender, DragEventArgs e)
+        {
+            HandleOrderDrag(e, true);
+        }
+
+        internal void HandleOrderDrag(DragEventArgs e, bool drop)
+        {
+            if (e.Data.GetData(typeof(VaultOrderTransfer)) is not VaultOrderTransfer transfer)
+                return;
+            e.Handled = true;
+            e.Effects = DragDropEffects.None;
+            if (!e.AllowedEffects.HasFlag(DragDropEffects.Move) || !pane.AcceptOrder(transfer, folder))
+            {
+                hint.Clear();
+                return;
+            }
+
+            // Auto-scroll during drag-over is throttled to at most one line per 80 milliseconds,
+            // and only inside the 24-pixel bands at the top and bottom of the nearest enclosing
+            // scroll viewer.
+            if (!drop && Environment.TickCount64 - lastScroll >= 80)
+            {
+                for (DependencyObject? parent = VisualTreeHelper.GetParent(list); parent is not null; parent = VisualTreeHelper.GetParent(parent))
+                {
+                    if (parent is ScrollViewer viewer)
+                    {
+                        double offset = e.GetPosition(viewer).Y;
+                        if (offset < 24)
+                            viewer.LineUp();
+                        else if (offset > viewer.ActualHeight - 24)
+                            viewer.LineDown();
+                        // The timestamp is updated even when no scroll happened, so the viewer is
+                        // looked up at most once per interval.
+                        lastScroll = Environment.TickCount64;
+                        break;
+                    }
+                }
+            }
+
+            // A drop onto the dragged item itself or onto a row without an id or target element is
+            // refused.
+            if (RowFrom(e.OriginalSource as DependencyObject) is not ListBoxItem row
+                || PasswordPane.aed(row) is not string targetId
+                || targetId == transfer.Id
+                || DropTarget(row) is not FrameworkElement target)
+            {
+                hint.Clear();
+                return;
+            }
+
+            double y = e.GetPosition(target).Y;
+            // Positions outside the target, such as over an account's body below its header, show
+            // no hint and refuse the drop.
+            if (y < 0 || y > target.ActualHeight)
+            {
+                hint.Clear();
+                return;
+            }
+            bool after = y >= target.ActualHeight / 2;
+            e.Effects = DragDropEffects.Move;
+            if (!drop)
+            {
+                hint.Show(target, after);
+                return;
+            }
+            hint.Clear();
+            pane.ReorderVaultAsync(transfer, targetId, after);
+        }
+    }
+
+    private sealed class FolderMenuScope
+    {
+        public PasswordPane pane;
+        public VaultGroup group;
+
+        internal void SelectFolder()
+        {
+            // Selects the folder by id in the current snapshot, or clears the selection when it is
+            // gone or there is no snapshot.
+            pane.Folders.SelectedItem = pane.snapshot?.Groups.FirstOrDefault(IsGroup);
+        }
+
+        internal bool IsGroup(VaultGroup g)
+        {
+            return g.Id == group.Id;
+        }
+
+        internal void Rename()
+        {
+            pane.RenameFolder(group);
+        }
+
+        internal void CreateFolder()
+        {
+            pane.NewFolder(pane, new RoutedEventArgs());
+        }
+    }
+
+    private sealed class GroupMatch
+    {
+        public VaultGroup group;
+
+        internal bool IsGroup(VaultGroup g)
+        {
+            return g.Id == group.Id;
+        }
+    }
+}

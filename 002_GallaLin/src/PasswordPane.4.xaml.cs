@@ -1,0 +1,82 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using ClipboardMonitor;
+using Microsoft.Win32;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using GallaLin.Passwords;
+
+namespace GallaLin;
+
+public partial class PasswordPane : UserControl
+{
+    private async void DeleteSelection(bool site)
+    {
+        var id = selectedId;
+        var epoch = this.epoch;
+        await SaveAsync(true);
+        // The save awaits, so the vault may have changed meanwhile; stop unless it is clean, idle,
+        // on the same epoch and the same selection as before.
+        if (dirty || busy || locking || this.epoch != epoch || selectedId != id) return;
+        var account = snapshot?.Entries.FirstOrDefault(item => item.Id == id);
+        if (account is null) return;
+        // Counts every account sharing the site key, including this one, so the site prompt shows
+        // how many accounts move together.
+        var sameSite = snapshot!.Entries.Count(item => item.SiteKey == account.SiteKey);
+        var question = site
+            ? $"Переместить сайт «{account.DisplaySite}» и все его аккаунты ({sameSite}) в корзину на 7 дней?"
+            : $"Переместить аккаунт «{account.DisplayLogin}» сайта «{account.DisplaySite}» в корзину на 7 дней?";
+        if (MessageBox.Show(Window.GetWindow(this)!, question,
+                "Пароли", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
+            return;
+        // The modal prompt lets other work run, so the epoch and selection are checked again
+        // before deleting.
+        if (this.epoch != epoch || selectedId != id) return;
+        await DeleteSelectionAsync(account, site);
+    }
+
+    private async void Trash_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button button || !vault.IsOpen || busy || locking) return;
+        // Expired items are refreshed away first, but only with no unsaved edits, since the
+        // refresh could otherwise overwrite them.
+        if (snapshot?.Trash.Any(item => item.ExpiresUtc <= DateTime.UtcNow) == true && !dirty)
+        {
+            await RefreshTrashAsync();
+        }
+        if (!vault.IsOpen || locking) return;
+        var menu = new ContextMenu();
+        menu.Items.Add(new MenuItem { Header = "Записи хранятся 7 дней", IsEnabled = false });
+        // Filters again because items can expire between the refresh and building the menu.
+        var items = snapshot?.Trash.Where(item => item.ExpiresUtc > DateTime.UtcNow).ToArray() ?? [];
+        if (items.Length == 0)
+            menu.Items.Add(new MenuItem { Header = "Корзина пуста", IsEnabled = false });
+        foreach (var item in items)
+            Add(menu, $"Восстановить «{item.Site}» ({item.Accounts}) · до {item.ExpiresUtc.ToLocalTime():dd.MM HH:mm}",
+                () => RestoreTrash(item.Id));
+        // Closes any menu already open so only one context menu is shown at a time.
+        siteContextMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
+        siteContextMenu = menu;
+        Show(menu, button);
+    }
+
+    private async void RenameFolder(VaultGroup group)
+    {
+        await SaveAsync(true);
+        if (dirty || busy || locking || !vault.IsOpen) return;
+        var current = snapshot?.Groups.FirstOrDefault(item => item.Id == group.Id);
+        if (current is null) return;
+        var box = new VaultOptionsDialog(Window.GetWindow(this), "Переименовать папку", false, current.LeafName, "Название папки");
+        secretDialog = box;
+        var ok = box.ShowDialog() == true;
+        var text = box.Value;
+        // Secrets are cleared right after reading the value, whether the dialog was confirmed or
+        // not.
+        box.ClearSecrets();
+        secretDialog = null;
+        if (ok) await RenameFolderAsync(group.Id, text);
+    }
+}
