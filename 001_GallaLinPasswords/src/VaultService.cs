@@ -613,4 +613,3 @@ public sealed class VaultService(string localStateDirectory)
     /// </summary>
     public Task BackupAsync(string destination) => Work(() => { CheckUnchanged(); File.Copy(path, destination, false); if (!CryptographicOperations.FixedTimeEquals(digest!, Hash(destination))) throw new VaultException("Не удалось проверить копию."); return true; });
 }
-public sealed class VaultException(string message) : Exception(message);
