@@ -10,7 +10,6 @@ using KeePassLib.Keys;
 using KeePassLib.Security;
 using KeePassLib.Serialization;
 using GallaLin.Passwords;
-using GallaLin.Windows;
 
 namespace GallaLin
 {

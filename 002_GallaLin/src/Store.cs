@@ -24,7 +24,7 @@ public sealed class Store : IDisposable
     /// constructor.
     /// </summary>
     static Store() =>
-        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_winsqlite3());
+        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
 
     public Store(string directory) : this(directory, false) { }
 
@@ -339,6 +339,10 @@ public sealed class Store : IDisposable
     /// nothing and returns false.
     /// </summary>
     public bool MoveTask(long id, long destination) { var changed = false; Transaction(() => { using var c = Command("UPDATE tasks SET list_id=@p1,updated=@p2 WHERE id=@p0 AND list_id<>@p1 AND EXISTS(SELECT 1 FROM lists WHERE id=tasks.list_id AND archived=0) AND EXISTS(SELECT 1 FROM lists WHERE id=@p1 AND archived=0)", id, destination, Dates.Now); changed = c.ExecuteNonQuery() == 1; if (changed) Exec("UPDATE task_recurrence SET child_stamp=NULL WHERE child=@p0", id); }); return changed; }
+    /// <summary>
+    /// Moves the tasks into one active list and gives them one due date, all or none.
+    /// </summary>
+    public void MoveTasks(IReadOnlyCollection<long> ids, long listId, string? due) => Transaction(() => { foreach (var id in ids) { var task = Task(id) ?? throw new ArgumentException("Задача не найдена."); task.ListId = listId; task.Due = due; SaveTaskCore(task); } });
     public bool MoveNote(long id, long destination)
     {
         using var c = Command("UPDATE notes SET category_id=@p1,updated=@p2 WHERE id=@p0 AND NOT EXISTS(SELECT 1 FROM note_trash WHERE note_id=notes.id) AND category_id<>@p1 AND EXISTS(SELECT 1 FROM categories WHERE id=@p1)", id, destination, Dates.Now);
@@ -369,7 +373,7 @@ public sealed class Store : IDisposable
         return items;
     }
 
-    public List<NoteSummary> Notes(long? category, string search = "", bool favorites = false)
+    public List<NoteSummary> Notes(long? category = null, string search = "", bool favorites = false)
     {
         // @p1 is empty unless the search has at least 2 characters. @p2 switches the favourites
         // filter.

@@ -294,7 +294,7 @@ static class VaultDiagnostics
             var beforeOrder = await moveVault.SaveAsync(otherSite);
             await No(() => moveVault.ReorderAccountsAsync(moveIds[0], beforeOrder.SavedEntryId, true),
                 "account reorder rejects a different site");
-            await moveVault.ReorderGroupsAsync(to, from, insertAfter: false);
+            await moveVault.ReorderGroupsAsync(to, from, after: false);
             var ordered = await moveVault.ReorderAccountsAsync(moveIds[0], moveIds[1], after: true);
             // Records compare equal only if all row fields match, so reordering must not touch
             // folders, metadata or modification times.
