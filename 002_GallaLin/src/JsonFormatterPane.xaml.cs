@@ -237,6 +237,61 @@ public partial class JsonFormatterPane : UserControl
 
     internal void FocusInput() => JsonInput.Focus();
 
+    /// <summary>
+    /// A self-check that drives the real pane and throws on the first failed expectation.
+    /// </summary>
+    internal async Task<IEnumerable<string>> AuditJsonAsync()
+    {
+        var checks = new List<string>();
+        void Check(bool ok, string message)
+        {
+            if (!ok) throw new Exception("JSON UI: " + message);
+            checks.Add(message);
+        }
+
+        const string raw = "{\"a\":[1,2],\n\"b\":{\"c\":true}}";
+        int indent = IndentChoice.SelectedIndex == 1 ? 4 : 2;
+        JsonInput.Text = raw;
+        await ProcessAsync(false);
+        Check(JsonInput.Text == raw && JsonOutput.Text == JsonUtility.Process(raw, false, indent).Output
+            && CopyButton.IsEnabled && SaveButton.IsEnabled && ValidationIcon.Kind == "saved"
+            && OutputPlaceholder.Visibility == Visibility.Collapsed, "format fills output and enables copy and save");
+        await ProcessAsync(true);
+        Check(JsonOutput.Text == "{\"a\":[1,2],\"b\":{\"c\":true}}", "compact removes whitespace");
+        // Editing the input clears the output, and validation alone must not fill it again.
+        JsonInput.Text = raw + " ";
+        Check(JsonOutput.Text.Length == 0 && !CopyButton.IsEnabled, "edit clears stale output");
+        await ProcessAsync(false, true);
+        Check(JsonOutput.Text.Length == 0 && !SaveButton.IsEnabled && ValidationStatus.Text == JsonUtility.Process(raw, false, indent).Message,
+            "validation reports without writing output");
+
+        // The error sits inside multi-line blocks; folding them first shows that going to the error
+        // unfolds them before selecting the character.
+        const string broken = "{\"имя\": [\n1,\n?\n]}";
+        JsonInput.Text = broken;
+        await JsonInput.RefreshFoldingsAsync();
+        Check(JsonInput.Foldings.Any(), "multi-line block is folded in the input editor");
+        foreach (var fold in JsonInput.Foldings) fold.IsFolded = true;
+        await ProcessAsync(false);
+        Check(!CopyButton.IsEnabled && !SaveButton.IsEnabled && JsonOutput.Text.Length == 0 && ValidationIcon.Kind == "json"
+            && ErrorButton.Visibility == Visibility.Visible && errorOffset == broken.IndexOf('?'), "error clears output and offers its position");
+        GoToError(ErrorButton, new RoutedEventArgs());
+        Check(JsonInput.SelectionStart == broken.IndexOf('?') && JsonInput.SelectionLength == 1
+            && JsonInput.Foldings.All(f => !f.IsFolded || f.StartOffset > errorOffset || f.EndOffset < errorOffset),
+            "go to error unfolds and selects the offending character");
+
+        JsonInput.Text = raw;
+        // Not awaited, so the edit below lands while the run is in flight; its result must be
+        // dropped.
+        var stale = ProcessAsync(false);
+        JsonInput.Text = "[]";
+        await stale;
+        Check(JsonOutput.Text.Length == 0 && !CopyButton.IsEnabled, "stale result cannot replace new input");
+        // Reseeding puts back the preview that the checks above replaced.
+        await SeedPreviewAsync();
+        return checks;
+    }
+
     internal async Task SeedPreviewAsync()
     {
         JsonInput.Text = "{\"project\":\"Под рукой\",\r\n\"tools\":[\"UNIX time\",\"JSON Formatter\"],\r\n\"settings\":{\"offline\":true,\"indent\":2},\r\n\"ready\":true}";

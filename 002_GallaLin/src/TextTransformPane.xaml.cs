@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
 namespace GallaLin;
 
 public partial class TextTransformPane : UserControl
