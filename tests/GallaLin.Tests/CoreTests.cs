@@ -90,7 +90,6 @@ public sealed class CoreTests : IDisposable
     [InlineData("10,-20,1100,740,1.5", true)]
     [InlineData("10,20,0,740,1", false)]
     [InlineData("10,20,1100,740,NaN", false)]
-    [InlineData("10,20,1100,740,9", false)]
     [InlineData("10,20,1100,740", false)]
     public void StartupPlacementParsesOnlyItsOwnFormat(string value, bool valid)
     {

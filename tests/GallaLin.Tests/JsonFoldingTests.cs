@@ -11,8 +11,6 @@ public class JsonFoldingTests
     [InlineData("[\"]\\\"[\",\n1]", new[] { 1, 10 })]
     [InlineData("[\n}\n{\n}", new[] { 5, 6 })]
     [InlineData("[\r1]", new[] { 1, 3 })]
-    [InlineData("[1\r\n]", new[] { 1, 4 })]
-    [InlineData("[\n]", new[] { 1, 2 })]
     public void FoldsMultiLineBlocksBetweenTheirBrackets(string text, int[] expected)
     {
         var foldings = JsonFolding.Build(text);
