@@ -23,17 +23,6 @@ public partial class MainWindow
         public int X = x;
         public int Y = y;
     }
-    /// <summary>
-    /// Size must be set to the struct's byte size before GetCursorInfo is called.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
-    private struct CursorInfo162
-    {
-        public uint Size;
-        public uint Flags;
-        public IntPtr Handle;
-        public Point162 Position;
-    }
     [DllImport("user32.dll", EntryPoint = "mouse_event")] private static extern void ChecklistMouseEvent(uint flags, uint x, uint y, uint data, UIntPtr extra);
     [DllImport("user32.dll", EntryPoint = "WindowFromPoint")] private static extern IntPtr WindowAtPoint162(Point162 point);
     [DllImport("user32.dll", EntryPoint = "GetCursorPos")] private static extern bool GetCursorPosition162(out Point162 point);

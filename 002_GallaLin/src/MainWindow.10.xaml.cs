@@ -191,14 +191,6 @@ public partial class MainWindow : Window
         }
 
     }
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Point162
-    {
-        public int X;
-
-        public int Y;
-    }
-
     private struct CursorInfo162
     {
         public int Size;
@@ -234,18 +226,6 @@ public partial class MainWindow : Window
         [DllImport("user32.dll")]
         internal static extern void mouse_event(uint flags, uint x, uint y, uint data, nuint extra);
     }
-    [StructLayout(LayoutKind.Sequential)]
-    private struct FrameMargins
-    {
-        public int Left;
-
-        public int Right;
-
-        public int Top;
-
-        public int Bottom;
-    }
-
     /// <summary>
     /// Self-check for the URL and PHP converters. It records each result in state.checks, then
     /// checks the converter panes at several window widths and saves screenshots and a JSON report

@@ -21,7 +21,6 @@ using DataFormats=System.Windows.DataFormats;
 using DataObject=System.Windows.DataObject;
 using DragDropEffects=System.Windows.DragDropEffects;
 using DragEventArgs=System.Windows.DragEventArgs;
-using Highlight=Page.Highlight;
 using Button=System.Windows.Controls.Button;
 using CheckBox=System.Windows.Controls.CheckBox;
 using ContextMenu=System.Windows.Controls.ContextMenu;

@@ -29,9 +29,6 @@ namespace GallaLin;
 
 public partial class MainWindow : Window
 {
-    private NoteEditor NoteText { get; }
-    private NoteEditor NotePreview { get; }
-
     private async Task CaptureNoteFontOptions(string output)
     {
         var directory = Environment.GetEnvironmentVariable("GALLALIN_FONT_DIRECTORY")

@@ -17,7 +17,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using GallaLin.Passwords;
-using GallaLin.TextBoxes;
 
 namespace GallaLin;
 

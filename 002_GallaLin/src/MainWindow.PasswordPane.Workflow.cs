@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using GallaLin.Passwords;
-using GallaLin.TextBoxes;
 
 namespace GallaLin;
 

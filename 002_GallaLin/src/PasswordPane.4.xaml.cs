@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ClipboardMonitor;
 using Microsoft.Win32;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -61,22 +60,5 @@ public partial class PasswordPane : UserControl
         siteContextMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
         siteContextMenu = menu;
         Show(menu, button);
-    }
-
-    private async void RenameFolder(VaultGroup group)
-    {
-        await SaveAsync(true);
-        if (dirty || busy || locking || !vault.IsOpen) return;
-        var current = snapshot?.Groups.FirstOrDefault(item => item.Id == group.Id);
-        if (current is null) return;
-        var box = new VaultOptionsDialog(Window.GetWindow(this), "Переименовать папку", false, current.LeafName, "Название папки");
-        secretDialog = box;
-        var ok = box.ShowDialog() == true;
-        var text = box.Value;
-        // Secrets are cleared right after reading the value, whether the dialog was confirmed or
-        // not.
-        box.ClearSecrets();
-        secretDialog = null;
-        if (ok) await RenameFolderAsync(group.Id, text);
     }
 }
