@@ -20,7 +20,7 @@ internal sealed class BucketDialog : FormDialog
         Action("Отмена", Close);
         Action("Сохранить", () =>
         {
-            SavedId = store.SaveBucket(category, bucket?.Id, name.Text, (string)((ComboBoxItem)colors.SelectedItem).Tag);
+            SavedId = store.SaveBucket(category, bucket?.Id, name.Text, (string)((dynamic)colors.SelectedItem).Value);
             DialogResult = true;
         }, primary: true);
         Finish();

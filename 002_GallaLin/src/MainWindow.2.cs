@@ -67,7 +67,7 @@ public partial class MainWindow {
     }
     void CreateBucket(bool category) {
         if (!FlushNote() || !FlushTask()) return;
-        var dlg = new BucketDialog(this, store, category);
+        var dlg = new BucketDialog(this, category, null, store);
         if (dlg.ShowDialog() != true) return;
         if (category) SelectCategory(dlg.SavedId); else SelectView("list", dlg.SavedId);
     }
@@ -200,17 +200,17 @@ public partial class MainWindow {
         if (view == "archive" || !FlushTask()) return;
         var m = new ContextMenu { PlacementTarget = target };
         AddMenu(m, store.IsFavorite("task", row.Id) ? "Убрать из избранного" : "В избранное", () => { store.SetFavorite("task", row.Id, !store.IsFavorite("task", row.Id)); RefreshTasks(); });
-        AddMenu(m, store.Recurrence(row.Id) == null ? "Повтор задачи…" : "Повтор задачи · настроен…", () => { if (FlushTask()) { new EditorWindow(this, "recurrenceTask", row.Id).ShowDialog()?.Let(_ => { RefreshTasks(); ScheduleNext(); }); } });
-        AddMenu(m, "Связать с заметками…", () => { if (FlushTask()) { new EditorWindow(this, "linkNotes", row.Id).ShowDialog()?.Let(_ => RefreshTasks()); } });
+        AddMenu(m, store.Recurrence(row.Id) == null ? "Повтор задачи…" : "Повтор задачи · настроен…", () => { if (FlushTask()) { new RecurrenceDialog(this, store, row.Id).ShowDialog()?.Let(_ => { RefreshTasks(); ScheduleNext(); }); } });
+        AddMenu(m, "Связать с заметками…", () => { if (FlushTask()) { new LinkNoteDialog(this, store, row.Id).ShowDialog()?.Let(_ => RefreshTasks()); } });
         foreach (var linked in store.LinkedNotes(row.Id)) AddMenu(m, "Открыть заметку: " + linked.DisplayTitle, () => OpenLinkedNote(linked));
         AddMenu(m, "На сегодня", () => { row.Due = Dates.Today; store.MoveTasks([row.Id], row.ListId, row.Due); RefreshTasks(); ScheduleNext(); });
         AddMenu(m, "На завтра", () => { row.Due = Dates.Day(DateTime.Today.AddDays(1)); store.MoveTasks([row.Id], row.ListId, row.Due); RefreshTasks(); ScheduleNext(); });
-        AddMenu(m, "Выбрать дату…", () => new EditorWindow(this, "done", row.Id){Width = 430, Height = 180, ResizeMode=ResizeMode.NoResize}.Let(w => w.ShowDialog()));
+        AddMenu(m, "Выбрать дату…", () => new TaskDialog(this, store, row.Id){Width = 430, Height = 180, ResizeMode=ResizeMode.NoResize}.Let(w => { if (w.ShowDialog() == true) { if (editingTask?.Id == row.Id) LoadTask(row.Id); RefreshTasks(); ScheduleNext(); } }));
         // Clearing the date also turns off the reminder before the task is saved.
         AddMenu(m, "Без даты", () => { row.Due = null; row.Remind = false; store.Task(row.Id)?.Also(old => old.Remind=false); store.SaveTask(row); RefreshTasks(); ScheduleNext(); });
         var move = new MenuItem { Header = "Переместить в список" }; m.Items.Add(move);
         foreach (var b in store.Buckets()) AddMenu(move, b.Name, () => { store.MoveTasks([row.Id], b.Id, row.Due); RefreshTasks(); });
-        AddMenu(m, "Напомнить…", () => { if (FlushTask()) new EditorWindow(this, "reminder", row.Id).ShowDialog()?.Let(_ => { RefreshTasks(); ScheduleNext(); }); });
+        AddMenu(m, "Напомнить…", () => { if (FlushTask()) new TaskReminderDialog(this, row.Reminder).Let(d => { if (d.ShowDialog() == true && store.Task(row.Id) is { } task) { task.Reminder = d.Moment; store.SaveTask(task); if (editingTask?.Id == row.Id) LoadTask(row.Id); RefreshTasks(); ScheduleNext(); } }); });
         AddMenu(m, "Удалить…", () => { if (FlushTask() && Confirm("Удалить задачу в «Корзину»?", this)) { store.DeleteTask(row.Id); if (editingTask?.Id == row.Id) LoadTask(0); RefreshTasks(); ScheduleNext();} });
         m.IsOpen = true;
     }
@@ -327,4 +327,4 @@ public partial class MainWindow {
     }
 }
 
-static class Extensions { public static T Also<T>(this T value, Action<T> block) { block(value); return value; } }
+static class Extensions { public static T Also<T>(this T value, Action<T> block) { block(value); return value; } public static void Let<T>(this T value, Action<T> block) => block(value); }

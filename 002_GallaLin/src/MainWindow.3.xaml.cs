@@ -448,7 +448,7 @@ public partial class MainWindow : Window
     {
         // Both editors are flushed before the dialog, so a rename cannot overlap unsaved edits.
         if (!FlushNote() || !FlushTask()) return;
-        if (new BucketDialog(this, store, category, bucket).ShowDialog() == true)
+        if (new BucketDialog(this, category, bucket, store).ShowDialog() == true)
         {
             BuildNavigation();
             RefreshCurrent();

@@ -1004,6 +1004,7 @@ public sealed partial class NoteEditor : RichTextBox
     private sealed partial class EditorPeer : RichTextBoxAutomationPeer, IValueProvider
     {
         private NoteEditor owner;
+        public EditorPeer(NoteEditor owner) : base(owner) => this.owner = owner;
         public override object? GetPattern(PatternInterface pattern) => pattern == PatternInterface.Value ? this : base.GetPattern(pattern);
         public bool IsReadOnly => owner.IsReadOnly;
         public string Value => owner.Text;
@@ -1013,6 +1014,7 @@ public sealed partial class NoteEditor : RichTextBox
     private sealed partial class LinkUnderline : Adorner
     {
         private NoteEditor editor;
+        public LinkUnderline(NoteEditor editor) : base(editor) => this.editor = editor;
         private System.Windows.Media.DrawingGroup? cached;
         private (long Revision, double Width, double Height, double Vertical, double Horizontal, double Font, double PageWidth) cacheKey;
         protected override void OnRender(DrawingContext dc)

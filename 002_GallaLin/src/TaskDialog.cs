@@ -18,6 +18,27 @@ internal sealed class TaskDialog : FormDialog
     private readonly Store store;
     private bool committed;
     private readonly string initial;
+
+    public TaskDialog(MainWindow owner, Store store, long taskId) : base(owner, "Задача", 480)
+    {
+        this.store = store;
+        task = store.Task(taskId) ?? throw new ArgumentException("Задача не найдена.");
+        title = Field("Название", new TextBox { MaxLength = 300, Text = task.Title });
+        list = Field("Список", new ComboBox { ItemsSource = store.Buckets(), DisplayMemberPath = "Name", SelectedValuePath = "Id", SelectedValue = task.ListId });
+        due = Field("Срок", new DatePicker { SelectedDate = task.Due is null ? null : DateTime.ParseExact(task.Due, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) });
+        // With no reminder the form offers one hour from now, as the reminder dialog does.
+        var local = task.Reminder is long moment ? DateTimeOffset.FromUnixTimeSeconds(moment).LocalDateTime : DateTime.Now.AddHours(1);
+        reminder = Field("Напоминание", new CheckBox { Content = "Напомнить о задаче", IsChecked = task.Reminder.HasValue });
+        reminderDate = Field("Дата напоминания", new DatePicker { SelectedDate = local.Date });
+        time = Field("Время · ЧЧ:ММ", new TextBox { Text = local.ToString("HH:mm"), MaxLength = 5 });
+        description = Field("Описание", new TextBox { Text = task.Description, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 100 });
+        Action("Отмена", Close);
+        Action("Сохранить", Save, primary: true);
+        Finish();
+        initial = Snapshot();
+        Closing += AskSave;
+        EscapeClose();
+    }
     private string Snapshot()
     {
         // A control character cannot appear in any of the fields, so joined values stay distinct.

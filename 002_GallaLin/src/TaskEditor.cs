@@ -449,6 +449,7 @@ public sealed partial class TaskEditor : RichTextBox
     private sealed partial class TaskLinkLines : Adorner
     {
         private TaskEditor editor = null!;
+        public TaskLinkLines(TaskEditor editor) : base(editor) => this.editor = editor;
         protected override void OnRender(DrawingContext dc)
         {
             // Links are drawn by the adorner rather than as Hyperlink inlines, so the document

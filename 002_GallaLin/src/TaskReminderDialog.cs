@@ -1,3 +1,5 @@
+using System.Windows.Controls;
+
 namespace GallaLin;
 
 internal sealed class TaskReminderDialog : FormDialog

@@ -164,6 +164,16 @@ public sealed class StoreTests : IDisposable
     }
 
     [Fact]
+    public void TheColourPickerOffersWhatTheStoreAcceptsAndHoldsEverySeededColour()
+    {
+        static string Value(object item) => (string)item.GetType().GetProperty("Value")!.GetValue(item)!;
+        foreach (var colour in Colors.Categories.Select(Value)) store.SaveBucket(true, null, "Категория " + colour, colour);
+        foreach (var colour in Colors.Filters.Select(Value)) store.SaveBucket(false, null, "Список " + colour, colour);
+        Assert.All(store.Buckets(true), bucket => Assert.Contains(bucket.Color, Colors.Categories.Select(Value)));
+        Assert.All(store.Buckets(), bucket => Assert.Contains(bucket.Color, Colors.Filters.Select(Value)));
+    }
+
+    [Fact]
     public void ReorderCardStaysWithinOneListAndDoneState()
     {
         var a = AddTask("A");
