@@ -207,7 +207,7 @@ public partial class MainWindow {
         AddMenu(m, "На завтра", () => { row.Due = Dates.Day(DateTime.Today.AddDays(1)); store.MoveTasks([row.Id], row.ListId, row.Due); RefreshTasks(); ScheduleNext(); });
         AddMenu(m, "Выбрать дату…", () => new TaskDialog(this, store, row.Id){Width = 430, Height = 180, ResizeMode=ResizeMode.NoResize}.Let(w => { if (w.ShowDialog() == true) { if (editingTask?.Id == row.Id) LoadTask(row.Id); RefreshTasks(); ScheduleNext(); } }));
         // Clearing the date also turns off the reminder before the task is saved.
-        AddMenu(m, "Без даты", () => { row.Due = null; row.Remind = false; store.Task(row.Id)?.Also(old => old.Remind=false); store.SaveTask(row); RefreshTasks(); ScheduleNext(); });
+        AddMenu(m, "Без даты", () => { row.Due = null; row.Remind = false; store.Task(row.Id)?.Also(old => { old.Due = null; old.Remind = false; store.SaveTask(old); }); RefreshTasks(); ScheduleNext(); });
         var move = new MenuItem { Header = "Переместить в список" }; m.Items.Add(move);
         foreach (var b in store.Buckets()) AddMenu(move, b.Name, () => { store.MoveTasks([row.Id], b.Id, row.Due); RefreshTasks(); });
         AddMenu(m, "Напомнить…", () => { if (FlushTask()) new TaskReminderDialog(this, row.Reminder).Let(d => { if (d.ShowDialog() == true && store.Task(row.Id) is { } task) { task.Reminder = d.Moment; store.SaveTask(task); if (editingTask?.Id == row.Id) LoadTask(row.Id); RefreshTasks(); ScheduleNext(); } }); });
