@@ -2,7 +2,7 @@ using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace GallaLin;
 using System.Collections.Generic;
-using Windows.UI.Notifications;
+using global::Windows.UI.Notifications;
 
 internal static class ReminderNotifications
 {
