@@ -159,7 +159,8 @@ public partial class MainWindow {
         var t = new TaskItem { Title = "Новая задача", ListId = view == "list" ? listId : 1, Due = view == "today" ? Dates.Today : null };
         t.Id = store.SaveTask(t); if (view=="favorites") store.SetFavorite("task", t.Id, true); LoadTask(t.Id); RefreshTasks(); BuildNavigation(); TaskTitle.Focus(); TaskTitle.SelectAll();
     }
-    void EditTask(object s, RoutedEventArgs e) { if ((s as FrameworkElement)?.DataContext is TaskItem t) Run(() => OpenTask(t.Id)); }
+    // A row picked by the user opens its task; rows reselected by a refresh or redraw are ignored.
+    void EditTask(object s, RoutedEventArgs e) { if (!refreshingTasks && (s as FrameworkElement)?.DataContext is TaskItem t && t.Id != editingTask?.Id) Run(() => OpenTask(t.Id)); }
     void OpenTask(long id) {
         if (!FlushTask()) return;
         LoadTask(id);
@@ -202,7 +203,7 @@ public partial class MainWindow {
         AddMenu(m, store.IsFavorite("task", row.Id) ? "Убрать из избранного" : "В избранное", () => { store.SetFavorite("task", row.Id, !store.IsFavorite("task", row.Id)); RefreshTasks(); });
         AddMenu(m, store.Recurrence(row.Id) == null ? "Повтор задачи…" : "Повтор задачи · настроен…", () => { if (FlushTask()) { new EditorWindow(this, "recurrenceTask", row.Id).ShowDialog()?.Let(_ => { RefreshTasks(); ScheduleNext(); }); } });
         AddMenu(m, "Связать с заметками…", () => { if (FlushTask()) { new EditorWindow(this, "linkNotes", row.Id).ShowDialog()?.Let(_ => RefreshTasks()); } });
-        foreach (var linked in store.LinkedNotes(row.Id)) AddMenu(m, "Открыть заметку: " + linked.DisplayTitle, () => OpenLinkedNote(linked));
+        foreach (var linked in store.LinkedNotes(row.Id)) AddMenu(m, "Открыть заметку: " + linked.DisplayTitle, () => NavigateNote(linked.Id));
         AddMenu(m, "На сегодня", () => { row.Due = Dates.Today; store.MoveTasks([row.Id], row.ListId, row.Due); RefreshTasks(); ScheduleNext(); });
         AddMenu(m, "На завтра", () => { row.Due = Dates.Day(DateTime.Today.AddDays(1)); store.MoveTasks([row.Id], row.ListId, row.Due); RefreshTasks(); ScheduleNext(); });
         AddMenu(m, "Выбрать дату…", () => new EditorWindow(this, "done", row.Id){Width = 430, Height = 180, ResizeMode=ResizeMode.NoResize}.Let(w => w.ShowDialog()));

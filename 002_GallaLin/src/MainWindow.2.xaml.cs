@@ -254,7 +254,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer autosave = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private readonly DispatcherTimer searchTimer = new() { Interval = TimeSpan.FromMilliseconds(160) };
     private readonly DispatcherTimer completedTimer = new();
-    private readonly Dictionary<bool, (double X, double Y, double Width, double Height)> geometry = new();
+    private readonly Dictionary<bool, (double Width, double Height, double Left, double Top)> geometry = new();
     private string cachedNoteSearch = "";
     private readonly DispatcherTimer taskAutosave = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private int backdropResult = -1;
@@ -285,6 +285,7 @@ public partial class MainWindow : Window
         ReadGeometry(false, 1100, 740); ReadGeometry(true, 1100, 740);
         RestoreGeometry();
         autosave.Tick += (_, _) => { autosave.Stop(); SaveCurrentNote(); };
+        taskAutosave.Tick += (_, _) => SaveTaskDraft();
         searchTimer.Tick += (_, _) =>
         {
             searchTimer.Stop();
@@ -328,7 +329,7 @@ public partial class MainWindow : Window
         // override the constructor's values.
         RestoreGeometry();
 
-        ApplySection(persist: false);
+        ApplySection(refresh: false);
         SetupNativeFrame();
         if (restoreInitialSelection) RestoreSectionSelection();
         // Each restore flag is cleared before use so the hidden section is restored only once.

@@ -95,6 +95,36 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// The host measured the placement in physical pixels behind its loading cover. The window
+    /// takes those bounds, joins the cover once it has a handle, and does not take focus until
+    /// ReleaseStartup.
+    /// </summary>
+    internal void PrepareStartup(StartupPlacement placement, nint cover)
+    {
+        startupPlacement = placement;
+        startupCovered = cover != nint.Zero;
+        RestoreGeometry();
+        SourceInitialized += (_, _) =>
+        {
+            var handle = new WindowInteropHelper(this).Handle;
+            StartupCover.Place(handle, placement);
+            StartupCover.Attach(cover, handle);
+        };
+    }
+
+    /// <summary>
+    /// Called once the first real frame is drawn: later geometry comes from the settings again,
+    /// and a window that started behind the cover now takes focus.
+    /// </summary>
+    internal void ReleaseStartup()
+    {
+        startupPlacement = null;
+        if (!startupCovered) return;
+        startupCovered = false;
+        Activate();
+    }
+
     internal void PrepareHiddenUi()
     {
         EnsureUi();
@@ -337,6 +367,22 @@ public partial class MainWindow : Window
             }
         NoteListColumn.Width = new GridLength(compact ? 215 : 275);
     }
+    /// <summary>
+    /// Records the monitor the window is on and the position relative to its working area, in the
+    /// same units as window.x and window.y, so the next start can place the window on that
+    /// monitor even if the monitors were rearranged. Without a window handle nothing is added.
+    /// </summary>
+    void AddMonitorPlacement(List<(string, string)> values)
+    {
+        var handle = new WindowInteropHelper(this).Handle;
+        if (handle == nint.Zero) return;
+        var screen = System.Windows.Forms.Screen.FromHandle(handle);
+        var dpi = VisualTreeHelper.GetDpi(this);
+        var g = geometry[false];
+        values.Add(("window.monitor", screen.DeviceName));
+        values.Add(("window.offset.x", (g.Left - screen.WorkingArea.Left / dpi.DpiScaleX).ToString(CultureInfo.InvariantCulture)));
+        values.Add(("window.offset.y", (g.Top - screen.WorkingArea.Top / dpi.DpiScaleY).ToString(CultureInfo.InvariantCulture)));
+    }
     void SaveUi()
     {
         RememberGeometry();
@@ -443,6 +489,35 @@ public partial class MainWindow : Window
         p.Children.Add(create);
         p.Children.Add(new TextBlock { Text = title, FontSize = 11, Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center });
         Navigation.Children.Add(p);
+    }
+    /// <summary>
+    /// One navigation button. A bucket's button also takes dropped rows and dragged buckets and
+    /// opens the bucket's menu on right click; the count shows only when there is one.
+    /// </summary>
+    void Nav(string label, bool active, Action click, Bucket? bucket, string icon, long count = 0)
+    {
+        var content = new DockPanel();
+        if (count > 0)
+        {
+            var number = new TextBlock { Text = count.ToString(CultureInfo.CurrentCulture), Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center };
+            DockPanel.SetDock(number, Dock.Right);
+            content.Children.Add(number);
+        }
+        content.Children.Add(UiTheme.Label(icon, label, 17d));
+        var button = new Button
+        {
+            Content = content, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(10, 7, 10, 7),
+            BorderThickness = new Thickness(0), FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal,
+            Background = active ? (Brush)FindResource("GlassSelection") : Brushes.Transparent
+        };
+        AutomationProperties.SetName(button, label);
+        button.Click += (_, _) => Run(click);
+        if (bucket != null)
+        {
+            button.ContextMenu = BucketMenu(bucket, notesMode);
+            EnableBucketDrop(button, bucket, notesMode);
+        }
+        Navigation.Children.Add(button);
     }
     void RenameBucket(Bucket bucket, bool category)
     {

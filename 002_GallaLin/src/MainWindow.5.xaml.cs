@@ -219,7 +219,7 @@ public partial class MainWindow : Window
         // Each step runs only if the previous one succeeded: a failed flush or a refused section
         // switch leaves the current view unchanged.
         if (!FlushTask() || !FlushNote() || !SwitchSection(true)) return;
-        SelectCategory(); LoadNote(id); RefreshNotes();
+        SelectCategory(null); LoadNote(id); RefreshNotes();
     }
 
     private void NavigateTask(long id)

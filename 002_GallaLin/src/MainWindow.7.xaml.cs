@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                 var rejected = false;
                 // With the database held by BEGIN EXCLUSIVE, the reorder must fail with
                 // SqliteException and leave the order exactly as in the snapshot.
-                try { s.ReorderCard(true, alpha.Id, beta.Id); }
+                try { s.ReorderCard(true, alpha.Id, beta.Id, false); }
                 catch (Microsoft.Data.Sqlite.SqliteException) { rejected = true; }
                 lockCommand.CommandText = "ROLLBACK";
                 lockCommand.ExecuteNonQuery();
@@ -154,8 +154,8 @@ public partial class MainWindow : Window
             s.Backup(orderBackup);
             // These moves change the order after the backup, so the restore check below proves
             // that positions come from the backup file.
-            s.ReorderCard(true, alpha.Id, replacement.Id);
-            s.ReorderBucket(true, later, newest);
+            s.ReorderCard(true, alpha.Id, replacement.Id, false);
+            s.ReorderBucket(true, later, newest, false);
             s.Restore(orderBackup);
             Check(s.Notes().Select(n => n.Id).SequenceEqual(notesBefore)
                   && s.Buckets(true).Select(b => b.Id).SequenceEqual(bucketsBefore),
@@ -410,7 +410,7 @@ public partial class MainWindow : Window
             // Each step appends 640 characters (one letter plus 639 spaces); 40 steps give about
             // 25,600 characters. Every tenth step uses 'n' instead of 'x'.
             note!.Text += (index % 10 == 0 ? 'n' : 'x') + new string(' ', 639);
-            UpdateMarkdown();
+            UpdateMarkdownPreview();
         });
         FlushNote();
         Bench("note_listing", 20, _ => RefreshNotes());

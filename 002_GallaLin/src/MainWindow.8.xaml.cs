@@ -147,6 +147,99 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// The task pane's own wiring, done once when its template is loaded: the title autosaves like
+    /// the text.
+    /// </summary>
+    private void SetupTaskWorkspace(){
+        TaskTitle.TextChanged+=TaskContentChanged;
+    }
+
+    /// <summary>
+    /// Opens a task in the editor, or clears the editor for 0 or a task that no longer exists. The
+    /// loading flag keeps the fields' change handlers from marking the task dirty.
+    /// </summary>
+    private void LoadTask(long id){
+        taskSelectionLoaded=true;
+        editingTask=store.Task(id);
+        taskLoading=true;
+        try{
+            TaskEditorPanel.Visibility=editingTask==null?Visibility.Collapsed:Visibility.Visible;
+            TaskPlaceholder.Visibility=editingTask==null?Visibility.Visible:Visibility.Collapsed;
+            TaskTitle.Text=editingTask?.Title??"";
+            TaskDoneCheck.IsChecked=editingTask?.IsDone==true;
+            TaskListChoice.ItemsSource=store.Buckets();
+            TaskListChoice.SelectedValue=editingTask?.ListId;
+            // With nothing open and no editor yet, no editor is made.
+            if(editingTask!=null||taskEditor!=null)TaskText.Text=editingTask?.Description??"";
+            taskDirty=taskReminderEdited=false;
+            TaskSaveStatus.Text="Сохранено";
+            TaskRetry.Visibility=Visibility.Collapsed;
+            UpdateTaskMetadata();
+        }finally{taskLoading=false;}
+    }
+
+    private void TaskContentChanged(object s,TextChangedEventArgs e){
+        if(taskLoading||editingTask==null)return;
+        MarkTaskDirty();
+        UpdateTaskMetadata();
+    }
+
+    /// <summary>
+    /// Each edit restarts the autosave timer, so saving happens only after typing pauses.
+    /// </summary>
+    private void MarkTaskDirty(){
+        if(taskLoading||editingTask==null)return;
+        taskDirty=true;
+        TaskSaveStatus.Text="Сохранение…";
+        taskAutosave.Stop();
+        taskAutosave.Start();
+    }
+
+    /// <summary>
+    /// The date is saved at once; the lists are rebuilt after a successful save because the task
+    /// may change group or leave the view, and the today count may change.
+    /// </summary>
+    private void SetTaskDue(string? due){
+        if(editingTask==null)return;
+        editingTask.Due=due;
+        UpdateTaskMetadata();
+        MarkTaskDirty();
+        if(SaveTaskDraft()){
+            RefreshTasks(false);
+            BuildNavigation();
+        }
+    }
+
+    /// <summary>
+    /// Shows the open task's date, reminder and checklist progress on the metadata buttons.
+    /// </summary>
+    private void UpdateTaskMetadata(){
+        if(editingTask==null)return;
+        TaskDueLabel.Text=editingTask.Due==null?"Без даты":editingTask.Due==Dates.Today?"Сегодня"
+            :DateTime.ParseExact(editingTask.Due,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture).ToString("d MMMM");
+        TaskReminderLabel.Text=editingTask.Reminder is long at?DateTimeOffset.FromUnixTimeSeconds(at).LocalDateTime.ToString("d MMMM, HH:mm"):"Напомнить";
+        var progress=ChecklistProgress.Count(TaskText.Text);
+        TaskChecklistLabel.Text=progress.Total>0?progress.Label:"Чек-лист";
+    }
+
+    /// <summary>
+    /// After a save, the open task's row shows the saved title, date, reminder and checklist
+    /// progress without reloading the list. The rows are redrawn under refreshingTasks, so the
+    /// redraw does not count as the user picking a row.
+    /// </summary>
+    private void UpdateLiveTaskRow(){
+        if(editingTask==null||taskView==null||TaskRows.Items.OfType<TaskItem>().FirstOrDefault(t=>t.Id==editingTask.Id) is not TaskItem row)return;
+        var progress=ChecklistProgress.Count(editingTask.Description);
+        row.Title=editingTask.Title;
+        row.Due=editingTask.Due;
+        row.Reminder=editingTask.Reminder;
+        row.ChecklistDone=progress.Done;
+        row.ChecklistTotal=progress.Total;
+        refreshingTasks=true;
+        try{TaskRows.Items.Refresh();}finally{refreshingTasks=false;}
+    }
+
+    /// <summary>
     /// Self-test that drives the real window and store. It records check results, writes a
     /// screenshot, a backup and the result list into the output folder, and returns the number of
     /// checks.

@@ -11,11 +11,13 @@ public partial class MainWindow : Window
 {
     sealed record BucketTarget(bool Category, long Id);
     /// <summary>
+    /// Show with a point marks the half of the target the point is in. Hide clears a line on the
+    /// scope or inside it.
     /// Show returns early when the line already marks the same element and side, so repeated
     /// drag-over events don't flicker or stack adorners. GetAdornerLayer can return null; then
     /// nothing is drawn and Clear stays a no-op.
     /// </summary>
-    internal sealed class InsertionHint { InsertLine? line; AdornerLayer? layer; internal void Show(FrameworkElement target, bool after) { if (ReferenceEquals(line?.AdornedElement, target) && line.After == after) return; Clear(); layer = AdornerLayer.GetAdornerLayer(target); if (layer is not null) { line = new(target, after); layer.Add(line); } } internal void Clear() { if (line is not null) layer?.Remove(line); line = null; layer = null; } }
+    internal sealed class InsertionHint { InsertLine? line; AdornerLayer? layer; internal void Show(FrameworkElement target, bool after) { if (ReferenceEquals(line?.AdornedElement, target) && line.After == after) return; Clear(); layer = AdornerLayer.GetAdornerLayer(target); if (layer is not null) { line = new(target, after); layer.Add(line); } } internal void Clear() { if (line is not null) layer?.Remove(line); line = null; layer = null; } internal void Show(FrameworkElement target, Point point) => Show(target, point.Y >= target.ActualHeight / 2); internal void Hide(FrameworkElement scope) { if (line is not null && (ReferenceEquals(line.AdornedElement, scope) || scope.IsAncestorOf(line.AdornedElement))) Clear(); } }
     /// <summary>
     /// The line is not hit-testable so it can't intercept drag events. Y is clamped to at least 1
     /// so a zero-height row still shows the line.

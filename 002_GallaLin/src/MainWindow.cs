@@ -319,7 +319,6 @@ public partial class MainWindow : Window
     private void EnableBucketDrop(Control button, Bucket bucket, bool category)
     {
         button.AllowDrop = true;
-        InsertionHint insertion = new();
         // Custom category buttons can themselves be dragged to reorder.
         if (button is Button rename && !bucket.System)
             EnableBucketDragging(rename, bucket, category);
@@ -327,52 +326,12 @@ public partial class MainWindow : Window
         button.Tag = new BucketTarget(category, bucket.Id);
         button.ToolTip = (category ? "Перетащите сюда заметку." : "Перетащите сюда задачу.") +
             (bucket.System ? "" : " Правый клик — переименовать и другие действия.");
-        // Original brushes are captured here.
-        Brush? background = button.Background;
-        Brush? border = button.BorderBrush;
-        void hide() => insertion.Hide(button);
-        button.DragEnter += (_, e) =>
-        {
-            RowTransfer? row = e.Data.GetData(typeof(RowTransfer)) as RowTransfer;
-            // GetData returns null for foreign data, and CanDrop refuses null, so the
-            // null-forgiving operator does not lead to a dereference.
-            e.Effects = CanDrop(row!, bucket, category) ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true;
-            if (e.Effects == DragDropEffects.Move) insertion.Show(button, e.GetPosition(button));
-        };
-        button.DragOver += (_, e) =>
-        {
-            RowTransfer? row = e.Data.GetData(typeof(RowTransfer)) as RowTransfer;
-            e.Effects = CanDrop(row!, bucket, category) ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true;
-            if (e.Effects == DragDropEffects.Move) insertion.Show(button, e.GetPosition(button));
-        };
-        button.DragLeave += (_, _) => hide();
-        button.Drop += (_, e) =>
-        {
-            hide();
-            if (e.Data.GetData(typeof(RowTransfer)) is not RowTransfer row || !CanDrop(row, bucket, category))
-            {
-                e.Effects = DragDropEffects.None; return;
-            }
-            // Each kind flushes its own editor before moving. A failed save cancels the drop so no
-            // unsaved draft is lost.
-            if (category && !FlushNote())
-            {
-                e.Effects = DragDropEffects.None; return;
-            }
-            if (!category && !FlushTask())
-            {
-                e.Effects = DragDropEffects.None; return;
-            }
-            e.Effects = DragDropEffects.Move; e.Handled = true;
-            void apply()
-            {
-                // MoveRow reports false when nothing moved. The message is skipped if the row was
-                // already in the target bucket.
-                if (!MoveRow(row, bucket.Id) && row.SourceBucket != bucket.Id)
-                    Status.Text = "Не удалось переместить запись";
-            }
-            apply();
-        };
+        // Original brushes are captured here, so the highlight of a passing drag can be undone.
+        fz drop = new() { button = button, background = button.Background, border = button.BorderBrush, insertion = new InsertionHint(), category = category, bucket = bucket, bim = this };
+        button.DragEnter += drop.bio;
+        button.DragOver += drop.bio;
+        button.DragLeave += drop.bip;
+        button.Drop += drop.biq;
     }
 
     /// <summary>
@@ -490,6 +449,7 @@ public partial class MainWindow : Window
             e.Effects = DragDropEffects.Move; e.Handled = true;
             // Current position of the dragged row in the predicted order. A transfer whose row is
             // not in that order is ignored.
+            transfer.Present(rows);
             int until = transfer.Presentation.IndexOf(transfer);
             if (until < 0) return;
             Point position = e.GetPosition(rows);
@@ -537,11 +497,11 @@ public partial class MainWindow : Window
                 transfer.PredictOver(null, null, position);
                 return;
             }
-            Point rowPosition = child.TranslatePoint(position, rows);
+            Point rowPosition = rows.TranslatePoint(position, child);
             // Clamped inside the row so PredictOver never gets a point just past its edge.
             rowPosition.X = Math.Min(rowPosition.X, child.ActualWidth - 1);
             rowPosition.Y = Math.Min(rowPosition.Y, child.ActualHeight - 1);
-            insertion.Show(child, new Point(rowPosition.X, child.TranslatePoint(rowPosition, rows).Y));
+            insertion.Show(child, rowPosition);
             transfer.PredictOver(child, source, rowPosition);
         };
         rows.DragLeave += (_, e) => insertion.Hide(rows);
@@ -552,14 +512,50 @@ public partial class MainWindow : Window
             // A drop with no predicted move leaves the order untouched.
             if (request is not RowTransfer transfer || !transfer.PredictionMoved)
                 return;
-            rows.SelectedIndex = transfer.Slot;
             var ordered = transfer.Presentation.Select(x => x.Id).ToArray();
             Mouse.Capture(null);
-            // If saving the order fails, the selection goes back to the original row.
-            if (ApplyReorder(transfer.Category, ordered)) e.Effects = DragDropEffects.Move;
+            // The selection follows the row to its slot once the list shows the saved order. If
+            // saving the order fails, the selection goes back to the original row.
+            if (ApplyReorder(transfer.Category, ordered)) { rows.SelectedIndex = transfer.Slot; e.Effects = DragDropEffects.Move; }
             else { rows.SelectedIndex = transfer.SourceIndex; e.Effects = DragDropEffects.None; }
             e.Handled = true;
         };
+    }
+
+    /// <summary>
+    /// Saves a dragged card's new place. ids is the list's order after the drop; the rows still
+    /// show the order before it, and the one card whose place differs goes before its new
+    /// follower, or after its new predecessor when it ends the list.
+    /// </summary>
+    private bool ApplyReorder(bool category, long[] ids)
+    {
+        ListBox rows = category ? NoteRows : DoneRows.Items.OfType<TaskItem>().Any(t => t.Id == ids.FirstOrDefault()) ? DoneRows : TaskRows;
+        long[] shown = rows.Items.OfType<object>().Select(x => x is TaskItem t ? t.Id : ((NoteSummary)x).Id).ToArray();
+        if (shown.Length != ids.Length) return false;
+        int first = 0, last = ids.Length - 1;
+        while (first < ids.Length && ids[first] == shown[first]) first++;
+        if (first == ids.Length) return false;
+        while (ids[last] == shown[last]) last--;
+        // Moved up: the card now at the first changed place came from the last one; moved down:
+        // the card now at the last changed place came from the first one.
+        long moved = ids[first] == shown[last] ? ids[first] : ids[last];
+        int slot = Array.IndexOf(ids, moved);
+        bool saved = slot + 1 < ids.Length ? store.ReorderCard(category, moved, ids[slot + 1], false)
+            : store.ReorderCard(category, moved, ids[slot - 1], true);
+        if (!saved) return false;
+        if (category) RefreshNotes(); else RefreshTasks(false);
+        return true;
+    }
+
+    /// <summary>
+    /// The nearest element of type T at or above start, by visual parents where there are any and
+    /// logical parents otherwise; null when there is none.
+    /// </summary>
+    internal static T? FindAncestor<T>(DependencyObject? start) where T : DependencyObject
+    {
+        for (DependencyObject? current = start; current != null; current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
+            if (current is T found) return found;
+        return null;
     }
 
     /// <summary>
