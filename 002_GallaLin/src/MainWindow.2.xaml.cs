@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         restoreHiddenUtilities = initialNotes is null && store.Setting("ui.hiddenSection", "") == "utilities";
         view = store.Setting("view", "today");
         // An unknown stored view falls back to today.
-        if (!new[] { "today", "all", "upcoming", "list", "archive", "missed" }.Contains(view)) view = "today";
+        if (!new[] { "today", "all", "favorites", "upcoming", "list", "archive", "missed" }.Contains(view)) view = "today";
         long.TryParse(store.Setting("list", "1"), out listId);
         if (long.TryParse(store.Setting("category", ""), out var parsedCategory)) categoryId = parsedCategory;
         // A stored category or list id that no longer exists is dropped so the window never opens

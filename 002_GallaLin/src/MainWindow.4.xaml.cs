@@ -79,7 +79,7 @@ public partial class MainWindow:Window{
  /// restore. Each stored setting is checked, and unknown or stale values fall back to defaults.
  /// </summary>
  void ReloadAfterRestore(){lingering.Clear();completedTimer.Stop();undoId=null;UndoButton.Visibility=Visibility.Collapsed;notesMode=store.Setting("section","")=="notes";
- view=store.Setting("view","today");if(!new[]{"today","all","upcoming","list","archive","missed"}.Contains(view))view="today";listId=long.TryParse(store.Setting("list",""),out long li)?li:1;
+ view=store.Setting("view","today");if(!new[]{"today","all","favorites","upcoming","list","archive","missed"}.Contains(view))view="today";listId=long.TryParse(store.Setting("list",""),out long li)?li:1;
  // A category or list that no longer exists after the restore is reset. For example, view
  // "archive" with a missing list becomes "today".
  categoryId=long.TryParse(store.Setting("category",""),out long ci)?ci:null;if(categoryId.HasValue&&!store.Buckets(true).Any(b=>b.Id==categoryId))categoryId=null;if((view is "list" or "archive")&&!store.Buckets(false,view=="archive").Any(b=>b.Id==listId))view="today";
