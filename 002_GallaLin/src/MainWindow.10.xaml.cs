@@ -36,6 +36,94 @@ public partial class MainWindow : Window
             dialog.Close();
         }
 
+        public MainWindow bic;
+
+        public List<string> checks;
+
+        /// <summary>
+        /// Records a dialog check; the first failure throws with its name.
+        /// </summary>
+        internal void bid(bool passed, string name)
+        {
+            if (!passed) throw new InvalidOperationException("Dialog check failed: " + name);
+            checks.Add(name);
+        }
+    }
+
+    /// <summary>
+    /// UI part of the self-test, on a window that has not been shown yet: it reveals the window
+    /// and times its first frame, adds a task with Enter in the quick-add box, runs the note draft
+    /// checks (autosave, section switches, failed writes, the cached list) and opens the common
+    /// dialogs to see that they fit the work area and open over the window. The first failure
+    /// throws. The checks go to ui-self-test.json, the timings are returned, and the window is
+    /// closed at the end.
+    /// </summary>
+    internal Dictionary<string, double> RunUiDiagnostics(string output)
+    {
+        var measurements = new Dictionary<string, double>();
+        var test = new fw { bic = this, checks = [] };
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        try
+        {
+            Reveal();
+            measurements["ui_reveal_ms"] = clock.Elapsed.TotalMilliseconds;
+            while (renderedFrames == 0 && clock.ElapsedMilliseconds < 5000) WaitForRender();
+            measurements["ui_first_frame_ms"] = clock.Elapsed.TotalMilliseconds;
+            test.bid(IsVisible && renderedFrames > 0, "window renders after reveal");
+
+            SwitchSection(false);
+            SelectView("all", 1);
+            WaitForRender();
+            QuickTitle.Text = "Задача из Enter";
+            QuickTitle.Focus();
+            clock.Restart();
+            // Enter goes through the preview and then the bubbling key event, as a key press does.
+            var preview = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
+            QuickTitle.RaiseEvent(preview);
+            if (!preview.Handled)
+                QuickTitle.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.KeyDownEvent });
+            WaitForRender();
+            measurements["ui_enter_add_ms"] = clock.Elapsed.TotalMilliseconds;
+            test.bid(store.Tasks("all", 1).Any(task => task.Title == "Задача из Enter") && QuickTitle.Text.Length == 0,
+                "Enter in the quick-add box saves the task and empties the box");
+
+            clock.Restart();
+            int failed = RunDirtyNoteDiagnostics(output);
+            measurements["ui_note_drafts_ms"] = clock.Elapsed.TotalMilliseconds;
+            test.bid(failed == 0, "note drafts survive autosave, section switches, failed writes and the cached list");
+
+            clock.Restart();
+            test.bif(new ChoiceDialog(this, "Не удалось сохранить заметку", "Повторить", "Экспорт TXT", "Отменить переход", "Не сохранять"), "choice");
+            test.bif(new DestinationDialog(this, "Удалить категорию", store.Buckets(true)), "destination");
+            test.bif(new TxtImportDialog(this, store, 1), "txt-import");
+            test.bif(new NoteTrashDialog(this, store), "note-trash");
+            test.bif(new SettingsDialog(this, store, new DiagnosticHotkey(), _ => { }), "settings");
+            measurements["ui_dialogs_ms"] = clock.Elapsed.TotalMilliseconds;
+            File.WriteAllText(Path.Combine(output, "ui-self-test.json"),
+                JsonSerializer.Serialize(new { test.checks, measurements }, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        finally
+        {
+            // A failed run may have left a draft; it is saved without asking, since no one answers
+            // dialogs here.
+            SaveCurrentNote();
+            exiting = true;
+            DisposeBackground();
+            Close();
+        }
+        return measurements;
+    }
+
+    /// <summary>
+    /// Throws unless the shown dialog belongs to this window and opened centred over it, the way
+    /// FormDialog places every dialog.
+    /// </summary>
+    private void bhx(Window dialog, string name)
+    {
+        Point centre = dialog.PointToScreen(new Point(dialog.ActualWidth / 2, dialog.ActualHeight / 2));
+        Point corner = PointToScreen(new Point()), far = PointToScreen(new Point(ActualWidth, ActualHeight));
+        if (!ReferenceEquals(dialog.Owner, this) || centre.X < corner.X || centre.X > far.X || centre.Y < corner.Y || centre.Y > far.Y)
+            throw new InvalidOperationException("Dialog does not open over its window: " + name);
     }
 
     private sealed class fz
@@ -384,6 +472,16 @@ public partial class MainWindow : Window
         {
             WriteIndented = true
         }));
+    }
+
+    /// <summary>
+    /// Records a converter check in state.checks; the first failure throws, so the results file is
+    /// written only when every check held.
+    /// </summary>
+    private static void adp(bool passed, string name, ref fj state)
+    {
+        if (!passed) throw new InvalidOperationException("Text transform check failed: " + name);
+        state.checks.Add(name);
     }
 
     [StructLayout(LayoutKind.Auto)]

@@ -16,6 +16,14 @@ namespace GallaLin {
     public partial class MainWindow {
         int RunNoteControlsDiagnostics(string output, bool styleOnly = false, bool testClipboard = true){
             var checks=new List<string>();void Assert(bool pass,string name){if(!pass)throw new Exception(name);checks.Add(name);}
+            // Saves the whole window, drawn over white so transparent areas do not come out black.
+            void Capture(string folder,string name){UpdateLayout();var shot=new RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,PixelFormats.Pbgra32);var visual=new DrawingVisual();using(var dc=visual.RenderOpen()){dc.DrawRectangle(Brushes.White,null,new Rect(0,0,ActualWidth,ActualHeight));dc.DrawRectangle(new VisualBrush(this),null,new Rect(0,0,ActualWidth,ActualHeight));}shot.Render(visual);var png=new PngBitmapEncoder();png.Frames.Add(BitmapFrame.Create(shot));using var stream=File.Create(Path.Combine(folder,name+".png"));png.Save(stream);}
+            // Clicks a code copy button and reads the clipboard natively (13 is CF_UNICODETEXT): true only when it holds
+            // exactly the button's fragment and the button shows its check icon. The clipboard is opened for at most ten tries.
+            bool CopyCodeButton(Button button){button.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));Settle();
+                var opened=false;for(int attempt=0;attempt<10&&!(opened=OpenCodeClipboard163(IntPtr.Zero));attempt++)Settle(15);if(!opened)return false;string? copied=null;
+                try{IntPtr handle=GetCodeClipboard163(13),text=handle==IntPtr.Zero?IntPtr.Zero:LockCodeClipboard163(handle);if(text!=IntPtr.Zero)try{copied=Marshal.PtrToStringUni(text);}finally{UnlockCodeClipboard163(handle);}}finally{CloseCodeClipboard163();}
+                return copied==(string)button.Tag&&((Icon)button.Content).Kind=="check";}
             SwitchSection(true);SelectCategory(null);ShowMarkdownSource();NewNote();
             Width=1100;Height=740;Left=40;Top=40;Topmost=true;Activate();Settle();Topmost=false;
             NoteTitle.Text="Настройка сервера";
@@ -58,7 +66,7 @@ namespace GallaLin {
             }
             Point modeSwitch=NoteModeSegment.TranslatePoint(new Point(),NoteModeBar);
             Assert(Math.Abs(modeSwitch.X-9)<1&&NoteModeBar.ActualHeight==48,"mode switch is on the left with even spacing and 48px toolbar");
-            Assert(FindVisualChildren<Icon>(SourceMarkdownButton).Any(i=>i.Kind=="edit")&&FindVisualChildren<Icon>(PreviewMarkdownButton).Any(i=>i.Kind=="eye"),"both modes include approved vector icons");
+            Assert(AuditDesc<Icon>(SourceMarkdownButton).Any(i=>i.Kind=="edit")&&AuditDesc<Icon>(PreviewMarkdownButton).Any(i=>i.Kind=="eye"),"both modes include approved vector icons");
             Assert(PreviewMarkdownButton.Tag as string=="active"&&ReferenceEquals(PreviewMarkdownButton.Foreground,FindResource("Ink")),"selected mode uses neutral text and custom active style");
             Assert(NotePreview.CodeBlockFrames.Count==1&&NotePreview.CodeBlockFrames[0].CornerRadius.TopLeft==5&&NotePreview.CodeBlockFrames[0].Padding.Left==12,"fenced code uses full-width padded rounded frame matching mockup");
             Assert(((RichTextBox)NotePreview.CodeBlockFrames[0].Child).IsReadOnly,"framed code stays selectable and read only");
@@ -169,9 +177,9 @@ namespace GallaLin {
                     // Scrollbars can appear only after several layout passes. Measure is forced up
                     // to eight times, 40 ms apart, before Single below requires exactly one
                     // visible bar of this orientation.
-                    for(int settle=0;settle<8&&!FindVisualChildren<ScrollBar>(viewScroll).Any(b=>b.Orientation==orientation&&b.IsVisible);settle++){viewScroll.InvalidateMeasure();viewer.InvalidateMeasure();Settle(40);}
-                    File.AppendAllText(Path.Combine(output,"scroll-layout.jsonl"),JsonSerializer.Serialize(new{mode,orientation=orientation.ToString(),viewerVisible=viewer.IsVisible,viewerWidth=viewer.ActualWidth,viewerHeight=viewer.ActualHeight,extentHeight=viewScroll.ExtentHeight,extentWidth=viewScroll.ExtentWidth,viewportHeight=viewScroll.ViewportHeight,viewportWidth=viewScroll.ViewportWidth,lineHeight=viewer.Document.LineHeight,count=viewer.Text.Length,bars=FindVisualChildren<ScrollBar>(viewScroll).Select(b=>new{orientation=b.Orientation.ToString(),visible=b.IsVisible,visibility=b.Visibility,width=b.ActualWidth,height=b.ActualHeight})})+Environment.NewLine);
-                    var bar=FindVisualChildren<ScrollBar>(viewScroll).Single(b=>b.Orientation==orientation&&b.IsVisible);Assert(bar.IsVisible&&bar.Cursor==Cursors.Arrow&&bar.ForceCursor,(mode?"preview ":"editor ")+orientation +" scrollbar forces arrow cursor");
+                    for(int settle=0;settle<8&&!AuditDesc<ScrollBar>(viewScroll).Any(b=>b.Orientation==orientation&&b.IsVisible);settle++){viewScroll.InvalidateMeasure();viewer.InvalidateMeasure();Settle(40);}
+                    File.AppendAllText(Path.Combine(output,"scroll-layout.jsonl"),JsonSerializer.Serialize(new{mode,orientation=orientation.ToString(),viewerVisible=viewer.IsVisible,viewerWidth=viewer.ActualWidth,viewerHeight=viewer.ActualHeight,extentHeight=viewScroll.ExtentHeight,extentWidth=viewScroll.ExtentWidth,viewportHeight=viewScroll.ViewportHeight,viewportWidth=viewScroll.ViewportWidth,lineHeight=viewer.Document.LineHeight,count=viewer.Text.Length,bars=AuditDesc<ScrollBar>(viewScroll).Select(b=>new{orientation=b.Orientation.ToString(),visible=b.IsVisible,visibility=b.Visibility,width=b.ActualWidth,height=b.ActualHeight})})+Environment.NewLine);
+                    var bar=AuditDesc<ScrollBar>(viewScroll).Single(b=>b.Orientation==orientation&&b.IsVisible);Assert(bar.IsVisible&&bar.Cursor==Cursors.Arrow&&bar.ForceCursor,(mode?"preview ":"editor ")+orientation +" scrollbar forces arrow cursor");
                     var thumb=(System.Windows.Controls.Primitives.Thumb)((System.Windows.Controls.Primitives.Track)bar.Template.FindName("PART_Track",bar)!).Thumb;
                     Point thumbCenter=thumb.PointToScreen(new Point(thumb.ActualWidth/2,thumb.ActualHeight/2));
                     var cursor=new CursorInfo162{Size=Marshal.SizeOf<CursorInfo162>()};
@@ -218,7 +226,7 @@ namespace GallaLin {
             noteRow.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(Mouse.PrimaryDevice,Environment.TickCount,System.Windows.Input.MouseButton.Right){RoutedEvent=Mouse.PreviewMouseUpEvent,Source=noteRow});Settle();
             // The search covers every presentation source, because a context menu opens in its own
             // popup root and is not in the main window's visual tree.
-            var noteMenus=PresentationSource.CurrentSources.OfType<PresentationSource>().Where(s=>s.RootVisual!=null).SelectMany(s=>FindVisualChildren<ContextMenu>(s.RootVisual)).Where(m=>m.IsOpen).ToList();
+            var noteMenus=PresentationSource.CurrentSources.OfType<PresentationSource>().Where(s=>s.RootVisual!=null).SelectMany(s=>AuditDesc<ContextMenu>(s.RootVisual)).Where(m=>m.IsOpen).ToList();
             Assert(noteMenus.Count==1,"right click on note opens exactly one native WPF context menu");
             var noteMenu=noteMenus.Single();var noteMenuPoint=noteMenu.PointToScreen(new Point());
             // The menu may be offset from the pointer by a few pixels: 8 px horizontally and 12 px
@@ -234,5 +242,10 @@ namespace GallaLin {
             File.WriteAllText(Path.Combine(output,"note-controls-results.json"),JsonSerializer.Serialize(new{passed=true,checks},new JsonSerializerOptions{WriteIndented=true}));
             return checks.Count;
         }
+        /// <summary>
+        /// Runs the dispatcher until the given time has passed and it is idle, so layout, render and
+        /// timers due by then have run before the next read.
+        /// </summary>
+        void Settle(int ms=0){var frame=new System.Windows.Threading.DispatcherFrame();var timer=new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.ApplicationIdle){Interval=TimeSpan.FromMilliseconds(ms)};timer.Tick+=(_,_)=>{timer.Stop();frame.Continue=false;};timer.Start();System.Windows.Threading.Dispatcher.PushFrame(frame);UpdateLayout();}
     }
 }

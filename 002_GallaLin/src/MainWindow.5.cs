@@ -84,6 +84,16 @@ public partial class MainWindow : Window
         File.WriteAllText(Path.Combine(output, "note-title-hint-results.json"),
             JsonSerializer.Serialize(new { ok = true, checks }, new JsonSerializerOptions { WriteIndented = true }));
     }
+
+    /// <summary>
+    /// Records a passed check in checks. The first failure throws with its name, so the results
+    /// files written with ok = true only ever follow a complete run.
+    /// </summary>
+    private static void Check(bool passed, string name, ref List<string> checks)
+    {
+        if (!passed) throw new InvalidOperationException("Check failed: " + name);
+        checks.Add(name);
+    }
     private int RunOptimizationDiagnostics(string output)
     {
         double Measure(Action action)

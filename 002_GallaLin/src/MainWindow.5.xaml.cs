@@ -41,6 +41,36 @@ public partial class MainWindow : Window
             ("Source Code Pro", "sourcecode"), ("JetBrains Mono", "jetbrains"), ("IBM Plex Mono", "plex")
         };
         var evidence = new List<object>();
+        // The note body as it is on screen once layout is idle, drawn over white at 96 DPI, so one
+        // pixel is one device-independent unit when the captures are placed side by side.
+        async Task<BitmapSource> RenderSurface()
+        {
+            await Dispatcher.InvokeAsync(UpdateLayout, DispatcherPriority.ApplicationIdle);
+            var area = new Rect(0, 0, NoteBodyFrame.ActualWidth, NoteBodyFrame.ActualHeight);
+            var surface = new RenderTargetBitmap((int)Math.Ceiling(area.Width), (int)Math.Ceiling(area.Height), 96, 96, PixelFormats.Pbgra32);
+            var drawing = new DrawingVisual();
+            using (var context = drawing.RenderOpen())
+            {
+                context.DrawRectangle(Brushes.White, null, area);
+                context.DrawRectangle(new VisualBrush(NoteBodyFrame) { Stretch = Stretch.Fill }, null, area);
+            }
+            surface.Render(drawing);
+            surface.Freeze();
+            return surface;
+        }
+        // Saves a capture into output as name.png.
+        void Attach(BitmapSource image, string name)
+        {
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(image));
+            using var stream = File.Create(Path.Combine(output, name + ".png"));
+            encoder.Save(stream);
+        }
+        // Draws a caption in the interface font at x, y.
+        void Text(string text, double x, double y, double size, FontWeight weight, DrawingContext context) =>
+            context.DrawText(new FormattedText(text, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), FlowDirection.LeftToRight,
+                new Typeface(UiTheme.BodyFont, FontStyles.Normal, weight, FontStretches.Normal), size, UiTheme.EditorInk,
+                VisualTreeHelper.GetDpi(this).PixelsPerDip), new Point(x, y));
         Width = 1320; Height = 800;
         SwitchSection(true);
         NewNote();
@@ -315,6 +345,78 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Startup self-check on the window that RunNoteRenderingTest has just revealed: its first
+    /// frame is drawn inside the work area, only the notes section is built, and hiding saves the
+    /// section and geometry that a preloaded window opens with next time. Writes
+    /// startup-results.json and startup-preloaded.png and returns the number of checks; the first
+    /// failure throws.
+    /// </summary>
+    private int RunStartupDiagnostics(string output)
+    {
+        var checks = new List<string>();
+        var timings = new Dictionary<string, double>();
+        void Check(bool condition, string name)
+        {
+            if (!condition) throw new Exception("FAIL " + name);
+            checks.Add("PASS " + name);
+        }
+        // Renders frames until the window has raised ContentRendered, for at most five seconds,
+        // and returns how long that took.
+        double FirstFrame(MainWindow window)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (window.renderedFrames == 0 && clock.ElapsedMilliseconds < 5000) window.WaitForRender();
+            return clock.Elapsed.TotalMilliseconds;
+        }
+        timings["first_frame_wait_ms"] = FirstFrame(this);
+        Check(uiReady && IsVisible && renderedFrames > 0, "revealed window draws its first frame");
+        var area = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle).WorkingArea;
+        var dpi = VisualTreeHelper.GetDpi(this);
+        Check(Left >= area.Left / dpi.DpiScaleX - 1 && Top >= area.Top / dpi.DpiScaleY - 1
+              && Left + ActualWidth <= area.Right / dpi.DpiScaleX + 1 && Top + ActualHeight <= area.Bottom / dpi.DpiScaleY + 1,
+            "window opens inside the work area of its screen");
+        Check(notesMode && !passwordsMode && !utilitiesMode && NotePane.Visibility == Visibility.Visible,
+            "a new profile opens in the notes section");
+        Check(taskView == null && passwordPane == null && utilitiesPane == null,
+            "sections that are not shown are not built at startup");
+        var saved = (Width: ActualWidth, Height: ActualHeight, Left, Top);
+        HideSafely();
+        Check(!IsVisible && store.Setting("ui.hiddenSection", "") == "notes", "hiding remembers the open section");
+        var next = new MainWindow(store, null, null, true);
+        try
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            next.PrepareHiddenUi();
+            timings["preload_ms"] = clock.Elapsed.TotalMilliseconds;
+            Check(next.uiReady && !next.IsVisible && next.ActualWidth > 0, "a preloaded window is laid out while still hidden");
+            Check(Math.Abs(next.Width - saved.Width) < 1 && Math.Abs(next.Height - saved.Height) < 1
+                  && Math.Abs(next.Left - saved.Left) < 1 && Math.Abs(next.Top - saved.Top) < 1,
+                "the next start restores the saved size and place");
+            clock.Restart();
+            next.Reveal();
+            timings["preloaded_reveal_ms"] = clock.Elapsed.TotalMilliseconds + FirstFrame(next);
+            Check(next.IsVisible && next.renderedFrames > 0 && next.notesMode,
+                "the preloaded window shows its first frame in the saved section");
+            var shot = new RenderTargetBitmap((int)Math.Ceiling(next.ActualWidth), (int)Math.Ceiling(next.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+            shot.Render(next);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(shot));
+            using var stream = File.Create(Path.Combine(output, "startup-preloaded.png"));
+            encoder.Save(stream);
+        }
+        finally
+        {
+            next.exiting = true;
+            next.DisposeBackground();
+            next.Close();
+        }
+        Reveal();
+        File.WriteAllText(Path.Combine(output, "startup-results.json"),
+            JsonSerializer.Serialize(new { checks, timings }, new JsonSerializerOptions { WriteIndented = true }));
+        return checks.Count;
+    }
+
     private int RunNoteRenderingDiagnostics(string output)
     {
         var checks = new List<string>();
@@ -335,6 +437,23 @@ public partial class MainWindow : Window
             if (!condition) throw new Exception("FAIL " + name);
             checks.Add("PASS " + name);
         }
+        // Saves the window as it is now into output as name.png, drawn over white.
+        void RenderFrame(string name)
+        {
+            var area = new Rect(0, 0, ActualWidth, ActualHeight);
+            var frame = new RenderTargetBitmap((int)Math.Ceiling(area.Width), (int)Math.Ceiling(area.Height), 96, 96, PixelFormats.Pbgra32);
+            var drawing = new DrawingVisual();
+            using (var context = drawing.RenderOpen())
+            {
+                context.DrawRectangle(Brushes.White, null, area);
+                context.DrawRectangle(new VisualBrush(this) { Stretch = Stretch.Fill }, null, area);
+            }
+            frame.Render(drawing);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(frame));
+            using var stream = File.Create(Path.Combine(output, name + ".png"));
+            encoder.Save(stream);
+        }
         SwitchSection(true);
         ShowMarkdownSource();
         NewNote();
@@ -346,7 +465,7 @@ public partial class MainWindow : Window
             "https://shop.example/a/?action=pay_order&id_request=596797\r\n\r\n" +
             "https://shop.example/a/?action=change_shop&id_request=1";
         NoteTitle.Text = "Проверка ссылок"; NoteText.Text = content; WrapNote.IsChecked = false; WrapChanged(this, new RoutedEventArgs());
-        DiagnosticFrame();
+        WaitForRender();
         Check(NoteText.Links.Count == 3 &&
               NoteText.Links[0].Uri.AbsoluteUri == "https://shop.example/a/?action=pay_order&id_request=596797",
               "source detects full query including underscores");
@@ -361,7 +480,7 @@ public partial class MainWindow : Window
         Check(NoteText.HasLinkAdorner, "visible source owns link overlay");
         RenderFrame("note-links-source-nowrap");
         ToggleMarkdownPreview(this, new RoutedEventArgs());
-        DiagnosticFrame();
+        WaitForRender();
         Check(NotePreview.Text.Contains("https://shop.example/a/?action=pay_order&id_request=596797"),
             "Markdown preserves complete literal URL");
         Check(NotePreview.Links.Count == 3 &&
@@ -393,7 +512,7 @@ public partial class MainWindow : Window
         finally { NotePreview.OpenLink = oldOpen; }
         RenderFrame("note-links-preview-nowrap");
         WrapNote.IsChecked = true; WrapChanged(this, new RoutedEventArgs());
-        DiagnosticFrame();
+        WaitForRender();
         Check(!SingleLine(NotePreview, "Оплата заказа от магазина (Доплата за наш счет, Накинуть на баланс)".Length - 1),
             "enabled wrapping returns in Markdown");
         Check(FindScroll(NotePreview).ScrollableWidth < 1,
@@ -404,21 +523,21 @@ public partial class MainWindow : Window
         for (var i = 0; i < 5; i++)
         {
             SwitchSection(false);
-            DiagnosticFrame();
+            WaitForRender();
             Check(!NoteText.HasLinkAdorner && !NotePreview.HasLinkAdorner,
                 "task section has no note overlays " + i);
             SwitchSection(true);
-            DiagnosticFrame();
+            WaitForRender();
         }
         ShowMarkdownSource(); NoteText.Text = "https://example.com/short";
         WrapNote.IsChecked = false; WrapChanged(this, new RoutedEventArgs());
-        DiagnosticFrame();
+        WaitForRender();
         Check(FindScroll(NoteText).ScrollableWidth < 1,
             "short source line produces no horizontal scrollbar");
         Check(NoteText.HasLinkAdorner && !NotePreview.HasLinkAdorner,
             "returning to source recreates exactly its own overlay");
         SwitchSection(false);
-        DiagnosticFrame();
+        WaitForRender();
         RenderFrame("task-section-without-link-artifacts");
         SwitchSection(true);
         WrapNote.IsChecked = true; WrapChanged(this, new RoutedEventArgs());

@@ -33,6 +33,39 @@ public partial class MainWindow : Window
     private async Task CaptureRichFormatting(string output)
     {
         var checks = new List<string>();
+        // Records a passed check; the first failure throws, so no results file follows a failed
+        // run.
+        void row(bool passed, string name)
+        {
+            if (!passed) throw new InvalidOperationException("Rich formatting check failed: " + name);
+            checks.Add(name);
+        }
+        // Brings the window to the front without focus marks and copies its pixels from the screen
+        // into output as name.png.
+        async Task Snap(string name)
+        {
+            UpdateLayout();
+            Topmost = false;
+            Topmost = true;
+            Activate();
+            System.Windows.Input.Keyboard.ClearFocus();
+            await Task.Delay(500);
+            var dpi = VisualTreeHelper.GetDpi(this);
+            var origin = PointToScreen(new Point());
+            using var shot = new System.Drawing.Bitmap((int)(ActualWidth * dpi.DpiScaleX), (int)(ActualHeight * dpi.DpiScaleY));
+            using (var graphics = System.Drawing.Graphics.FromImage(shot))
+                graphics.CopyFromScreen((int)origin.X, (int)origin.Y, 0, 0, shot.Size);
+            shot.Save(Path.Combine(output, name + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+        }
+        // The vertical middle of a cell's text, from the top of its first character to the bottom
+        // of its last, in the coordinates of the table's editor.
+        double Ack(TableCell cell)
+        {
+            var paragraph = (Paragraph)cell.Blocks.FirstBlock;
+            var first = paragraph.ContentStart.GetCharacterRect(LogicalDirection.Forward);
+            var last = paragraph.ContentEnd.GetCharacterRect(LogicalDirection.Backward);
+            return (first.Top + last.Bottom) / 2;
+        }
         var typeface = new Typeface(UiTheme.NoteFont, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
         // Checks that the note font resolves to a real glyph typeface containing a Cyrillic
         // letter; glyph is reused later for the resolved font URI in the results file.
@@ -343,6 +376,19 @@ public partial class MainWindow : Window
     private int RunNoteSwitchDiagnostics(string output)
     {
         var checks = new List<string>();
+        // Records a passed check; the first failure throws.
+        void row(bool passed, string name)
+        {
+            if (!passed) throw new InvalidOperationException("Note switch check failed: " + name);
+            checks.Add(name);
+        }
+        // Selects the note's row as a click would, which saves the outgoing note and loads this
+        // one, and lets layout settle. Single throws when the row is not listed.
+        void Open(Note target)
+        {
+            NoteRows.SelectedItem = NoteRows.Items.OfType<NoteSummary>().Single(item => item.Id == target.Id);
+            Settle();
+        }
         var summary = new NoteSummary(-1, "До", 1, "Текст", Dates.Now, "note");
         // The summary goes into a hash set first so later title and icon changes can be shown not
         // to alter its hash or set membership.

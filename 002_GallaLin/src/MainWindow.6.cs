@@ -189,6 +189,16 @@ public partial class MainWindow : Window
         return checks.Count;
     }
 
+    /// <summary>
+    /// The navigation control that stands for a category or list: EnableBucketDrop tags each one
+    /// with its BucketTarget. Throws when no such control is shown.
+    /// </summary>
+    private Control Target(bool category, long id)
+    {
+        var tag = new BucketTarget(category, id);
+        return AuditDesc<Control>(Navigation).First(control => Equals(control.Tag, tag));
+    }
+
     private void NativeDrag(FrameworkElement source, Point offset, Control target)
     {
         const uint LeftDown = 0x0002, LeftUp = 0x0004;
@@ -233,6 +243,44 @@ public partial class MainWindow : Window
         {
             if (!condition) throw new InvalidOperationException(check);
             checks.Add(check);
+        }
+
+        // The note body role: the note font at 15 px, regular and upright, and a glyph typeface whose
+        // narrow and wide letters really have one advance width.
+        bool IsMonospace(Control control) =>
+            control.FontFamily.Source == UiTheme.NoteFont.Source && control.FontSize == 15 &&
+            control.FontWeight == FontWeights.Normal && control.FontStyle == FontStyles.Normal &&
+            new Typeface(control.FontFamily, control.FontStyle, control.FontWeight, control.FontStretch).TryGetGlyphTypeface(out GlyphTypeface face) &&
+            Math.Abs(face.AdvanceWidths[face.CharacterToGlyphMap['i']] - face.AdvanceWidths[face.CharacterToGlyphMap['W']]) < 0.0001;
+
+        // Renders the surface once layout is idle, over white and at its own DPI, requires dark text
+        // ink somewhere in it and saves it as name.png.
+        async Task ConfirmRenderedSurface(FrameworkElement surface, string name)
+        {
+            await Dispatcher.InvokeAsync(UpdateLayout, DispatcherPriority.ApplicationIdle);
+            var dpi = VisualTreeHelper.GetDpi(surface);
+            int width = (int)Math.Ceiling(surface.ActualWidth * dpi.DpiScaleX);
+            int height = (int)Math.Ceiling(surface.ActualHeight * dpi.DpiScaleY);
+            Expect(width > 0 && height > 0, name + " surface is laid out");
+            var bitmap = new RenderTargetBitmap(width, height, dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
+            var drawing = new DrawingVisual();
+            using (DrawingContext dc = drawing.RenderOpen())
+            {
+                var area = new Rect(0, 0, surface.ActualWidth, surface.ActualHeight);
+                dc.DrawRectangle(Brushes.White, null, area);
+                dc.DrawRectangle(new VisualBrush(surface) { Stretch = Stretch.Fill }, null, area);
+            }
+            bitmap.Render(drawing);
+            byte[] pixels = new byte[width * height * 4];
+            bitmap.CopyPixels(pixels, width * 4, 0);
+            bool ink = false;
+            for (int i = 0; i < pixels.Length && !ink; i += 4)
+                ink = pixels[i + 2] < 130 && pixels[i + 1] < 140 && pixels[i] < 155;
+            Expect(ink, name + " renders visible text");
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using var file = File.Create(Path.Combine(output, name + ".png"));
+            encoder.Save(file);
         }
 
         var fontFace = new Typeface(UiTheme.NoteFont, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);

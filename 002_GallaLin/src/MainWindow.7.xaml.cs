@@ -32,6 +32,24 @@ public partial class MainWindow : Window
             if (!passed) throw new InvalidOperationException(name);
             checks.Add(name);
         }
+        // Raises a routed drag-over on the target, then, unless overOnly, a drag-leave (leave) or
+        // the drop, each with fresh arguments over the same data, and returns what the last
+        // handler left in Effects.
+        DragEventArgs Drag(FrameworkElement target, object payload, bool leave, bool overOnly)
+        {
+            var data = new DataObject(payload.GetType(), payload);
+            DragEventArgs Raise(RoutedEvent routedEvent)
+            {
+                var args = (DragEventArgs)Activator.CreateInstance(typeof(DragEventArgs),
+                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null,
+                    new object[] { data, DragDropKeyStates.LeftMouseButton, DragDropEffects.Move, target, new Point(10, 10) }, null)!;
+                args.RoutedEvent = routedEvent;
+                target.RaiseEvent(args);
+                return args;
+            }
+            var over = Raise(DragDrop.DragOverEvent);
+            return overOnly ? over : Raise(leave ? DragDrop.DragLeaveEvent : DragDrop.DropEvent);
+        }
         var dataDirectory = System.IO.Path.Combine(output, "order-data");
         long[] notesBefore;
         long[] bucketsBefore;
@@ -196,16 +214,16 @@ public partial class MainWindow : Window
         var folderA = store.SaveBucket(true, null, "Порядок A", "#377DF2");
         var folderB = store.SaveBucket(true, null, "Порядок B", "#9859DA");
         BuildNavigation();
-        Check(Drag(Bucket(true, folderB), new BucketTransfer(true, folderA), false, false).Effects
+        Check(Drag(Target(true, folderB), new BucketTransfer(true, folderA), false, false).Effects
               == DragDropEffects.Move
               && store.Buckets(true).Where(b => !b.System).First().Id == folderA,
             "routed folder drop persists reordered categories");
         // Dropping onto the system category (id 1) must report None and leave the order unchanged.
-        Check(Drag(Bucket(true, 1), new BucketTransfer(true, folderA), false, false).Effects
+        Check(Drag(Target(true, 1), new BucketTransfer(true, folderA), false, false).Effects
               == DragDropEffects.None, "routed folder drop cannot displace system category");
         // A task-list payload dropped on a note category must be refused; the kind flag in the
         // transfer has to match.
-        Check(Drag(Bucket(true, folderB), new BucketTransfer(false, 2), false, false).Effects
+        Check(Drag(Target(true, folderB), new BucketTransfer(false, 2), false, false).Effects
               == DragDropEffects.None, "list drag cannot reorder categories");
 
         SwitchSection(false);
@@ -233,7 +251,7 @@ public partial class MainWindow : Window
             UpdateLayout();
             // The grab point is offset inside the folder so that the press and move count as a
             // drag and not a click that would navigate.
-            NativeDrag(Bucket(true, folderA), new Point(70, 20), Bucket(true, folderB));
+            NativeDrag(Target(true, folderA), new Point(70, 20), Target(true, folderB));
             Check(store.Buckets(true).Where(b => !b.System).First().Id == folderB,
                 "native mouse drag reorders folders without triggering navigation click");
             var mouseNoteA = NoteRows.Items.OfType<NoteSummary>().Single(n => n.Id == first.Id);
@@ -369,6 +387,7 @@ public partial class MainWindow : Window
                     }
                     else
                     {
+                        window.ShowPasswords(window, new());
                         var checks = await window.passwordPane!.RunDiagnostics(output);
                         File.WriteAllText(Path.Combine(output, "ui-results.json"),
                             JsonSerializer.Serialize(new { ok = true, count = checks.Count, checks },
@@ -397,6 +416,38 @@ public partial class MainWindow : Window
     internal Dictionary<string, object> RunPerformanceDiagnostics()
     {
         var report = new Dictionary<string, object>();
+        // Times each step up to its next rendered frame and reports the median and the 95th
+        // percentile of the samples.
+        void Bench(string name, int count, Action<int> step)
+        {
+            var samples = new List<double>();
+            for (var index = 0; index < count; index++)
+            {
+                var watch = Stopwatch.StartNew();
+                step(index);
+                WaitForRender();
+                samples.Add(watch.Elapsed.TotalMilliseconds);
+            }
+            samples.Sort();
+            report[name + "_median_ms"] = samples[samples.Count / 2];
+            report[name + "_p95_ms"] = samples[(int)Math.Ceiling(samples.Count * 0.95) - 1];
+        }
+        // Leaves the dispatcher idle for the given seconds, then reports the processor time the
+        // process spent meanwhile and its native memory at the end.
+        void SettleNativeProcess(string name, int seconds)
+        {
+            using var process = Process.GetCurrentProcess();
+            var processor = process.TotalProcessorTime;
+            var frame = new DispatcherFrame();
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+            timer.Tick += (_, _) => { timer.Stop(); frame.Continue = false; };
+            timer.Start();
+            Dispatcher.PushFrame(frame);
+            process.Refresh();
+            report[name + "_cpu_ms"] = (process.TotalProcessorTime - processor).TotalMilliseconds;
+            report[name + "_working_set_mib"] = process.WorkingSet64 / 1048576.0;
+            report[name + "_private_mib"] = process.PrivateMemorySize64 / 1048576.0;
+        }
         var stopwatch = Stopwatch.StartNew();
         Reveal();
         WaitForRender();
@@ -431,5 +482,22 @@ public partial class MainWindow : Window
         report["managed_heap_mib"] = GC.GetTotalMemory(false) / 1048576.0;
         FlushNote(); exiting = true; Close();
         return report;
+    }
+    /// <summary>
+    /// Lays the window out and runs the dispatcher until WPF has rendered the next frame and is
+    /// idle again, so what was just changed has reached the screen.
+    /// </summary>
+    private void WaitForRender()
+    {
+        UpdateLayout();
+        var frame = new DispatcherFrame();
+        EventHandler? rendered = null;
+        rendered = (_, _) =>
+        {
+            System.Windows.Media.CompositionTarget.Rendering -= rendered;
+            Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => frame.Continue = false);
+        };
+        System.Windows.Media.CompositionTarget.Rendering += rendered;
+        Dispatcher.PushFrame(frame);
     }
 }

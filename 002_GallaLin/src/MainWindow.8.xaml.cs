@@ -155,6 +155,11 @@ public partial class MainWindow
         const string sample="Подготовить обновление приложения.\r\n\r\n- [x] Проверить интерфейс\r\n- [x] Проверить сохранение\r\n- [ ] Собрать установщик\r\n\r\nПосле сборки проверить ещё раз:\r\n- [x] Резервные копии\r\n- [ ] Установку обновления";
         const string linkSample="Сайт https://example.com/path?q=a_b&x=2.\r\n- [ ] Проверить www.example.org/docs";
         var checks=new List<string>();
+        // Records a passed check; the first failure throws with its name.
+        void Check(bool passed,string name){
+            if(!passed)throw new InvalidOperationException("Task workspace check failed: "+name);
+            checks.Add(name);
+        }
         SwitchSection(false);
         SelectView("all",1);
         var first=new TaskItem{Title="Подготовить обновление",Description=sample,ListId=1,Due=Dates.Today};

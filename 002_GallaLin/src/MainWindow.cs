@@ -752,4 +752,29 @@ public partial class MainWindow : Window
         { sidebar = true, tasksHeader = true, taskColumns = true,
           pages = alignment }));
     }
+
+    /// <summary>
+    /// Raises this window above the others and copies from the screen the pixels under the
+    /// visual's window, so the capture shows the acrylic as DWM composes it. Parts of that window
+    /// beyond every screen cannot be copied and keep the background colour (transparent when no
+    /// solid brush is given).
+    /// </summary>
+    private Drawing.Bitmap RenderWindow(Visual visual, Brush? background = null)
+    {
+        Window window = visual as Window ?? Window.GetWindow(visual);
+        Topmost = false;
+        Topmost = true;
+        DpiScale dpi = VisualTreeHelper.GetDpi(window);
+        Point origin = window.PointToScreen(new Point());
+        Drawing.Bitmap bitmap = new((int)Math.Ceiling(window.ActualWidth * dpi.DpiScaleX), (int)Math.Ceiling(window.ActualHeight * dpi.DpiScaleY));
+        using Drawing.Graphics graphics = Drawing.Graphics.FromImage(bitmap);
+        graphics.Clear(background is SolidColorBrush solid
+            ? Drawing.Color.FromArgb(solid.Color.A, solid.Color.R, solid.Color.G, solid.Color.B)
+            : Drawing.Color.Transparent);
+        Drawing.Rectangle visible = Drawing.Rectangle.Intersect(Forms.SystemInformation.VirtualScreen,
+            new Drawing.Rectangle((int)origin.X, (int)origin.Y, bitmap.Width, bitmap.Height));
+        if (!visible.IsEmpty)
+            graphics.CopyFromScreen(visible.Location, new Drawing.Point(visible.X - (int)origin.X, visible.Y - (int)origin.Y), visible.Size);
+        return bitmap;
+    }
 }
