@@ -282,6 +282,372 @@ public partial class PasswordPane : UserControl
     }
 
     /// <summary>
+    /// The state RunDiagnostics shares with its checks: the pane under test, the check recorder,
+    /// the folder a site is moved to and the folder row it is dropped on, the second account of a
+    /// site, the element showing a revealed password, and how often a copy escaped to the pane.
+    /// </summary>
+    private sealed partial class ht
+    {
+        public PasswordPane bvb;
+
+        public Func<VaultRow, bool>? bvc;
+
+        public Func<VaultRow, bool>? bvd;
+
+        public Action<bool, string> bvf;
+
+        public VaultGroup destination;
+
+        public FrameworkElement folderItem;
+
+        public string temporaryId = "";
+
+        public UIElement historySecret;
+
+        public int copyHits;
+    }
+
+    /// <summary>
+    /// Self-check of the vault pane in its window. It creates a vault under output with the test
+    /// master password and drives the pane as a user would: typing and saving accounts, copying
+    /// through the secret clipboard, dragging a site onto a folder, reordering folders and sites,
+    /// the trash, the password history, the PIN keypad and its five-try limit, and locking by
+    /// hand, by a session lock, by suspend and by hiding. The first failed check throws; the
+    /// passed checks are returned.
+    /// </summary>
+    internal async Task<List<string>> RunDiagnostics(string output)
+    {
+        var checks = new List<string>();
+        var test = new ht { bvb = this };
+        test.bvf = (passed, name) =>
+        {
+            if (!passed) throw new InvalidOperationException("Password UI check failed: " + name);
+            checks.Add(name);
+        };
+        Directory.CreateDirectory(output);
+        file = Path.Combine(output, "ui-" + Guid.NewGuid().ToString("N") + ".kdbx");
+        create = true;
+        pinMode = false;
+        UpdateUnlock();
+        Master.Password = "test-123";
+        MasterConfirm.Password = "test-123";
+        var ready = new SelfTestReadyScope { test = test, readyFrame = new TaskCompletionSource() };
+        CompositionTarget.Rendering += ready.OnRendering;
+        try
+        {
+            Unlock(this, new RoutedEventArgs());
+            await ready.readyFrame.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally { CompositionTarget.Rendering -= ready.OnRendering; }
+        test.bvf(File.Exists(file) && UnlockScreen.Visibility == Visibility.Collapsed, "a new vault is created and its workspace drawn");
+        test.bvf(Master.SecurePassword.Length == 0 && MasterConfirm.SecurePassword.Length == 0, "the master phrases are cleared from the unlock card");
+
+        await RunAsync(async () =>
+        {
+            snapshot = await vault.AddGroupAsync("Личное");
+            snapshot = await vault.AddGroupAsync("Работа");
+            UpdateLists();
+        });
+        await afu(test.FirstIdle);
+        UpdateLayout();
+        test.bvf(Folders.Items.Count == 3 && Folders.Items.Cast<object>().All(test.FolderRowIsTall), "new folders are listed at full row height");
+
+        NewPassword();
+        await afu(test.SecondIdle);
+        test.bvf(DetailsPanel.Visibility == Visibility.Visible && selectedId.Length == 0 && dirty, "a new account opens as an unsaved draft");
+        Site.Text = "example.com";
+        Login.Text = "alex@example.com";
+        Secret.Password = "first-secret-1";
+        await SaveAsync(true);
+        VaultRow? first = snapshot.Entries.FirstOrDefault(row => row.Login == "alex@example.com");
+        test.bvf(!dirty && first is not null && selectedId == first.Id, "saving writes the account and keeps it open");
+        using (SecureString stored = await vault.ReadPasswordAsync(first!.Id))
+            test.bvf(Plain(stored) == "first-secret-1", "the password is stored exactly as typed");
+
+        AddAccount();
+        await afu(test.ThirdIdle);
+        Login.Text = "temp@example.com";
+        Secret.Password = "temp-secret";
+        await SaveAsync(true);
+        test.temporaryId = selectedId;
+        test.bvf(test.temporaryId.Length > 0 && test.temporaryId != first.Id && Rows.Items.Count == 1
+            && Rows.Items.Cast<VaultSiteCard>().Any(test.SiteHasTemporaryAccount), "a second account of the site joins its card");
+
+        // A copy that escaped the field's own binding would reach this binding on the pane.
+        var copyCommand = new CommandBinding(ApplicationCommands.Copy, test.CountCopy);
+        CommandBindings.Add(copyCommand);
+        try
+        {
+            Login.Focus();
+            Login.SelectAll();
+            ApplicationCommands.Copy.Execute(null, Login);
+            test.bvf(ReadTestClipboardText() == "temp@example.com" && test.copyHits == 0, "copying a field goes through the secret clipboard only");
+            test.bvf(TestClipboardZeroFlag("CanIncludeInClipboardHistory") && TestClipboardZeroFlag("CanUploadToCloudClipboard")
+                && TestClipboardHasFormat("ExcludeClipboardContentFromMonitorProcessing"),
+                "a copied secret is kept out of clipboard history, cloud sync and clipboard monitors");
+        }
+        finally { CommandBindings.Remove(copyCommand); }
+
+        test.destination = snapshot.Groups.First(group => group.LeafName == "Работа");
+        VaultSiteCard site = Rows.Items.Cast<VaultSiteCard>().Single();
+        UpdateLayout();
+        test.folderItem = (FrameworkElement)Folders.ItemContainerGenerator.ContainerFromItem(Folders.Items.Cast<VaultGroup>().First(test.IsDestinationFolder));
+        test.bvf(test.RaiseFolderDrag(site.Key, DragDrop.DropEvent).Effects == DragDropEffects.None
+            && !snapshot.Entries.Any(test.EntryInDestination), "plain text dropped on a folder is refused");
+        test.bvf(test.RaiseFolderDrag(new VaultSiteTransfer(dragScope, epoch - 1, site.Key), DragDrop.DropEvent).Effects == DragDropEffects.None,
+            "a site dragged before the vault was reopened is refused");
+        var transfer = new VaultSiteTransfer(dragScope, epoch, site.Key);
+        test.bvf(test.RaiseFolderDrag(transfer, DragDrop.DragOverEvent).Effects == DragDropEffects.Move, "a folder accepts a site dragged over it");
+        test.RaiseFolderDrag(transfer, DragDrop.DropEvent);
+        await afu(test.AllRowsInDestination);
+        test.bvf(editingGroupId == test.destination.Id, "the open account follows its site into the folder");
+        SelectVaultFolder(test.destination.Id, false);
+        await afu(test.FourthIdle);
+        test.bvf(Folders.SelectedItem is VaultGroup opened && test.MatchesDestination(opened) && Rows.Items.Count == 1,
+            "opening the folder shows the moved site");
+        SelectVaultFolder("", false);
+        await afu(test.FifthIdle);
+
+        var move = new SelfTestMoveScope { test = test, destinationId = test.destination.Id };
+        await ReorderVaultAsync(new VaultOrderTransfer(dragScope, epoch, true, test.destination.Id), snapshot.Groups[0].Id, false);
+        await afu(move.FolderMovedToTop);
+        test.bvf(test.IsDestinationGroup(Folders.Items.Cast<VaultGroup>().First()), "a folder dropped before the first one takes its place");
+
+        NewPassword();
+        await afu(test.SixthIdle);
+        Site.Text = "github.com";
+        Login.Text = "alex-demo";
+        Secret.Password = "second-secret";
+        await SaveAsync(true);
+        move.siteSource = Rows.Items.Cast<VaultSiteCard>().First(card => card.Key != VaultRow.Domain("github.com"));
+        test.bvf(Rows.Items.Count == 2 && ((VaultSiteCard)Rows.Items[0]).Key != move.siteSource.Key, "the newest site is listed first");
+        await ReorderSiteAsync(new VaultSiteTransfer(dragScope, epoch, move.siteSource.Key), ((VaultSiteCard)Rows.Items[0]).Key, false);
+        await afu(move.SiteMovedToTop);
+        test.bvf(Rows.Items.Count == 2, "a site dropped before the first one takes its place");
+
+        await OpenEntryAsync(test.temporaryId, true);
+        await DeleteSelectionAsync(snapshot.Entries.First(test.IsTemporaryAccount), false);
+        test.bvf(!snapshot.Entries.Any(test.IsTemporaryAccount) && !Rows.Items.Cast<VaultSiteCard>().Any(test.SiteHasTemporaryAccount)
+            && snapshot.Trash.Count == 1, "a deleted account leaves its site card for the trash");
+
+        await OpenEntryAsync(first.Id, true);
+        Secret.Password = "first-secret-2";
+        await SaveAsync(true);
+        test.bvf((await vault.HistoryAsync(first.Id)).Count >= 1, "a changed password keeps the old one in its history");
+        test.historySecret = Revealed;
+        RevealSecret(RevealButton, new RoutedEventArgs());
+        test.bvf(test.HistorySecretVisible() && Revealed.Text == "first-secret-2", "reveal shows the current password");
+        Task history = LoadHistoryAsync();
+        await afu(test.HistoryDialogOpen);
+        await LockVaultAsync();
+        await history;
+        await afu(test.FirstLocked);
+        test.bvf(!test.HistoryDialogOpen() && !test.HistorySecretVisible() && Revealed.Text.Length == 0,
+            "locking closes the history dialog and hides the revealed password");
+        test.bvf(ReadTestClipboardText() != "temp@example.com", "locking takes the copied secret off the clipboard");
+
+        await test.ReopenWithMasterAsync();
+        await RunAsync(() => vault.EnablePinAsync("2468"));
+        await afu(test.SeventhIdle);
+        test.bvf(vault.HasPin(file), "a PIN can be set for the vault");
+        await LockVaultAsync();
+        await afu(test.SecondLocked);
+        test.bvf(pinMode && PinKeypad.Visibility == Visibility.Visible, "a vault with a PIN offers the keypad when locked");
+        test.PressPinKey("1");
+        test.PressPinKey("⌫");
+        test.bvf(Master.SecurePassword.Length == 0, "the keypad's backspace removes the last digit");
+        foreach (string key in new[] { "2", "4", "6", "8" }) test.PressPinKey(key);
+        await afu(test.FirstIdle);
+        test.bvf(vault.IsOpen, "four keypad digits unlock the vault");
+        await LockVaultAsync();
+        await afu(test.ThirdLocked);
+        int attempts = 0;
+        while (pinMode && attempts < 5)
+        {
+            attempts++;
+            foreach (string key in new[] { "0", "0", "0", "0" }) test.PressPinKey(key);
+            await afu(test.SecondIdle);
+            test.bvf(!vault.IsOpen, "wrong PIN " + attempts + " is refused");
+        }
+        test.bvf(attempts == 5 && !pinMode && !vault.HasPin(file) && PinKeypad.Visibility != Visibility.Visible,
+            "the fifth wrong PIN turns the PIN off and asks for the master password");
+        await test.ReopenWithMasterAsync();
+
+        await OpenEntryAsync(first.Id, true);
+        Memo.Text = "Черновик перед блокировкой";
+        Task firstLock = LockVaultAsync(), secondLock = LockVaultAsync();
+        test.bvf(ReferenceEquals(firstLock, secondLock), "lock requests made together share one lock");
+        await firstLock;
+        await afu(test.FirstNotLocking);
+        test.bvf(LastLockSaved && !vault.IsOpen, "locking with an unsaved draft saves it first");
+        await test.ReopenWithMasterAsync();
+        using (VaultEntry entry = await vault.ReadAsync(first.Id))
+            test.bvf(entry.Notes == "Черновик перед блокировкой", "the draft saved by the lock is in the vault");
+
+        SessionChanged(this, new Microsoft.Win32.SessionSwitchEventArgs(Microsoft.Win32.SessionSwitchReason.SessionLock));
+        await afu(test.FourthLocked);
+        test.bvf(UnlockScreen.Visibility == Visibility.Visible, "locking the Windows session locks the vault");
+        await test.ReopenWithMasterAsync();
+        PowerChanged(this, new Microsoft.Win32.PowerModeChangedEventArgs(Microsoft.Win32.PowerModes.Suspend));
+        await afu(test.FifthLocked);
+        test.bvf(snapshot is null, "suspending the computer locks the vault");
+
+        await test.ReopenWithMasterAsync();
+        test.bvf(await PrepareHideAsync(300) && vault.IsOpen && hideGraceUntil > 0, "hiding with a grace period keeps the vault open");
+        ResumeVault();
+        test.bvf(vault.IsOpen && hideGraceUntil == 0, "coming back within the grace period needs no PIN");
+        test.bvf(await PrepareHideAsync(0) && !vault.IsOpen, "hiding without a grace period locks at once");
+        await afu(test.SecondNotLocking);
+
+        await test.ReopenWithMasterAsync();
+        var window = (MainWindow)Window.GetWindow(this);
+        window.HideForTest();
+        await afu(test.IdleAndHidden);
+        test.bvf(!vault.IsOpen && UnlockScreen.Visibility == Visibility.Visible, "hiding the window locks the vault");
+        window.Reveal();
+        return checks;
+    }
+
+    /// <summary>
+    /// Typing self-check: every character goes through WPF text input into its field, the way the
+    /// keyboard delivers it. It creates a vault under output from a typed master phrase and Enter,
+    /// types an account with Cyrillic letters and symbols, checks that autosave stores exactly what
+    /// was typed, that the fields stay editable and keep what is typed while a save runs, and that
+    /// the PIN field takes digits only and unlocks at the fourth. The first failure throws; the
+    /// passed checks are returned.
+    /// </summary>
+    internal async Task<List<string>> RunTypingDiagnostics(string output)
+    {
+        var checks = new List<string>();
+        void Check(bool passed, string name)
+        {
+            if (!passed) throw new InvalidOperationException("Typing check failed: " + name);
+            checks.Add(name);
+        }
+        // Focuses the field and sends each character as its own text input.
+        void Type(UIElement target, string text)
+        {
+            target.Focus();
+            foreach (char character in text)
+                TextCompositionManager.StartComposition(new TextComposition(InputManager.Current, target, character.ToString()));
+        }
+        // A key press: the preview event first, then the bubbling one unless the preview was
+        // handled.
+        void Press(UIElement target, Key key)
+        {
+            PresentationSource source = PresentationSource.FromVisual(this);
+            var preview = new KeyEventArgs(Keyboard.PrimaryDevice, source, Environment.TickCount, key) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
+            target.RaiseEvent(preview);
+            if (!preview.Handled)
+                target.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, source, Environment.TickCount, key) { RoutedEvent = Keyboard.KeyDownEvent });
+        }
+        Directory.CreateDirectory(output);
+        file = Path.Combine(output, "typing-" + Guid.NewGuid().ToString("N") + ".kdbx");
+        create = true;
+        pinMode = false;
+        UpdateUnlock();
+        UpdateLayout();
+        Type(Master, "test-123");
+        Type(MasterConfirm, "test-123");
+        Check(Master.Password == "test-123" && MasterConfirm.Password == "test-123", "the master phrase is typed into the unlock card");
+        Press(Master, Key.Enter);
+        await afu(() => vault.IsOpen && !busy);
+        Check(Master.SecurePassword.Length == 0 && Workspace.Visibility == Visibility.Visible, "Enter creates and opens the vault");
+
+        NewPassword();
+        await afu(() => !busy && DetailsPanel.Visibility == Visibility.Visible);
+        const string site = "typing.example", login = "пользователь@typing.example", password = "Pa$$w0rd-Ёж_№1 \"'<>";
+        Type(Site, site);
+        Type(Login, login);
+        Type(Secret, password);
+        Check(Site.Text == site && Login.Text == login && Secret.Password == password, "every typed character lands in its field");
+        Check(dirty && SaveButton.IsEnabled, "typing marks the account unsaved");
+        await afu(() => !dirty && !busy);
+        VaultRow? saved = snapshot.Entries.FirstOrDefault(row => row.Login == login);
+        Check(saved is not null && saved.Site == site, "autosave stores the typed site and login");
+        using (SecureString stored = await vault.ReadPasswordAsync(saved!.Id))
+            Check(Plain(stored) == password, "autosave stores the typed password exactly");
+
+        Type(Memo, "первая строка");
+        Task saving = SaveAsync(true);
+        Check(busy && Editor.IsEnabled && Memo.IsEnabled, "the fields stay editable while a save runs");
+        Type(Memo, " и вторая");
+        await saving;
+        await afu(() => !dirty && !busy);
+        using (VaultEntry entry = await vault.ReadAsync(saved.Id))
+            Check(entry.Notes == "первая строка и вторая" && Memo.Text == entry.Notes, "text typed during a save is saved too");
+
+        await RunAsync(() => vault.EnablePinAsync("1357"));
+        await LockVaultAsync();
+        Check(pinMode && !vault.IsOpen, "the locked vault asks for its PIN");
+        Type(Master, "1x3");
+        Check(Master.Password == "13", "the PIN field ignores letters");
+        Type(Master, "57");
+        await afu(() => vault.IsOpen && !busy);
+        Check(Master.SecurePassword.Length == 0, "typing the fourth PIN digit unlocks the vault");
+        return checks;
+    }
+
+    /// <summary>
+    /// Typography audit of the vault fields for AuditEditorTypography: every field is regular and
+    /// upright, the editor fields share one size, and a revealed password keeps the typeface of the
+    /// hidden one. The first failure throws; the passed checks are returned.
+    /// </summary>
+    internal IEnumerable<string> AuditTypographyFields()
+    {
+        var checks = new List<string>();
+        void Expect(bool condition, string check)
+        {
+            if (!condition) throw new InvalidOperationException(check);
+            checks.Add(check);
+        }
+        Control[] fields = [Site, Login, Memo, Revealed, Secret, Master, MasterConfirm];
+        Expect(fields.All(field => field.FontWeight == FontWeights.Normal && field.FontStyle == FontStyles.Normal),
+            "vault fields use regular upright text");
+        Expect(new Control[] { Site, Login, Memo, Revealed, Secret }.Select(field => field.FontSize).Distinct().Count() == 1,
+            "vault editor fields share one text size");
+        Expect(Revealed.FontFamily.Source == Secret.FontFamily.Source && Revealed.FontSize == Secret.FontSize,
+            "a revealed password keeps the typeface of the hidden one");
+        return checks;
+    }
+
+    /// <summary>
+    /// Lets the dispatcher run until the condition holds, checking every 20 ms. A state not reached
+    /// within 30 seconds throws, so a stuck step fails the run instead of hanging it.
+    /// </summary>
+    private static async Task afu(Func<bool> condition)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (clock.Elapsed > TimeSpan.FromSeconds(30))
+                throw new TimeoutException("The password pane did not reach the expected state within 30 seconds.");
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>
+    /// The id that a folder row or an account row stands for; null for any other row.
+    /// </summary>
+    private static string? aed(ListBoxItem item) => item.Content switch
+    {
+        VaultGroup group => group.Id,
+        VaultAccountRow account => account.Id,
+        _ => null
+    };
+
+    /// <summary>
+    /// A secure string's text for comparing it with what was typed; the unmanaged copy is zeroed
+    /// and freed.
+    /// </summary>
+    private static string Plain(SecureString secret)
+    {
+        IntPtr text = Marshal.SecureStringToGlobalAllocUnicode(secret);
+        try { return Marshal.PtrToStringUni(text) ?? ""; }
+        finally { Marshal.ZeroFreeGlobalAllocUnicode(text); }
+    }
+
+    /// <summary>
     /// Holds what the move checks compare against: the destination folder id and the dragged site.
     /// </summary>
     private sealed class SelfTestMoveScope
