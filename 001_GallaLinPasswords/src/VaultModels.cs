@@ -33,6 +33,11 @@ public sealed record VaultRow(
     /// </summary>
     public int SiteOrder { get; init; } = int.MaxValue;
     /// <summary>
+    /// The entry's tags. The vault reads none (the program never writes tags), so rows carry an
+    /// empty list.
+    /// </summary>
+    public IReadOnlyList<string> Tags { get; init; } = [];
+    /// <summary>
     /// Entries without a site get a per-entry key so they never merge with each other.
     /// </summary>
     public string DomainKey => string.IsNullOrWhiteSpace(Site) ? "entry:" + Id : Domain(Site);

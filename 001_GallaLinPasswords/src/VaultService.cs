@@ -408,11 +408,16 @@ public sealed class VaultService(string localStateDirectory)
         catch { db.RootGroup = before; while (db.DeletedObjects.UCount > deleted) db.DeletedObjects.RemoveAt(db.DeletedObjects.UCount - 1); throw; }
     }
 
-    public Task<VaultSnapshot> AddGroupAsync(string name) => Work(() => Change(() =>
+    /// <summary>
+    /// An empty parent id adds the folder at the top level; otherwise it goes inside that folder,
+    /// which must be a live one (not in the trash).
+    /// </summary>
+    public Task<VaultSnapshot> AddGroupAsync(string name, string parentId = "") => Work(() => Change(() =>
     {
         var db = database!;
         if (string.IsNullOrWhiteSpace(name)) throw new VaultException("Введите название папки.");
-        db.RootGroup.AddGroup(new PwGroup(true, true, name.Trim(), KeePassLib.PwIcon.Folder), true);
+        var parent = parentId.Length == 0 ? db.RootGroup : OrderedGroups().FirstOrDefault(g => g.Uuid.ToHexString() == parentId) ?? throw new VaultException("Папка не найдена.");
+        parent.AddGroup(new PwGroup(true, true, name.Trim(), KeePassLib.PwIcon.Folder), true);
     }));
     public Task<VaultSnapshot> RenameGroupAsync(string id, string name) => Work(() => Change(() =>
     {

@@ -163,6 +163,11 @@ public sealed class VaultServiceTests : IDisposable
         var group = (await ReopenAsync()).Groups.Single(group => group.Id == id);
         Assert.Equal(("Дом", "Дом"), (group.Name, group.LeafName));
         Assert.Equal("Введите название папки.", (await Assert.ThrowsAsync<VaultException>(() => vault.AddGroupAsync(" "))).Message);
+        // The folder menu's «Новая папка…» adds a folder inside the one clicked.
+        await vault.AddGroupAsync("Проекты", id);
+        var inner = (await ReopenAsync()).Groups.Single(group => group.LeafName == "Проекты");
+        Assert.Equal("Дом / Проекты", inner.Name);
+        Assert.Equal("Папка не найдена.", (await Assert.ThrowsAsync<VaultException>(() => vault.AddGroupAsync("A", "missing"))).Message);
     }
 
     [Fact]
