@@ -49,6 +49,8 @@ public partial class PasswordPane : UserControl
     private long nextTrashCleanup;
     private ContextMenu? siteContextMenu;
 
+    static readonly Brush CopiedColor = CreateCopiedColor();
+
     /// <summary>
     /// The copied-state brush is frozen so one instance can be shared by every copy button without
     /// per-use change tracking.
@@ -153,27 +155,15 @@ public partial class PasswordPane : UserControl
     async void CopyAccountLogin(object sender, RoutedEventArgs e)
     {
         e.Handled = true;
-        if (sender is Button { DataContext: VaultAccountRow row } button && await CopyAccountAsync(row.Id, false))
+        if (sender is Button { DataContext: VaultAccountRow row } button && await CopyAccountFieldAsync(row.Id, false))
             ShowCopyFeedback(button);
     }
 
     async void CopyAccountPassword(object sender, RoutedEventArgs e)
     {
         e.Handled = true;
-        if (sender is Button { DataContext: VaultAccountRow row } button && await CopyAccountAsync(row.Id, true))
+        if (sender is Button { DataContext: VaultAccountRow row } button && await CopyAccountFieldAsync(row.Id, true))
             ShowCopyFeedback(button);
-    }
-
-    /// <summary>
-    /// Returns true only if this is still the latest copy request and the clipboard accepted the
-    /// text. A slower earlier request that finishes after a newer one reports false, so its button
-    /// shows no check.
-    /// </summary>
-    async Task<bool> CopyAccountAsync(string id, bool password)
-    {
-        int request = ++accountCopyRequest;
-        string action = await vault.GetEntryTextAsync(id, password ? VaultEntryText.Password : VaultEntryText.Login);
-        return request == accountCopyRequest && clipboard.Copy(action);
     }
 
     /// <summary>

@@ -52,7 +52,7 @@ public partial class PasswordPane
             // half insert before it.
             bool after = point.Y - layout.TargetBounds.Y > layout.TargetBounds.Height / 2;
             e.Effects = DragDropEffects.Move;
-            _ = ReorderSiteAsync(transfer, target.DomainKey, after);
+            _ = ReorderSiteAsync(transfer, target.Key, after);
         };
         Rows.PreviewDragLeave += (_, e) =>
         {
@@ -72,7 +72,7 @@ public partial class PasswordPane
         {
             // A release near the press point counts as a click, and only then are the rows
             // refreshed.
-            var wasClicking = !VaultDragVisuals.PointerIsNearDragStart(dragSite is not null, Mouse.LeftButton, static () => Mouse.GetPosition(null));
+            var wasClicking = VaultDragVisuals.PointerIsNearDragStart(dragSite is not null, Mouse.LeftButton);
             Rows.ReleaseMouseCapture(); dragSite = null;
             if (wasClicking) UpdateRows();
         };
@@ -81,7 +81,7 @@ public partial class PasswordPane
             // The drag starts only after the pointer moves past the system drag threshold, so a
             // plain click never becomes a drag.
             if (dragSite is null || e.LeftButton != MouseButtonState.Pressed || !VaultDragVisuals.ExceedsThreshold(dragStart, e.GetPosition(Rows), SystemParameters.MinimumHorizontalDragDistance, SystemParameters.MinimumVerticalDragDistance)) return;
-            var data = new DataObject(typeof(VaultSiteTransfer), new VaultSiteTransfer(dragScope, epoch, dragSite.DomainKey, dragSite.SourceGroupId));
+            var data = new DataObject(typeof(VaultSiteTransfer), new VaultSiteTransfer(dragScope, epoch, dragSite.Key));
             // Pending state and capture are cleared before DoDragDrop, because that call blocks
             // until the drop ends.
             dragSite = null; Rows.ReleaseMouseCapture();
@@ -123,6 +123,7 @@ public partial class PasswordPane
         list.AllowDrop = true;
         var hint = new MainWindow.InsertionHint();
         VaultDragEvent? pending = null;
+        string pressed = "";
         Point start = default;
         long lastScroll = 0;
 
@@ -133,15 +134,19 @@ public partial class PasswordPane
             // buttons tagged with one of the listed roles.
             bool owned = list == Folders
                 ? e.OriginalSource is Button || MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) is not null
-                : e.OriginalSource is Button button && button.Tag is string reason
+                : MainWindow.FindAncestor<Button>(e.OriginalSource as DependencyObject) is { Tag: string reason }
                   && reason is "collapse" or "favorite" or "add-account" or "select" or "drag-handle";
-            if (!owned) { pending = null; return; }
+            // The transfer carries the id of the pressed folder or account.
+            if (!owned || MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) is not { } item || aed(item) is not { } id) { pending = null; return; }
+            pressed = id;
             start = e.GetPosition(list); pending = new VaultDragEvent(dragScope, epoch, folder, start.X); list.CaptureMouse();
         };
         list.PreviewMouseLeftButtonUp += (_, _) => { pending = null; list.ReleaseMouseCapture(); };
         list.PreviewMouseMove += (_, e) =>
         {
-            if (pending is null || e.LeftButton != MouseButtonState.Pressed || !AcceptOrder(new(pending.Scope, pending.Epoch, pending.Folder, ""), folder)) return;
+            // As for sites, a move within the system drag threshold stays a click.
+            if (pending is null || e.LeftButton != MouseButtonState.Pressed || !AcceptOrder(new(pending.Scope, pending.Epoch, pending.Folder, ""), folder)
+                || !VaultDragVisuals.ExceedsThreshold(start, e.GetPosition(list), SystemParameters.MinimumHorizontalDragDistance, SystemParameters.MinimumVerticalDragDistance)) return;
             var point = e.GetPosition(list);
             var scroll = list.Template?.FindName("ListScroll", list) as ScrollViewer;
             if (scroll is not null)
@@ -159,40 +164,45 @@ public partial class PasswordPane
                     scroll.ScrollToVerticalOffset(scroll.VerticalOffset + intent * 28);
                 }
             }
-            var transfer = new VaultOrderTransfer(dragScope, epoch, folder, "");
-            pending = null; list.ReleaseMouseCapture();
+            var transfer = new VaultOrderTransfer(dragScope, epoch, folder, pressed);
+            // The press stays pending through the modal drag, so this list's DragOver accepts it.
+            list.ReleaseMouseCapture();
             VaultDragVisuals.BeginTimelineBoundDrag(this, folder, () => DragDrop.DoDragDrop(list, transfer, DragDropEffects.Move));
+            pending = null;
         };
         list.PreviewDragLeave += (_, _) => VaultDragVisuals.ApplyHorizontal(hint, null);
         list.PreviewDragOver += (_, e) =>
         {
+            // Other data (a site dragged onto a folder) is left to the folder items' handlers.
+            if (e.Data.GetData(typeof(VaultOrderTransfer)) is not VaultOrderTransfer transfer) return;
             // With no pending press from this list, the data cannot be its own drag, so the drop
             // is refused.
-            if (e.Data.GetData(typeof(VaultOrderTransfer)) is not VaultOrderTransfer transfer || !AcceptOrder(transfer, folder) || pending is null)
+            if (!AcceptOrder(transfer, folder) || pending is null)
             {
                 VaultDragVisuals.ApplyHorizontal(hint, null); e.Effects = DragDropEffects.None; e.Handled = true; return;
             }
             double correction = VaultDragVisuals.HorizontalCorrection(start.X, e.GetPosition(list).X);
-            var resolved = VaultDragVisuals.ResolveHorizontal(this, correction, -80, 80);
+            var resolved = VaultDragVisuals.ResolveHorizontal(MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject), correction, -80, 80);
             VaultDragVisuals.ApplyHorizontal(hint, resolved);
             e.Effects = DragDropEffects.Move; e.Handled = true;
         };
         list.PreviewDrop += async (_, e) =>
         {
             VaultDragVisuals.ApplyHorizontal(hint, null);
+            if (e.Data.GetData(typeof(VaultOrderTransfer)) is not VaultOrderTransfer transfer) return;
             e.Handled = true; e.Effects = DragDropEffects.None;
-            if (e.Data.GetData(typeof(VaultOrderTransfer)) is not VaultOrderTransfer transfer || !AcceptOrder(transfer, folder)) return;
+            if (!AcceptOrder(transfer, folder)) return;
             double dx = VaultDragVisuals.HorizontalCorrection(start.X, e.GetPosition(list).X);
-            // The move applies only when the drop lands on a folder item and the dragged folder,
-            // or the owning folder of the dragged account, still exists in the snapshot.
-            if (MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject)?.DataContext is VaultGroup target
+            // The move applies only when the drop lands on an item of the list and the dragged
+            // folder, or the owning folder of the dragged account, still exists in the snapshot.
+            if (MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) is { } row && aed(row) is { } target
                 && (folder ? snapshot.Groups.Cast<VaultGroup?>().FirstOrDefault(g => g?.Id == transfer.Id)
                     : snapshot.Entries.Cast<VaultRow?>().FirstOrDefault(r => r?.Id == transfer.Id)?.GroupId is { } owner
                         ? snapshot.Groups.Cast<VaultGroup?>().FirstOrDefault(g => g?.Id == owner) : null) is { } owned)
             {
                 e.Effects = DragDropEffects.Move;
                 // A horizontal correction below 88 places the item after the target.
-                await ReorderVaultAsync(transfer, target.Id, dx < 88);
+                await ReorderVaultAsync(transfer, target, dx < 88);
                 return;
             }
         };
@@ -213,6 +223,17 @@ public partial class PasswordPane
             snapshot = updated; UpdateLists(); SaveStatus.Text = "Порядок сохранён";
         }, false);
     }
+
+    /// <summary>
+    /// The site card whose row holds the element, or null outside the rows.
+    /// </summary>
+    VaultSiteCard? TargetCard(DependencyObject? source)
+        => source is null ? null : (ItemsControl.ContainerFromElement(Rows, source) as ListBoxItem)?.Content as VaultSiteCard;
+
+    /// <summary>
+    /// The id a folder or account row stands for; null for any other row.
+    /// </summary>
+    static string? aed(ListBoxItem item) => item.Content switch { VaultGroup group => group.Id, VaultAccountRow account => account.Id, _ => null };
 
     bool AcceptTransfer(VaultSiteTransfer transfer) => transfer != null && transfer.Scope == dragScope && transfer.Epoch == epoch && vault.IsOpen && !locking;
 

@@ -482,7 +482,7 @@ public partial class PasswordPane : UserControl
         if (Site.Text.Trim().Length > 0)
             Add(menu, "Добавить аккаунт этого сайта", AddAccount);
         if (selectedId.Length > 0)
-            Add(menu, "Удалить сайт и все его аккаунты…", () => Delete(true));
+            Add(menu, "Удалить сайт и все его аккаунты…", () => DeleteSelection(true));
         return menu;
     }
 
@@ -492,7 +492,7 @@ public partial class PasswordPane : UserControl
         if (selectedId.Length > 0)
         {
             Add(menu, "История паролей этого аккаунта…", ShowHistory);
-            Add(menu, "Удалить этот аккаунт…", () => Delete(false));
+            Add(menu, "Удалить этот аккаунт…", () => DeleteSelection(false));
         }
         return menu;
     }

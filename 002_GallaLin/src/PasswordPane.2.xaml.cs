@@ -68,14 +68,36 @@ public partial class PasswordPane
         if (current != epoch || !vault.IsOpen) return;
         snapshot = snap; UpdateLists();
     }
+    /// <summary>
+    /// Pending edits are saved first, since RunAsync does nothing while a save holds the pane.
+    /// </summary>
+    private async void ToggleSiteFavorite()
+    {
+        await SaveAsync(true);
+        if (dirty || busy || locking || !vault.IsOpen || snapshot?.Entries.FirstOrDefault(e => e.Id == selectedId) is not { } row) return;
+        await RunAsync(async () => { await ToggleFavoriteAsync(row); SaveStatus.Text = "Избранное сохранено"; });
+    }
+    /// <summary>
+    /// The account menu opens only after a successful save, so the history already holds the
+    /// last edit.
+    /// </summary>
+    private async void ShowHistory()
+    {
+        try { await LoadHistoryAsync(); }
+        catch (VaultException error) { SaveStatus.Text = error.Message; }
+    }
+    // The filters VisibleSites reads; no control sets them.
+    private string? selectedTag, selectedFolder;
+    private object? selectedCategory;
+    private static readonly object favoriteCategory = new(), recentCategory = new();
     private IReadOnlyList<VaultSiteCard> VisibleSites()
     {
         IEnumerable<VaultRow> rows = snapshot.Entries;
         if (selectedTag is { Length: > 0 }) rows = rows.Where(row => row.Tags.Contains(selectedTag, StringComparer.CurrentCultureIgnoreCase));
-        var query = Search.Text.Trim();
+        var query = this.query.Trim();
         // A search ignores the folder and category filters and ranks by relevance, then newest
         // credential, then name.
-        if (query.Length > 0) rows = rows.Select(row => new { row, relevance = VaultSearchPolicy.Relevance(row, query) }).Where(candidate => candidate.relevance is not null).OrderBy(candidate => candidate.relevance).ThenByDescending(candidate => candidate.row.CredentialDate).ThenBy(candidate => candidate.row.Name).Select(candidate => candidate.row);
+        if (query.Length > 0) rows = rows.Select(row => new { row, relevance = VaultSearchPolicy.Relevance(row, query) }).Where(candidate => candidate.relevance is not null).OrderBy(candidate => candidate.relevance).ThenByDescending(candidate => candidate.row.Modified).ThenBy(candidate => candidate.row.Title).Select(candidate => candidate.row);
         else if (selectedFolder is { Length: > 0 }) rows = rows.Where(row => row.DomainKey == selectedFolder);
         else if (ReferenceEquals(selectedCategory, favoriteCategory)) rows = rows.Where(row => row.Favorite);
         else if (ReferenceEquals(selectedCategory, recentCategory)) { var since = DateTime.UtcNow.Date.AddDays(-7); rows = rows.Where(row => row.Modified.Date >= since); }

@@ -24,7 +24,7 @@ public partial class PasswordPane : UserControl
         if (account is null) return;
         // Counts every account sharing the site key, including this one, so the site prompt shows
         // how many accounts move together.
-        var sameSite = snapshot!.Entries.Count(item => item.SiteKey == account.SiteKey);
+        var sameSite = snapshot!.Entries.Count(item => item.DomainKey == account.DomainKey);
         var question = site
             ? $"Переместить сайт «{account.DisplaySite}» и все его аккаунты ({sameSite}) в корзину на 7 дней?"
             : $"Переместить аккаунт «{account.DisplayLogin}» сайта «{account.DisplaySite}» в корзину на 7 дней?";

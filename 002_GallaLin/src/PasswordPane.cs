@@ -30,7 +30,7 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
     readonly ConditionalWeakTable<Button, CopyFeedbackState> copyFeedback = [];
     private readonly ObservableCollection<VaultAccountRow> accountRows = new();
     bool accountExpanded = true;
-    private readonly Guid dragScope = Guid.NewGuid();
+    private Guid dragScope = Guid.NewGuid();
 
     internal bool IsUnlocked => vault.IsOpen;
     internal bool IsBusy => busy || locking;
@@ -472,7 +472,7 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
     ContextMenu FolderMenu(VaultGroup group)
     {
         var menu = new ContextMenu();
-        Add(menu, "Открыть папку", () => SelectGroup(group.Id));
+        Add(menu, "Открыть папку", () => SelectVaultFolder(group.Id));
         Add(menu, "Переименовать папку…", () => RenameFolder(group));
         Add(menu, "Новая папка…", async () =>
         {
@@ -480,7 +480,7 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
             // The new folder is created only if the save succeeded and nothing else is running.
             if (!dirty && !busy && !locking && vault.IsOpen)
             {
-                await NewGroupAsync(selectedGroup.Length > 0 && !group.IsRoot ? group.Id : "");
+                await NewGroupAsync(selectedGroup.Length > 0 && group.Id != snapshot?.RootGroupId ? group.Id : "");
             }
         });
         return menu;
@@ -490,9 +490,9 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
     {
         // The root folder is always reselected, and any other folder is selected if it is not
         // already current, before renaming.
-        if (group.IsRoot || group.Id != selectedGroup)
+        if (group.Id == snapshot?.RootGroupId || group.Id != selectedGroup)
         {
-            SelectGroup(group.Id);
+            SelectVaultFolder(group.Id);
         }
         await SaveAsync(true);
         if (dirty || busy || locking || !vault.IsOpen)
@@ -524,6 +524,37 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
             snapshot = result;
             UpdateLists();
             SaveStatus.Text = "Папка переименована";
+        });
+    }
+
+    /// <summary>
+    /// An empty parent id creates the folder at the top level. As in RenameFolder, the dialog is
+    /// kept in secretDialog while shown so a lock can close it, and the vault is checked again
+    /// after it.
+    /// </summary>
+    async Task NewGroupAsync(string parentId)
+    {
+        var dialog = new VaultOptionsDialog(Window.GetWindow(this), "Новая папка", false, "", "Название папки");
+        secretDialog = dialog;
+        bool confirmed = dialog.ShowDialog() == true;
+        string name = dialog.Value;
+        dialog.ClearSecrets();
+        secretDialog = null;
+        if (!confirmed || !vault.IsOpen || locking)
+        {
+            return;
+        }
+        await RunAsync(async () =>
+        {
+            int current = epoch;
+            var result = await vault.AddGroupAsync(name, parentId);
+            if (current != epoch || !vault.IsOpen)
+            {
+                return;
+            }
+            snapshot = result;
+            UpdateLists();
+            SaveStatus.Text = "Папка создана";
         });
     }
 

@@ -239,6 +239,11 @@ public partial class PasswordPane : UserControl
         siteContextMenu=menu;menu.IsOpen=true;
     }
     /// <summary>
+    /// Polls every 20 ms until the condition holds, for at most ten seconds; the caller's checks
+    /// then report a state that never came.
+    /// </summary>
+    private static async Task WaitAsync(Func<bool> condition){for(var wait=0;wait<500&&!condition();wait++)await Task.Delay(20);}
+    /// <summary>
     /// Self-check of the hide-grace behaviour: it unlocks with a test password, edits a draft,
     /// hides and reveals the window under different grace settings, and always resets the setting
     /// to immediate locking.
