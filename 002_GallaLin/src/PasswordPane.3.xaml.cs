@@ -627,16 +627,6 @@ public partial class PasswordPane : UserControl
     }
 
     /// <summary>
-    /// The id that a folder row or an account row stands for; null for any other row.
-    /// </summary>
-    private static string? aed(ListBoxItem item) => item.Content switch
-    {
-        VaultGroup group => group.Id,
-        VaultAccountRow account => account.Id,
-        _ => null
-    };
-
-    /// <summary>
     /// A secure string's text for comparing it with what was typed; the unmanaged copy is zeroed
     /// and freed.
     /// </summary>
