@@ -53,6 +53,7 @@ public sealed record VaultRow(
     public string DisplayLogin => string.IsNullOrWhiteSpace(Login) ? "Логин не указан" : Login;
 }
 
+public enum VaultEntryText { Login, Password }
 public sealed record VaultHistoryItem(int Index, DateTime Modified);
 public sealed record VaultTrashItem(string Id, string Site, int Accounts, DateTime ExpiresUtc);
 

@@ -287,6 +287,7 @@ public sealed class VaultService(string localStateDirectory)
     public Task<SecureString> ReadPasswordAsync(string id) => Work(() => { var bytes = Find(id).Strings.GetSafe("Password").ReadUtf8(); try { return SecretBytes.Secure(bytes); } finally { CryptographicOperations.ZeroMemory(bytes); } });
     private PwEntry Find(string id) => database!.RootGroup.GetEntries(true).FirstOrDefault(e => e.Uuid.ToHexString() == id && !Trash(e))
         ?? throw new VaultException("Запись не найдена.");
+    public Task<string> GetEntryTextAsync(string id, VaultEntryText field) => Work(() => Find(id).Strings.ReadSafe(field == VaultEntryText.Password ? "Password" : "UserName"));
     public Task<VaultEntry> ReadAsync(string id) => Work(() => { var e = Find(id); var bytes = e.Strings.GetSafe("Password").ReadUtf8(); try { return new VaultEntry { Id = id, Title = e.Strings.ReadSafe("Title"), Site = e.Strings.ReadSafe("URL"), Login = e.Strings.ReadSafe("UserName"), Notes = e.Strings.ReadSafe("Notes"), GroupId = e.ParentGroup.Uuid.ToHexString(), Password = SecretBytes.Secure(bytes) }; } finally { CryptographicOperations.ZeroMemory(bytes); } });
     public Task<VaultSnapshot> SaveAsync(VaultEntry draft) => Work(() => SaveDraft(draft));
     private VaultSnapshot SaveDraft(VaultEntry draft)

@@ -167,6 +167,18 @@ public partial class PasswordPane : UserControl
     }
 
     /// <summary>
+    /// Returns true only if this is still the latest copy request and the clipboard accepted the
+    /// text. A slower earlier request that finishes after a newer one reports false, so its button
+    /// shows no check.
+    /// </summary>
+    async Task<bool> CopyAccountAsync(string id, bool password)
+    {
+        int request = ++accountCopyRequest;
+        string action = await vault.GetEntryTextAsync(id, password ? VaultEntryText.Password : VaultEntryText.Login);
+        return request == accountCopyRequest && clipboard.Copy(action);
+    }
+
+    /// <summary>
     /// The editor is reattached whenever the list finishes generating containers, because the
     /// selected row's template host exists only after generation; skipped while fields are loading.
     /// </summary>

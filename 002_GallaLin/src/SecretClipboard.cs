@@ -20,10 +20,10 @@ internal sealed class SecretClipboard
         this.notifyHost = notifyHost;
         timer.Tick += (_, _) => ClearOwned();
     }
-    internal void Copy(string value)
+    internal bool Copy(string value)
     {
         // An empty value is never copied and leaves any earlier lease running.
-        if (value.Length == 0) return;
+        if (value.Length == 0) return false;
         NativeSecretClipboard.Set(value);
         // The sequence number right after our write identifies our copy; any later write by anyone
         // changes it.
@@ -34,6 +34,7 @@ internal sealed class SecretClipboard
         timer.Start();
         // Fire-and-forget; a failed send to the host is swallowed.
         if (notifyHost) _ = NotifyHost(sequence);
+        return true;
     }
     private static async Task NotifyHost(uint value)
     {
