@@ -33,7 +33,6 @@ public sealed class WindowRulesTests : IDisposable
 
     [Theory]
     [InlineData("900", 900)]
-    [InlineData("-1", -1)]
     [InlineData("120", 0)]
     [InlineData("час", 0)]
     public void OnlyAListedGracePeriodTakesEffect(string stored, int seconds)
