@@ -302,4 +302,26 @@ public sealed class StoreTests : IDisposable
         File.Copy(foreign, Path.Combine(future, "gallalin.db"));
         Assert.Throws<InvalidDataException>(() => new Store(future));
     }
+
+    [Fact]
+    public void TheNoteListIsReloadedAfterAWriteFromThisOrAnotherConnection()
+    {
+        var unchanged = store.ChangeStamp;
+        Assert.Equal(unchanged, store.ChangeStamp);
+        store.SaveNote(new Note { Title = "Здесь", CategoryId = 1 });
+        var local = store.ChangeStamp;
+        Assert.NotEqual(unchanged, local);
+        using (var other = new Store(folder)) other.SaveNote(new Note { Title = "Там", CategoryId = 1 });
+        Assert.NotEqual(local, store.ChangeStamp);
+    }
+
+    [Theory]
+    [InlineData("900", 900)]
+    [InlineData("120", 0)]
+    [InlineData("час", 0)]
+    public void OnlyAListedGracePeriodTakesEffect(string stored, int seconds)
+    {
+        store.Set("passwords.hideGraceSeconds", stored);
+        Assert.Equal(seconds, PinGracePeriod.Read(store));
+    }
 }
