@@ -460,7 +460,7 @@ public partial class MainWindow : Window
         {
             // Each step appends 640 characters (one letter plus 639 spaces); 40 steps give about
             // 25,600 characters. Every tenth step uses 'n' instead of 'x'.
-            note!.Text += (index % 10 == 0 ? 'n' : 'x') + new string(' ', 639);
+            NoteText.Text += (index % 10 == 0 ? 'n' : 'x') + new string(' ', 639);
             UpdateMarkdownPreview();
         });
         FlushNote();

@@ -17,6 +17,34 @@ namespace GallaLin;
 public partial class PasswordPane
 {
     /// <summary>
+    /// Sites, folders and accounts drag through their scopes. The presses go on the Preview mouse
+    /// events and take no capture, so a click still selects the row or clicks the header button.
+    /// </summary>
+    void SetupDragScopes()
+    {
+        var site = new SiteDragScope { pane = this, siteHint = new MainWindow.InsertionHint() };
+        Rows.AllowDrop = GroupButton.AllowDrop = true;
+        Rows.PreviewMouseLeftButtonDown += site.SiteMouseDown;
+        Rows.PreviewMouseLeftButtonUp += site.SiteMouseUp;
+        Rows.PreviewMouseMove += site.SiteMouseMove;
+        Rows.DragOver += site.SiteDragOver;
+        Rows.Drop += site.SiteDrop;
+        Rows.DragLeave += site.SiteDragLeave;
+        GroupButton.DragOver += site.GroupButtonDragOver;
+        foreach (var (list, folder) in new[] { (Folders, true), (Accounts, false) })
+        {
+            var order = new OrderDragScope { list = list, folder = folder, pane = this, hint = new MainWindow.InsertionHint() };
+            list.AllowDrop = true;
+            list.PreviewMouseLeftButtonDown += order.ListMouseDown;
+            list.PreviewMouseLeftButtonUp += order.ListMouseUp;
+            list.PreviewMouseMove += order.ListMouseMove;
+            list.DragOver += order.ListDragOver;
+            list.Drop += order.ListDrop;
+            list.DragLeave += order.ListDragLeave;
+        }
+    }
+
+    /// <summary>
     /// Sites are dragged within Rows or dropped on folders; folders and accounts use their own
     /// ordering handlers.
     /// </summary>

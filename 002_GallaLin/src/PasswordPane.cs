@@ -76,7 +76,7 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
             autosave.Stop();
             await SaveAsync(false);
         };
-        SetupVaultDragDrop();
+        SetupDragScopes();
         SetupSiteContextMenu();
         SetupFolderAndAccountActions();
         PreviewMouseDown += (_, _) => Activity();
@@ -499,7 +499,7 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
         {
             return;
         }
-        var dialog = new VaultOptionsDialog(Window.GetWindow(this), "Переименовать папку", false, group.Name);
+        var dialog = new VaultOptionsDialog(Window.GetWindow(this), "Переименовать папку", false, group.LeafName);
         secretDialog = dialog;
         // The dialog is stored while it is shown modally so a lock can clear and close it. Its
         // value is read before its secrets are wiped.
