@@ -16,6 +16,14 @@ internal sealed class PinStore
         return SHA256.HashData(value);
     }
     /// <summary>
+    /// The entropy that protects the token under a PIN. There are only 10,000 PINs, so from
+    /// version 2 the PIN is stretched through PBKDF2 (600,000 rounds of SHA-256) and each offline
+    /// guess costs as much as an unlock; version 1 files, written before, keep the plain hash until
+    /// their PIN is entered right once.
+    /// </summary>
+    private byte[] PinEntropy(string path, string pin, int version) => version == 1 ? Entropy(path, "pin:" + pin)
+        : Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(pin), Entropy(path, "pin"), 600_000, HashAlgorithmName.SHA256, 32);
+    /// <summary>
     /// The file name is the hex SHA-256 of path plus "name", so one vault maps to one 64-character
     /// file without exposing the path.
     /// </summary>
@@ -25,7 +33,7 @@ internal sealed class PinStore
     {
         if (Enabled(path)) File.Delete(FileName(path));
     }
-    private void Store(string path, byte[] token, int attempts)
+    private void Store(string path, byte[] token, int attempts, int version)
     {
         Directory.CreateDirectory(directory);
         var raw = new byte[8 + token.Length];
@@ -36,9 +44,9 @@ internal sealed class PinStore
         var temp = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            // Layout is a 4-byte format version (1), a 4-byte attempt count, then the
-            // PIN-protected token.
-            BitConverter.TryWriteBytes(raw.AsSpan(0, 4), 1);
+            // Layout is a 4-byte format version (2, or 1 for a token under the plain PIN hash), a
+            // 4-byte attempt count, then the PIN-protected token.
+            BitConverter.TryWriteBytes(raw.AsSpan(0, 4), version);
             BitConverter.TryWriteBytes(raw.AsSpan(4, 4), attempts);
             token.CopyTo(raw, 8);
             protected_ = ProtectedData.Protect(raw, Entropy(path, "state"), DataProtectionScope.CurrentUser);
@@ -70,8 +78,8 @@ internal sealed class PinStore
         {
             // The token is protected twice: here under the PIN, then again by Store under the
             // "state" entropy, so the counter can be read without the PIN.
-            protected_ = ProtectedData.Protect(token, Entropy(path, "pin:" + pin), DataProtectionScope.CurrentUser);
-            Store(path, protected_, 0);
+            protected_ = ProtectedData.Protect(token, PinEntropy(path, pin, 2), DataProtectionScope.CurrentUser);
+            Store(path, protected_, 0, 2);
         }
         finally
         {
@@ -93,7 +101,8 @@ internal sealed class PinStore
             // decryption failure, before any bytes are read.
             if (info.Length > 16 * 1024) throw new CryptographicException();
             stateRaw = ProtectedData.Unprotect(File.ReadAllBytes(FileName(path)), Entropy(path, "state"), DataProtectionScope.CurrentUser);
-            if (stateRaw.Length < 9 || BitConverter.ToInt32(stateRaw) != 1) throw new CryptographicException();
+            if (stateRaw.Length < 9 || BitConverter.ToInt32(stateRaw) is not (1 or 2)) throw new CryptographicException();
+            var version = BitConverter.ToInt32(stateRaw);
             var attempts = BitConverter.ToInt32(stateRaw, 4);
             // Five or more recorded attempts, or a negative count, removes the PIN file instead of
             // allowing another try.
@@ -105,10 +114,10 @@ internal sealed class PinStore
             protectedToken = stateRaw[8..];
             // The counter is raised and saved before the PIN is tried, so killing the process
             // mid-check still spends the attempt; Confirm resets it after a successful unlock.
-            Store(path, protectedToken, attempts + 1);
+            Store(path, protectedToken, attempts + 1, version);
             try
             {
-                token = ProtectedData.Unprotect(protectedToken, Entropy(path, "pin:" + pin), DataProtectionScope.CurrentUser);
+                token = ProtectedData.Unprotect(protectedToken, PinEntropy(path, pin, version), DataProtectionScope.CurrentUser);
             }
             catch (CryptographicException)
             {
@@ -122,6 +131,13 @@ internal sealed class PinStore
                 throw new VaultException("Неверный PIN. Осталось попыток: " + (4 - attempts) + ".");
             }
             if (token.Length != 32) throw new CryptographicException();
+            // A version 1 token moves under the stretched PIN once its PIN is known to be right.
+            if (version == 1)
+            {
+                var stretched = ProtectedData.Protect(token, PinEntropy(path, pin, 2), DataProtectionScope.CurrentUser);
+                try { Store(path, stretched, attempts + 1, 2); }
+                finally { CryptographicOperations.ZeroMemory(stretched); }
+            }
             var result = new CompositeKey();
             result.AddUserKey(new KcpCustomKey("Windows PIN", token, false));
             return result;
@@ -143,7 +159,7 @@ internal sealed class PinStore
         // does.
         var raw = ProtectedData.Unprotect(File.ReadAllBytes(FileName(path)), Entropy(path, "state"), DataProtectionScope.CurrentUser);
         byte[] token = raw[8..];
-        try { Store(path, token, 0); }
+        try { Store(path, token, 0, BitConverter.ToInt32(raw)); }
         finally
         {
             CryptographicOperations.ZeroMemory(raw);
