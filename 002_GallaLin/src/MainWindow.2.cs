@@ -84,7 +84,7 @@ public partial class MainWindow {
             item.Click += (_, _) => { SelectView("archive", b.Id); Status.Text = "Архив: только просмотр. Правый клик по списку — восстановить."; };
             menu.Items.Add(item);
             var restore = new MenuItem { Header = "Восстановить «"+b.Name+"»" };
-            restore.Click += (_, _) => Run(() => { store.Archive(b.Id,false); SelectView("list", b.Id);});
+            restore.Click += (_, _) => Run(() => { store.Archive(b.Id,false); SelectView("list", b.Id); ScheduleNext();});
             menu.Items.Add(restore);
         }
         menu.IsOpen = true;

@@ -234,11 +234,11 @@ namespace GallaLin {
             Assert(noteMenu.Placement==System.Windows.Controls.Primitives.PlacementMode.MousePoint&&openedAt.HasValue&&Math.Abs(noteMenuPoint.X-openedAt.Value.X)<8&&Math.Abs(noteMenuPoint.Y-openedAt.Value.Y)<12,"native context menu appears directly at pointer instead of header button");
             noteMenu.IsOpen=false;
             headerMenu=CreateNoteMenu(false);headerMenu.IsOpen=true;Settle();Assert(headerMenu.Placement==System.Windows.Controls.Primitives.PlacementMode.Bottom&&ReferenceEquals(headerMenu.PlacementTarget,NoteMoreButton),"ellipsis retains separate button anchoring");headerMenu.IsOpen=false;
-            }finally{SetCursorPosition162(originalCursor.X,originalCursor.Y);Topmost=originalTopmost;}
-            // After the finally block the sample note is written again, so a run that fails inside
-            // the try block does not leave the stress text behind.
+            }finally{SetCursorPosition162(originalCursor.X,originalCursor.Y);Topmost=originalTopmost;
+            // The finally block writes the sample note again, so a run that fails inside the try
+            // block does not leave the stress text behind.
             ShowMarkdownSource();NoteText.Text="## Логи\r\n\r\n`sudo tail -20 /var/log/nginx/error.log`\r\n`sudo tail -20 /var/log/nginx/access.log`\r\n\r\nПерезагрузить конфигурацию без остановки сервера:\r\n\r\n```sh\r\nsudo nginx -t\r\nsudo systemctl reload nginx\r\n```\r\n\r\n## Документация\r\n\r\nhttps://example.com/path?a_b=1";
-            SaveCurrentNote();
+            SaveCurrentNote();}
             File.WriteAllText(Path.Combine(output,"note-controls-results.json"),JsonSerializer.Serialize(new{passed=true,checks},new JsonSerializerOptions{WriteIndented=true}));
             return checks.Count;
         }

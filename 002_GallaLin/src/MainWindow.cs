@@ -468,7 +468,7 @@ public partial class MainWindow : Window
                 // DragOver fires.
                 if (delta != 0 && tick - lastScroll >= 80) { scroller.ScrollToVerticalOffset(scroller.VerticalOffset + delta); lastScroll = tick; }
             }
-            if (rows.Items.OfType<object>().LastOrDefault() is FrameworkElement lastElement)
+            if (rows.ItemContainerGenerator.ContainerFromIndex(rows.Items.Count - 1) is FrameworkElement lastElement)
             {
                 double last = lastElement.TranslatePoint(new Point(0, lastElement.ActualHeight), rows).Y;
                 // A pointer in the 18 px band below the last row counts as dropping after that
@@ -666,14 +666,15 @@ public partial class MainWindow : Window
         {
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
             UpdateLayout();
-            // Throws if every surface is null, since Max of an empty sequence fails.
+            // Throws if every surface is null, since Max of an empty sequence fails. The panes are
+            // read now, while this page is shown, not when the results are written.
             double height = surfaces.Where(s => s != null).Max(s => s!.ActualHeight);
             object measured = new { page, first = alignment.Count, panes = surfaces.Select((s, i) => new
             {
-                index = i, visible = s != null, top = s!.ActualHeight,
+                index = i, visible = s != null, top = s?.ActualHeight ?? 0d,
                 gap = surfaces.Take(i).LastOrDefault(p => p != null) is { } previous && s != null ? s.ActualHeight - previous.ActualHeight : 0d,
-                stretch = s!.ActualHeight - height
-            }) };
+                stretch = s != null ? s.ActualHeight - height : 0d
+            }).ToArray() };
             alignment.Add(measured);
         }
         async Task shoot(string name)
@@ -681,10 +682,11 @@ public partial class MainWindow : Window
             await settle();
             // The first capture is the backdrop with its window on top, the second is the main
             // window alone.
-            RenderWindow(scene, System.Windows.Media.Brushes.Transparent).Save(
-                Path.Combine(output, name + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+            using (var shot = RenderWindow(scene, System.Windows.Media.Brushes.Transparent))
+                shot.Save(Path.Combine(output, name + ".png"), System.Drawing.Imaging.ImageFormat.Png);
             await settle();
-            RenderWindow(this).Save(Path.Combine(output, name + "-window.png"), System.Drawing.Imaging.ImageFormat.Png);
+            using (var shot = RenderWindow(this))
+                shot.Save(Path.Combine(output, name + "-window.png"), System.Drawing.Imaging.ImageFormat.Png);
             await settle();
         }
         void expect(Brush brush, string key)

@@ -159,6 +159,8 @@ public sealed partial class NoteEditor : RichTextBox
         foreach (var inline in Document.Blocks.OfType<Paragraph>()
             .SelectMany(paragraph => paragraph.Inlines.Cast<Inline>()))
         {
+            // Each paragraph starts a new line count, like a line break in a Run.
+            if (inline.PreviousInline is null) line = 0;
             if (inline is InlineUIContainer ui)
             {
                 // Rough per-line estimate of width added by embedded elements: 42 for an inline

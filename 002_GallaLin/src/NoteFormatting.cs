@@ -154,7 +154,7 @@ internal static class NoteFormatting
         if (depth > 8) { AddInline(value, style, ref output, ref styles); return; }
         var pending = new StringBuilder();
         var tokens = Urls.Matches(value).Cast<Match>().ToDictionary(m => m.Index);
-        int linkListEnd = -2, linkTargetEnd = -1; Uri? linkTarget = null;
+        int linkListEnd = -2, linkTargetEnd = -1, linkLabelStop = -1; Uri? linkTarget = null;
         for (int i = 0; i < value.Length;)
         {
             // A bare address is copied whole before any delimiter check, so underscores or
@@ -166,11 +166,14 @@ internal static class NoteFormatting
             {
                 // The "](" and ")" search is cached and only redone once i has passed the cached
                 // "](", so many '[' before one link do not each rescan the rest of the line. -2
-                // means nothing has been searched yet.
+                // means nothing has been searched yet. The label ends at its first ']', so only a '['
+                // after the last ']' before "](" opens the link; a bracketed word before it stays
+                // text.
                 if (linkListEnd == -2 || linkListEnd >= 0 && linkListEnd < i)
                 {
                     linkListEnd = value.IndexOf("](", i, StringComparison.Ordinal);
                     linkTargetEnd = linkListEnd < 0 ? -1 : value.IndexOf(')', linkListEnd + 2);
+                    linkLabelStop = linkListEnd < 0 ? -1 : value.LastIndexOf(']', linkListEnd - 1);
                     linkTarget = null;
                     // Only absolute http or https targets make a link; otherwise the '[' falls
                     // through as ordinary text. 4098 allows a 4096-character target plus the two
@@ -178,7 +181,7 @@ internal static class NoteFormatting
                     if (linkTargetEnd > linkListEnd && linkTargetEnd - linkListEnd <= 4098 && Uri.TryCreate(value[(linkListEnd + 2)..linkTargetEnd], UriKind.Absolute, out var parsed) && parsed.Scheme is "http" or "https") linkTarget = parsed;
                 }
                 int listEnd = linkListEnd, targetEnd = linkTargetEnd;
-                if (listEnd > i && targetEnd > listEnd && linkTarget is not null)
+                if (listEnd > i && targetEnd > listEnd && linkTarget is not null && linkLabelStop < i)
                 {
                     Flush(ref pending, style, ref output, ref styles);
                     AddInline(value[(i + 1)..listEnd], style with { Underline = true, Url = linkTarget.AbsoluteUri }, depth + 1, ref output, ref styles);
@@ -189,6 +192,9 @@ internal static class NoteFormatting
             if (delimiter is not null)
             {
                 int close = value.IndexOf(delimiter, i + delimiter.Length, StringComparison.Ordinal);
+                // A marker inside a bare address does not close; the search goes on after it.
+                while (close >= 0 && tokens.Values.FirstOrDefault(match => match.Index < close && close < match.Index + match.Length) is { } address)
+                    close = value.IndexOf(delimiter, address.Index + address.Length, StringComparison.Ordinal);
                 // The closing delimiter must leave at least one character of content, so "**"
                 // followed by "**" or "``" stays literal.
                 if (close > i + delimiter.Length)

@@ -331,11 +331,13 @@ public partial class PasswordPane : UserControl
     {
         if (!vault.IsOpen || !Editor.IsEnabled)
             return;
-        // Feedback is shown only if the clipboard service reports a new owned copy, so a failed
-        // copy gives no confirmation.
+        // Feedback and status are shown only if the clipboard service reports a new owned copy,
+        // so a failed copy gives no confirmation.
         var sequence = clipboard.OwnedSequence;
         clipboard.Copy(Secret.Password);
-        if (sequence != clipboard.OwnedSequence && s is Button button)
+        if (sequence == clipboard.OwnedSequence)
+            return;
+        if (s is Button button)
             ShowCopyFeedback(button);
         SaveStatus.Text = "Пароль скопирован · очистка через 20 секунд";
     }

@@ -101,8 +101,10 @@ public partial class PasswordPane
         else if (selectedFolder is { Length: > 0 }) rows = rows.Where(row => row.DomainKey == selectedFolder);
         else if (ReferenceEquals(selectedCategory, favoriteCategory)) rows = rows.Where(row => row.Favorite);
         else if (ReferenceEquals(selectedCategory, recentCategory)) { var since = DateTime.UtcNow.Date.AddDays(-7); rows = rows.Where(row => row.Modified.Date >= since); }
-        // Each site card sorts by its lowest SiteOrder, and ties go to the most recently modified
-        // site.
-        return rows.GroupBy(row => row.DomainKey).OrderBy(group => group.Min(row => row.SiteOrder)).ThenByDescending(group => group.Max(row => row.Modified)).Select(group => new VaultSiteCard(group.Key, group.ToArray())).ToArray();
+        // A search keeps its ranking: each site card stands where its best account does. Otherwise
+        // each card sorts by its lowest SiteOrder, and ties go to the most recently modified site.
+        var sites = rows.GroupBy(row => row.DomainKey);
+        if (query.Length == 0) sites = sites.OrderBy(group => group.Min(row => row.SiteOrder)).ThenByDescending(group => group.Max(row => row.Modified));
+        return sites.Select(group => new VaultSiteCard(group.Key, group.ToArray())).ToArray();
     }
 }

@@ -236,7 +236,7 @@ internal static class SelfTests
 
             // An empty Store is opened once to create the schema, then bulk data is inserted
             // directly in one transaction so the setup stays quick.
-            var benchmark = Path.Combine(output, "benchmark"); using (new Store(benchmark)) { }
+            var benchmark = Path.Combine(output, "benchmark-" + Guid.NewGuid().ToString("N")); using (new Store(benchmark)) { }
             using (var connection = new SqliteConnection($"Data Source={Path.Combine(benchmark, "gallalin.db")};Pooling=False"))
             {
                 connection.Open();

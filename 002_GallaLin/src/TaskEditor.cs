@@ -230,6 +230,8 @@ public sealed partial class TaskEditor : RichTextBox
             var rest = run.Text[6..];
             run.Text = rest;
             paragraph.Inlines.InsertBefore(run, CreateMarker(done));
+            // A pasted ticked item is greyed and struck through like one loaded or clicked.
+            StyleChecklistParagraph(paragraph, done);
         }
     }
 

@@ -152,8 +152,8 @@ static class VaultDiagnostics
         await vault.LockAsync();
         var competitor = new VaultService(state);
         await competitor.OpenAsync(file, master);
-        // The second service holds the file open, so a save from the first must be refused.
-        await No(() => vault.SaveAsync(draft), "second writer excluded");
+        // The second service holds the file's writer lock, so the first cannot open it again.
+        await No(() => vault.OpenAsync(file, master), "second writer excluded");
         await competitor.LockAsync();
         await No(() => vault.OpenAsync(file, wrong), "wrong master rejected");
         await vault.OpenAsync(file, master, "1234");

@@ -26,6 +26,15 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public void MarkdownLinkTakesOnlyItsOwnLabelAndWholeAddress()
+    {
+        var view = NoteFormatting.Render("[заметка] и [сайт](https://notes.example)\r\nmy_file: https://notes.example/a_b");
+        Assert.Equal("[заметка] и сайт\r\nmy_file: https://notes.example/a_b", view.Text);
+        Assert.Equal(["сайт", "https://notes.example/a_b"], view.Styles.Where(s => s.Url != null).Select(s => view.Text.Substring(s.Start, s.Length)));
+        Assert.DoesNotContain(view.Styles, s => s.Italic);
+    }
+
+    [Fact]
     public void MarkdownRendersTables()
     {
         var view = NoteFormatting.Render("| A | B |\n|:---|---:|\n| 1 | **2** |\nтекст");
