@@ -1,12 +1,3 @@
-using KeePassLib;
-using KeePassLib.Collections;
-using KeePassLib.Cryptography.PasswordGenerator;
-using KeePassLib.Keys;
-using KeePassLib.Serialization;
-using KeePassLib.Security;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace GallaLin.Passwords;
 
 public sealed class VaultException(string message) : Exception(message);

@@ -294,7 +294,7 @@ public sealed class VaultService(string localStateDirectory)
     {
         var savedId = "";
         var renamedIds = new List<string>();
-            var snapshot = Change(() =>
+        var snapshot = Change(() =>
         {
             var db = database!;
             var group = new[] { db.RootGroup }.Concat(db.RootGroup.GetGroups(true))
@@ -366,8 +366,7 @@ public sealed class VaultService(string localStateDirectory)
 
     public Task<IReadOnlyList<VaultHistoryItem>> HistoryAsync(string id) => Work<IReadOnlyList<VaultHistoryItem>>(() => Find(id).History.Select((entry, index) => new VaultHistoryItem(index, entry.LastModificationTime)).Reverse().ToArray());
     public Task<SecureString> ReadHistoryPasswordAsync(string id, int index) => Work(() => {
-        // The long cast keeps the bound check free of unsigned-to-int conversion trouble.
-        var history = Find(id).History; if (index < 0 || index >= (long)history.UCount) throw new VaultException("Версия не найдена.");
+        var history = Find(id).History; if (index < 0 || index >= history.UCount) throw new VaultException("Версия не найдена.");
         var bytes = history.GetAt((uint)index).Strings.GetSafe("Password").ReadUtf8(); try { return SecretBytes.Secure(bytes); } finally { CryptographicOperations.ZeroMemory(bytes); }
     });
 

@@ -37,7 +37,7 @@ internal sealed class PinStore
     {
         Directory.CreateDirectory(directory);
         var raw = new byte[8 + token.Length];
-        byte[]? protected_ = null;
+        byte[]? protectedState = null;
         var destination = FileName(path);
         // Writing to a unique temp file then replacing the destination means a crash leaves either
         // the old state or the new one, never a half-written file.
@@ -49,10 +49,10 @@ internal sealed class PinStore
             BitConverter.TryWriteBytes(raw.AsSpan(0, 4), version);
             BitConverter.TryWriteBytes(raw.AsSpan(4, 4), attempts);
             token.CopyTo(raw, 8);
-            protected_ = ProtectedData.Protect(raw, Entropy(path, "state"), DataProtectionScope.CurrentUser);
+            protectedState = ProtectedData.Protect(raw, Entropy(path, "state"), DataProtectionScope.CurrentUser);
             using (var handle = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                handle.Write(protected_);
+                handle.Write(protectedState);
                 handle.Flush(true);
             }
             if (File.Exists(destination)) File.Replace(temp, destination, null);
@@ -61,7 +61,7 @@ internal sealed class PinStore
         finally
         {
             CryptographicOperations.ZeroMemory(raw);
-            if (protected_ != null) CryptographicOperations.ZeroMemory(protected_);
+            if (protectedState != null) CryptographicOperations.ZeroMemory(protectedState);
             if (File.Exists(temp)) File.Delete(temp);
         }
     }
@@ -73,18 +73,18 @@ internal sealed class PinStore
         // parts are refused.
         if (key.UserKeyCount != 1) throw new VaultException("Для PIN нужна база с одним мастер-паролем.");
         var token = key.UserKeys.Single().KeyData.ReadData();
-        byte[]? protected_ = null;
+        byte[]? protectedToken = null;
         try
         {
             // The token is protected twice: here under the PIN, then again by Store under the
             // "state" entropy, so the counter can be read without the PIN.
-            protected_ = ProtectedData.Protect(token, PinEntropy(path, pin, 2), DataProtectionScope.CurrentUser);
-            Store(path, protected_, 0, 2);
+            protectedToken = ProtectedData.Protect(token, PinEntropy(path, pin, 2), DataProtectionScope.CurrentUser);
+            Store(path, protectedToken, 0, 2);
         }
         finally
         {
             CryptographicOperations.ZeroMemory(token);
-            if (protected_ != null) CryptographicOperations.ZeroMemory(protected_);
+            if (protectedToken != null) CryptographicOperations.ZeroMemory(protectedToken);
         }
     }
     internal CompositeKey Read(string path, string pin)

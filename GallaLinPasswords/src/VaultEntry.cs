@@ -6,8 +6,8 @@ namespace GallaLin.Passwords;
 
 public sealed class VaultEntry : IDisposable
 {
-    public string HistorySession { get; set; }="";
-public string Id { get; init; } = "";
+    public string HistorySession { get; set; } = "";
+    public string Id { get; init; } = "";
     public string Title { get; set; } = "";
     public string Site { get; set; } = "";
     public string Login { get; set; } = "";
