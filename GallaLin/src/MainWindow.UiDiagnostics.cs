@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using ICSharpCode.AvalonEdit.Search;
 
 namespace GallaLin;
 
