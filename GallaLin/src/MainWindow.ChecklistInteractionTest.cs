@@ -18,18 +18,18 @@ public partial class MainWindow
     /// WindowFromPoint and GetCursorPos expect.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    private struct Point162(int x, int y)
+    private struct ScreenPoint(int x, int y)
     {
         public int X = x;
         public int Y = y;
     }
     [DllImport("user32.dll", EntryPoint = "mouse_event")] private static extern void ChecklistMouseEvent(uint flags, uint x, uint y, uint data, UIntPtr extra);
-    [DllImport("user32.dll", EntryPoint = "WindowFromPoint")] private static extern IntPtr WindowAtPoint162(Point162 point);
-    [DllImport("user32.dll", EntryPoint = "GetCursorPos")] private static extern bool GetCursorPosition162(out Point162 point);
-    [DllImport("user32.dll", EntryPoint = "SetCursorPos")] private static extern bool SetCursorPosition162(int x, int y);
-    [DllImport("user32.dll", EntryPoint = "GetCursorInfo")] private static extern bool GetCursorInfo162(ref CursorInfo162 info);
+    [DllImport("user32.dll", EntryPoint = "WindowFromPoint")] private static extern IntPtr WindowAtPoint(ScreenPoint point);
+    [DllImport("user32.dll", EntryPoint = "GetCursorPos")] private static extern bool GetCursorPosition(out ScreenPoint point);
+    [DllImport("user32.dll", EntryPoint = "SetCursorPos")] private static extern bool SetCursorPosition(int x, int y);
+    [DllImport("user32.dll", EntryPoint = "GetCursorInfo")] private static extern bool GetCursorInfo(ref CursorInfo info);
     [DllImport("user32.dll", EntryPoint = "LoadCursorW")]
-    private static extern IntPtr LoadCursor162(IntPtr instance, IntPtr name);
+    private static extern IntPtr LoadCursor(IntPtr instance, IntPtr name);
 
     /// <summary>
     /// Drives the real window with operating-system mouse input against a fresh store under output,
@@ -77,7 +77,7 @@ public partial class MainWindow
             }), true);
             var handle = new WindowInteropHelper(window).Handle;
             Point screen = default; var target = IntPtr.Zero; string visual;
-            Point162 physical;
+            ScreenPoint physical;
             // Up to three tries to bring the window to the front, because a physical click lands
             // on whatever window is under the cursor.
             for (var attempt = 0; attempt < 3; attempt++)
@@ -93,10 +93,10 @@ public partial class MainWindow
                 finally { if (attached) AttachThreadInput(currentThread, owner, false); }
                 Pump();
                 screen = box.PointToScreen(new Point(box.ActualWidth / 2, box.ActualHeight / 2));
-                SetCursorPosition162((int)screen.X, (int)screen.Y);
+                SetCursorPosition((int)screen.X, (int)screen.Y);
                 Pump(); Mouse.Synchronize();
                 // Proceeds only when the native window under the cursor is this window's handle.
-                target = WindowAtPoint162(new Point162 { X = (int)screen.X, Y = (int)screen.Y });
+                target = WindowAtPoint(new ScreenPoint { X = (int)screen.X, Y = (int)screen.Y });
                 if (target == handle) break;
             }
             File.WriteAllText(Path.Combine(output, "pointer-target.json"), JsonSerializer.Serialize(
@@ -111,21 +111,21 @@ public partial class MainWindow
             // repositioned before each event in case it moved.
             for (var mouseAttempt = 0; mouseAttempt < 5 && clicks == 0; mouseAttempt++)
             {
-                SetCursorPosition162((int)screen.X, (int)screen.Y); Mouse.Synchronize();
+                SetCursorPosition((int)screen.X, (int)screen.Y); Mouse.Synchronize();
                 // Flags 0x0002 and 0x0004 are left-button down and up; with no move flag set the
                 // event happens at the current cursor position.
                 ChecklistMouseEvent(0x0002, 0, 0, 0, UIntPtr.Zero); Pump();
-                SetCursorPosition162((int)screen.X, (int)screen.Y); Mouse.Synchronize();
+                SetCursorPosition((int)screen.X, (int)screen.Y); Mouse.Synchronize();
                 ChecklistMouseEvent(0x0004, 0, 0, 0, UIntPtr.Zero); Pump();
             }
-            GetCursorPosition162(out physical);
+            GetCursorPosition(out physical);
             File.AppendAllText(Path.Combine(output, "pointer-events.jsonl"), JsonSerializer.Serialize(new {
                 x = screen.X, y = screen.Y, physicalX = physical.X, physicalY = physical.Y,
                 visual, mouseVisual = Mouse.DirectlyOver?.GetType().FullName, downs, ups, clicks,
                 rootDowns, rootSource, enabled = box.IsEnabled, isChecked = box.IsChecked
             }) + Environment.NewLine);
         }
-        GetCursorPosition162(out var start);
+        GetCursorPosition(out var start);
         try
         {
             window.SwitchSection(false); window.SelectView("all", 1); window.Topmost = true; window.Activate();
@@ -172,7 +172,7 @@ public partial class MainWindow
         finally
         {
             // Puts the cursor back where it was, whether the test passed or failed.
-            SetCursorPosition162(start.X, start.Y);
+            SetCursorPosition(start.X, start.Y);
             window.exiting = true; window.Close(); app.Shutdown();
         }
     }

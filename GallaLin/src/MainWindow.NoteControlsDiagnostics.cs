@@ -21,8 +21,8 @@ namespace GallaLin {
             // Clicks a code copy button and reads the clipboard natively (13 is CF_UNICODETEXT): true only when it holds
             // exactly the button's fragment and the button shows its check icon. The clipboard is opened for at most ten tries.
             bool CopyCodeButton(Button button){button.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));Settle();
-                var opened=false;for(int attempt=0;attempt<10&&!(opened=OpenCodeClipboard163(IntPtr.Zero));attempt++)Settle(15);if(!opened)return false;string? copied=null;
-                try{IntPtr handle=GetCodeClipboard163(13),text=handle==IntPtr.Zero?IntPtr.Zero:LockCodeClipboard163(handle);if(text!=IntPtr.Zero)try{copied=Marshal.PtrToStringUni(text);}finally{UnlockCodeClipboard163(handle);}}finally{CloseCodeClipboard163();}
+                var opened=false;for(int attempt=0;attempt<10&&!(opened=OpenCodeClipboard(IntPtr.Zero));attempt++)Settle(15);if(!opened)return false;string? copied=null;
+                try{IntPtr handle=GetCodeClipboard(13),text=handle==IntPtr.Zero?IntPtr.Zero:LockCodeClipboard(handle);if(text!=IntPtr.Zero)try{copied=Marshal.PtrToStringUni(text);}finally{UnlockCodeClipboard(handle);}}finally{CloseCodeClipboard();}
                 return copied==(string)button.Tag&&((Icon)button.Content).Kind=="check";}
             SwitchSection(true);SelectCategory(null);ShowMarkdownSource();NewNote();
             Width=1100;Height=740;Left=40;Top=40;Topmost=true;Activate();Settle();Topmost=false;
@@ -152,7 +152,7 @@ namespace GallaLin {
             // Focus and mouse capture are cleared so an earlier capture cannot swallow hover over
             // the thumb. The state is logged first for diagnosis.
             Keyboard.ClearFocus();File.WriteAllText(Path.Combine(output,"pointer-environment.json"),JsonSerializer.Serialize(new{isActive=IsActive,isEnabled=IsEnabled,isVisible=IsVisible,mouseCaptured=Mouse.Captured?.GetType().FullName,directlyOver=Mouse.DirectlyOver?.GetType().FullName,applicationWindowCount=Application.Current.Windows.Count}));Mouse.Capture(null);
-            GetCursorPosition162(out var originalCursor);
+            GetCursorPosition(out var originalCursor);
             bool originalTopmost=Topmost;
             Topmost=true;Activate();Settle();
             IntPtr ownerHwnd=new System.Windows.Interop.WindowInteropHelper(this).Handle;
@@ -182,29 +182,29 @@ namespace GallaLin {
                     var bar=AuditDesc<ScrollBar>(viewScroll).Single(b=>b.Orientation==orientation&&b.IsVisible);Assert(bar.IsVisible&&bar.Cursor==Cursors.Arrow&&bar.ForceCursor,(mode?"preview ":"editor ")+orientation +" scrollbar forces arrow cursor");
                     var thumb=(System.Windows.Controls.Primitives.Thumb)((System.Windows.Controls.Primitives.Track)bar.Template.FindName("PART_Track",bar)!).Thumb;
                     Point thumbCenter=thumb.PointToScreen(new Point(thumb.ActualWidth/2,thumb.ActualHeight/2));
-                    var cursor=new CursorInfo162{Size=Marshal.SizeOf<CursorInfo162>()};
+                    var cursor=new CursorInfo{Size=Marshal.SizeOf<CursorInfo>()};
                     for(int attempt=0;attempt<8;attempt++){
                         thumbCenter=thumb.PointToScreen(new Point(thumb.ActualWidth/2,thumb.ActualHeight/2));
                         // Moving to a nearby point first and then onto the centre makes the
                         // pointer actually move, so hover and set-cursor processing runs even when
                         // the pointer was already on the centre.
-                        SetCursorPosition162((int)thumbCenter.X-2,(int)thumbCenter.Y+2);
+                        SetCursorPosition((int)thumbCenter.X-2,(int)thumbCenter.Y+2);
                         Settle(15);
-                        SetCursorPosition162((int)thumbCenter.X,(int)thumbCenter.Y);
+                        SetCursorPosition((int)thumbCenter.X,(int)thumbCenter.Y);
                         Settle(30);Mouse.Synchronize();Settle(30);
                         // If another window covers the thumb at that screen point, the native
                         // cursor belongs to that window. The loop lifts this window to the top
                         // again and tries once more, for at most eight attempts.
-                        if(WindowAtPoint162(new Point162{X=(int)thumbCenter.X,Y=(int)thumbCenter.Y})!=ownerHwnd){
+                        if(WindowAtPoint(new ScreenPoint{X=(int)thumbCenter.X,Y=(int)thumbCenter.Y})!=ownerHwnd){
                             Topmost=false;Topmost=true;SetForegroundWindow(ownerHwnd);SetActiveWindow(ownerHwnd);Settle();continue;
                         }
-                        GetCursorInfo162(ref cursor);
+                        GetCursorInfo(ref cursor);
                         // 32512 is the system arrow cursor ID passed to LoadCursor. The loop stops
                         // once WPF reports hover and the native cursor is that arrow.
-                        if(thumb.IsMouseOver&&cursor.Cursor==LoadCursor162(IntPtr.Zero,32512))break;
+                        if(thumb.IsMouseOver&&cursor.Cursor==LoadCursor(IntPtr.Zero,32512))break;
                     }
-                    File.AppendAllText(Path.Combine(output,"pointer-hits.jsonl"),JsonSerializer.Serialize(new{mode,orientation=orientation.ToString(),x=thumbCenter.X,y=thumbCenter.Y,thumbWidth=thumb.ActualWidth,thumbHeight=thumb.ActualHeight,thumbOver=thumb.IsMouseOver,directlyOver=Mouse.DirectlyOver?.GetType().FullName,hit=InputHitTest(PointFromScreen(thumbCenter))?.GetType().FullName,window=WindowAtPoint162(new Point162{X=(int)thumbCenter.X,Y=(int)thumbCenter.Y}).ToInt64(),owner=ownerHwnd.ToInt64(),cursor=cursor.Cursor.ToInt64(),arrow=LoadCursor162(IntPtr.Zero,32512).ToInt64()})+Environment.NewLine);
-                    Assert(thumb.IsMouseOver&&cursor.Cursor==LoadCursor162(IntPtr.Zero,32512),"native hover has arrow over "+(mode?"preview ":"editor ")+orientation+" (hover="+thumb.IsMouseOver+", cursor="+cursor.Cursor+")");
+                    File.AppendAllText(Path.Combine(output,"pointer-hits.jsonl"),JsonSerializer.Serialize(new{mode,orientation=orientation.ToString(),x=thumbCenter.X,y=thumbCenter.Y,thumbWidth=thumb.ActualWidth,thumbHeight=thumb.ActualHeight,thumbOver=thumb.IsMouseOver,directlyOver=Mouse.DirectlyOver?.GetType().FullName,hit=InputHitTest(PointFromScreen(thumbCenter))?.GetType().FullName,window=WindowAtPoint(new ScreenPoint{X=(int)thumbCenter.X,Y=(int)thumbCenter.Y}).ToInt64(),owner=ownerHwnd.ToInt64(),cursor=cursor.Cursor.ToInt64(),arrow=LoadCursor(IntPtr.Zero,32512).ToInt64()})+Environment.NewLine);
+                    Assert(thumb.IsMouseOver&&cursor.Cursor==LoadCursor(IntPtr.Zero,32512),"native hover has arrow over "+(mode?"preview ":"editor ")+orientation+" (hover="+thumb.IsMouseOver+", cursor="+cursor.Cursor+")");
                     // A synthetic 30 px drag on the axis under test is enough to show that the
                     // offset moves off zero when the view starts at the origin.
                     thumb.RaiseEvent(new System.Windows.Controls.Primitives.DragDeltaEventArgs(orientation==Orientation.Horizontal?30:0,orientation==Orientation.Vertical?30:0){RoutedEvent=System.Windows.Controls.Primitives.Thumb.DragDeltaEvent});Settle(80);
@@ -215,12 +215,12 @@ namespace GallaLin {
             ShowMarkdownSource();NoteText.Text="## Логи\r\n\r\n`sudo tail -20 /var/log/nginx/error.log`\r\n`sudo tail -20 /var/log/nginx/access.log`\r\n\r\nПерезагрузить конфигурацию без остановки сервера:\r\n\r\n```sh\r\nsudo nginx -t\r\nsudo systemctl reload nginx\r\n```\r\n\r\n## Документация\r\n\r\nhttps://example.com/path?a_b=1";
             SaveCurrentNote();RefreshNotes();Settle();ContextMenu? headerMenu;
             var noteRow=(System.Windows.Controls.ListBoxItem)NoteRows.ItemContainerGenerator.ContainerFromItem(NoteRows.SelectedItem);Point rowPoint=noteRow.PointToScreen(new Point(40,noteRow.ActualHeight/2));
-            SetCursorPosition162((int)rowPoint.X,(int)rowPoint.Y);Settle();
-            Point162? openedAt=null;
+            SetCursorPosition((int)rowPoint.X,(int)rowPoint.Y);Settle();
+            ScreenPoint? openedAt=null;
             // The class handler records the native cursor position when a MousePoint menu opens,
             // so placement can be compared with the pointer. Registered class handlers are never
             // removed, so each run adds another handler that stays for the rest of the process.
-            EventManager.RegisterClassHandler(typeof(ContextMenu),ContextMenu.OpenedEvent,new RoutedEventHandler((sender,_)=>{if(sender is ContextMenu menu&&menu.Placement==System.Windows.Controls.Primitives.PlacementMode.MousePoint){GetCursorPosition162(out var openedPoint);openedAt=openedPoint;}}));
+            EventManager.RegisterClassHandler(typeof(ContextMenu),ContextMenu.OpenedEvent,new RoutedEventHandler((sender,_)=>{if(sender is ContextMenu menu&&menu.Placement==System.Windows.Controls.Primitives.PlacementMode.MousePoint){GetCursorPosition(out var openedPoint);openedAt=openedPoint;}}));
             // A right-button PreviewMouseUp is raised on the row instead of a real click, to reach
             // the row's menu logic without a second native input event.
             noteRow.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(Mouse.PrimaryDevice,Environment.TickCount,System.Windows.Input.MouseButton.Right){RoutedEvent=Mouse.PreviewMouseUpEvent,Source=noteRow});Settle();
@@ -234,7 +234,7 @@ namespace GallaLin {
             Assert(noteMenu.Placement==System.Windows.Controls.Primitives.PlacementMode.MousePoint&&openedAt.HasValue&&Math.Abs(noteMenuPoint.X-openedAt.Value.X)<8&&Math.Abs(noteMenuPoint.Y-openedAt.Value.Y)<12,"native context menu appears directly at pointer instead of header button");
             noteMenu.IsOpen=false;
             headerMenu=CreateNoteMenu(false);headerMenu.IsOpen=true;Settle();Assert(headerMenu.Placement==System.Windows.Controls.Primitives.PlacementMode.Bottom&&ReferenceEquals(headerMenu.PlacementTarget,NoteMoreButton),"ellipsis retains separate button anchoring");headerMenu.IsOpen=false;
-            }finally{SetCursorPosition162(originalCursor.X,originalCursor.Y);Topmost=originalTopmost;
+            }finally{SetCursorPosition(originalCursor.X,originalCursor.Y);Topmost=originalTopmost;
             // The finally block writes the sample note again, so a run that fails inside the try
             // block does not leave the stress text behind.
             ShowMarkdownSource();NoteText.Text="## Логи\r\n\r\n`sudo tail -20 /var/log/nginx/error.log`\r\n`sudo tail -20 /var/log/nginx/access.log`\r\n\r\nПерезагрузить конфигурацию без остановки сервера:\r\n\r\n```sh\r\nsudo nginx -t\r\nsudo systemctl reload nginx\r\n```\r\n\r\n## Документация\r\n\r\nhttps://example.com/path?a_b=1";

@@ -18,31 +18,32 @@ namespace GallaLin;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class fw
+    private sealed partial class UiSelfTest
     {
         /// <summary>
         /// Shows the dialog and forces a layout pass so ActualWidth and ActualHeight are real. It
-        /// checks the dialog against the primary work area, runs bic.bhx on it, then closes it.
+        /// checks the dialog against the primary work area, runs window.CheckDialogOverWindow on
+        /// it, then closes it.
         /// </summary>
-        internal void bif(Window dialog, string name)
+        internal void CheckDialog(Window dialog, string name)
         {
             dialog.Show();
             dialog.UpdateLayout();
-            bid(dialog.ActualWidth <= SystemParameters.WorkArea.Width &&
+            Check(dialog.ActualWidth <= SystemParameters.WorkArea.Width &&
                                 dialog.ActualHeight <= SystemParameters.WorkArea.Height,
                 "dialog fits work area " + name);
-            bic.bhx(dialog, name);
+            window.CheckDialogOverWindow(dialog, name);
             dialog.Close();
         }
 
-        public MainWindow bic;
+        public MainWindow window;
 
         public List<string> checks;
 
         /// <summary>
         /// Records a dialog check; the first failure throws with its name.
         /// </summary>
-        internal void bid(bool passed, string name)
+        internal void Check(bool passed, string name)
         {
             if (!passed) throw new InvalidOperationException("Dialog check failed: " + name);
             checks.Add(name);
@@ -60,7 +61,7 @@ public partial class MainWindow : Window
     internal Dictionary<string, double> RunUiDiagnostics(string output)
     {
         var measurements = new Dictionary<string, double>();
-        var test = new fw { bic = this, checks = [] };
+        var test = new UiSelfTest { window = this, checks = [] };
         var clock = System.Diagnostics.Stopwatch.StartNew();
         try
         {
@@ -68,7 +69,7 @@ public partial class MainWindow : Window
             measurements["ui_reveal_ms"] = clock.Elapsed.TotalMilliseconds;
             while (renderedFrames == 0 && clock.ElapsedMilliseconds < 5000) WaitForRender();
             measurements["ui_first_frame_ms"] = clock.Elapsed.TotalMilliseconds;
-            test.bid(IsVisible && renderedFrames > 0, "window renders after reveal");
+            test.Check(IsVisible && renderedFrames > 0, "window renders after reveal");
 
             SwitchSection(false);
             SelectView("all", 1);
@@ -83,20 +84,20 @@ public partial class MainWindow : Window
                 QuickTitle.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.KeyDownEvent });
             WaitForRender();
             measurements["ui_enter_add_ms"] = clock.Elapsed.TotalMilliseconds;
-            test.bid(store.Tasks("all", 1).Any(task => task.Title == "Задача из Enter") && QuickTitle.Text.Length == 0,
+            test.Check(store.Tasks("all", 1).Any(task => task.Title == "Задача из Enter") && QuickTitle.Text.Length == 0,
                 "Enter in the quick-add box saves the task and empties the box");
 
             clock.Restart();
             int failed = RunDirtyNoteDiagnostics(output);
             measurements["ui_note_drafts_ms"] = clock.Elapsed.TotalMilliseconds;
-            test.bid(failed == 0, "note drafts survive autosave, section switches, failed writes and the cached list");
+            test.Check(failed == 0, "note drafts survive autosave, section switches, failed writes and the cached list");
 
             clock.Restart();
-            test.bif(new ChoiceDialog(this, "Не удалось сохранить заметку", "Повторить", "Экспорт TXT", "Отменить переход", "Не сохранять"), "choice");
-            test.bif(new DestinationDialog(this, "Удалить категорию", store.Buckets(true)), "destination");
-            test.bif(new TxtImportDialog(this, store, 1), "txt-import");
-            test.bif(new NoteTrashDialog(this, store), "note-trash");
-            test.bif(new SettingsDialog(this, store, new DiagnosticHotkey(), _ => { }), "settings");
+            test.CheckDialog(new ChoiceDialog(this, "Не удалось сохранить заметку", "Повторить", "Экспорт TXT", "Отменить переход", "Не сохранять"), "choice");
+            test.CheckDialog(new DestinationDialog(this, "Удалить категорию", store.Buckets(true)), "destination");
+            test.CheckDialog(new TxtImportDialog(this, store, 1), "txt-import");
+            test.CheckDialog(new NoteTrashDialog(this, store), "note-trash");
+            test.CheckDialog(new SettingsDialog(this, store, new DiagnosticHotkey(), _ => { }), "settings");
             measurements["ui_dialogs_ms"] = clock.Elapsed.TotalMilliseconds;
             File.WriteAllText(Path.Combine(output, "ui-self-test.json"),
                 JsonSerializer.Serialize(new { test.checks, measurements }, new JsonSerializerOptions { WriteIndented = true }));
@@ -117,7 +118,7 @@ public partial class MainWindow : Window
     /// Throws unless the shown dialog belongs to this window and opened centred over it, the way
     /// FormDialog places every dialog.
     /// </summary>
-    private void bhx(Window dialog, string name)
+    private void CheckDialogOverWindow(Window dialog, string name)
     {
         Point centre = dialog.PointToScreen(new Point(dialog.ActualWidth / 2, dialog.ActualHeight / 2));
         Point corner = PointToScreen(new Point()), far = PointToScreen(new Point(ActualWidth, ActualHeight));
@@ -125,7 +126,7 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("Dialog does not open over its window: " + name);
     }
 
-    private sealed class fz
+    private sealed class BucketDropHandler
     {
         public Control button;
 
@@ -139,9 +140,9 @@ public partial class MainWindow : Window
 
         public Bucket bucket;
 
-        public MainWindow bim;
+        public MainWindow window;
 
-        internal void bin()
+        internal void ClearHighlight()
         {
             button.Background = background;
             button.BorderBrush = border;
@@ -153,7 +154,7 @@ public partial class MainWindow : Window
         /// of the same category that is neither System nor Archived; the upper or lower half of the
         /// button picks the insertion side. A dragged row only highlights the button.
         /// </summary>
-        internal void bio(object sender, DragEventArgs e)
+        internal void DragOver(object sender, DragEventArgs e)
         {
             if (e.Data.GetData(typeof(BucketTransfer)) is BucketTransfer folder)
             {
@@ -173,7 +174,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    bin();
+                    ClearHighlight();
                 }
                 e.Handled = true;
             }
@@ -185,19 +186,19 @@ public partial class MainWindow : Window
                 if (allowed)
                 {
                     button.Background = new SolidColorBrush(Color.FromRgb(215, 233, 255));
-                    button.BorderBrush = (Brush)bim.FindResource("Accent");
+                    button.BorderBrush = (Brush)window.FindResource("Accent");
                 }
                 else
                 {
-                    bin();
+                    ClearHighlight();
                 }
                 e.Handled = true;
             }
         }
 
-        internal void bip(object a, DragEventArgs e)
+        internal void DragLeave(object sender, DragEventArgs e)
         {
-            bin();
+            ClearHighlight();
             e.Handled = true;
         }
 
@@ -206,9 +207,9 @@ public partial class MainWindow : Window
         /// reports success. A failed flush, a rejected reorder or a rejected move therefore leaves
         /// the source with None.
         /// </summary>
-        internal void biq(object a, DragEventArgs e)
+        internal void Drop(object sender, DragEventArgs e)
         {
-            bin();
+            ClearHighlight();
             e.Effects = DragDropEffects.None;
             e.Handled = true;
             if (e.AllowedEffects.HasFlag(DragDropEffects.Move) &&
@@ -217,20 +218,20 @@ public partial class MainWindow : Window
                 // Repeats the drag-over checks, since a drop can arrive without a fresh drag-over.
                 // Self-drop is not checked here and is left to ReorderBucket.
                 if (folder.Category != category || bucket.System || bucket.Archived) return;
-                bim.Run(() =>
+                window.Run(() =>
                 {
                     // Pending edits to the open note and task are saved first. If either save
                     // fails, the reorder is abandoned so the rebuilt navigation cannot discard
                     // unsaved text.
-                    if (!bim.FlushNote() || !bim.FlushTask()) return;
+                    if (!window.FlushNote() || !window.FlushTask()) return;
                     bool after = e.GetPosition(button).Y >= button.ActualHeight / 2;
-                    if (bim.store.ReorderBucket(category, folder.Id, bucket.Id, after))
+                    if (window.store.ReorderBucket(category, folder.Id, bucket.Id, after))
                     {
                         // Navigation is rebuilt only after a successful reorder, so the buttons
                         // follow the stored order.
-                        bim.BuildNavigation();
+                        window.BuildNavigation();
                         e.Effects = DragDropEffects.Move;
-                        bim.Status.Text = "Порядок разделов сохранён";
+                        window.Status.Text = "Порядок разделов сохранён";
                     }
                 });
                 return;
@@ -238,19 +239,19 @@ public partial class MainWindow : Window
             if (!e.AllowedEffects.HasFlag(DragDropEffects.Move) ||
                 e.Data.GetData(typeof(RowTransfer)) is not RowTransfer row ||
                 !CanDrop(row, bucket, category)) return;
-            bim.Run(() =>
+            window.Run(() =>
             {
-                if (bim.MoveRow(row, bucket.Id)) e.Effects = DragDropEffects.Move;
+                if (window.MoveRow(row, bucket.Id)) e.Effects = DragDropEffects.Move;
             });
         }
 
     }
 
     /// <summary>
-    /// Holds the same drop logic as the lambdas in fz.biq, with the drag data and owning fz
-    /// captured as fields.
+    /// Holds the same drop logic as the lambdas in BucketDropHandler.Drop, with the drag data and
+    /// owning handler captured as fields.
     /// </summary>
-    private sealed class ga
+    private sealed class BucketDropAction
     {
         public BucketTransfer folder;
 
@@ -258,27 +259,27 @@ public partial class MainWindow : Window
 
         public RowTransfer row;
 
-        public fz bir;
+        public BucketDropHandler handler;
 
-        internal void bis()
+        internal void Reorder()
         {
-            if (!bir.bim.FlushNote() || !bir.bim.FlushTask()) return;
-            bool after = e.GetPosition(bir.button).Y >= bir.button.ActualHeight / 2;
-            if (bir.bim.store.ReorderBucket(bir.category, folder.Id, bir.bucket.Id, after))
+            if (!handler.window.FlushNote() || !handler.window.FlushTask()) return;
+            bool after = e.GetPosition(handler.button).Y >= handler.button.ActualHeight / 2;
+            if (handler.window.store.ReorderBucket(handler.category, folder.Id, handler.bucket.Id, after))
             {
-                bir.bim.BuildNavigation();
+                handler.window.BuildNavigation();
                 e.Effects = DragDropEffects.Move;
-                bir.bim.Status.Text = "Порядок разделов сохранён";
+                handler.window.Status.Text = "Порядок разделов сохранён";
             }
         }
 
-        internal void bit()
+        internal void Move()
         {
-            if (bir.bim.MoveRow(row, bir.bucket.Id)) e.Effects = DragDropEffects.Move;
+            if (handler.window.MoveRow(row, handler.bucket.Id)) e.Effects = DragDropEffects.Move;
         }
 
     }
-    private struct CursorInfo162
+    private struct CursorInfo
     {
         public int Size;
 
@@ -286,7 +287,7 @@ public partial class MainWindow : Window
 
         public nint Cursor;
 
-        public Point162 Position;
+        public ScreenPoint Position;
     }
 
     private static class DragInput
@@ -320,60 +321,60 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task RunTextTransformChecksAsync(string output)
     {
-        fj state = new() { checks = [] };
+        TextTransformChecks state = new() { checks = [] };
         TextTransformKind url = TextTransformKind.Url;
         TextTransformKind php = TextTransformKind.Php;
 
         // Form mode gives a space as + and encodes ~. Raw mode gives a space as %20 and leaves ~
         // as is.
-        adp(TextTransforms.Apply(url, "a b+~!*()", false, true, default).Output == "a+b%2B%7E%21%2A%28%29",
+        CheckTransform(TextTransforms.Apply(url, "a b+~!*()", false, true, default).Output == "a+b%2B%7E%21%2A%28%29",
             "urlencode form rules match PHP", ref state);
-        adp(TextTransforms.Apply(url, "a b+~!*()", false, false, default).Output == "a%20b%2B~%21%2A%28%29",
+        CheckTransform(TextTransforms.Apply(url, "a b+~!*()", false, false, default).Output == "a%20b%2B~%21%2A%28%29",
             "rawurlencode preserves tilde and encodes spaces", ref state);
         foreach (bool form in new[] { true, false })
         {
             TextTransformResult encoded = TextTransforms.Apply(url, "Привет, мир! 🐈 + /?x=1&y=2\r\n", false, form, default);
             TextTransformResult decoded = TextTransforms.Apply(url, encoded.Output, true, form, default);
-            adp(encoded.Success && decoded.Output == "Привет, мир! 🐈 + /?x=1&y=2\r\n",
+            CheckTransform(encoded.Success && decoded.Output == "Привет, мир! 🐈 + /?x=1&y=2\r\n",
                 "URL UTF-8 emoji and delimiters roundtrip: " + form, ref state);
         }
-        adp(TextTransforms.Apply(url, "+%2B", true, true, default).Output == " +" &&
+        CheckTransform(TextTransforms.Apply(url, "+%2B", true, true, default).Output == " +" &&
             TextTransforms.Apply(url, "+%2B", true, false, default).Output == "++",
             "plus decoding respects the selected mode", ref state);
         foreach (string input in new[] { "%", "%A", "%GG", "%FF", "%C0%AF" })
         {
-            adp(!TextTransforms.Apply(url, input, true, true, default).Success,
+            CheckTransform(!TextTransforms.Apply(url, input, true, true, default).Success,
                 "invalid percent or UTF-8 input rejected: " + input, ref state);
         }
         // Example: in "ok%FF" the bad sequence starts at character index 2, so the error points to
         // the percent sign and not to a decoded byte.
-        adp(TextTransforms.Apply(url, "ok%FF", true, true, default).ErrorOffset == 2,
+        CheckTransform(TextTransforms.Apply(url, "ok%FF", true, true, default).ErrorOffset == 2,
             "invalid UTF-8 points to the source percent sequence", ref state);
         // "Привет" has 6 characters but 12 UTF-8 bytes, and the PHP length prefix counts bytes.
-        adp(TextTransforms.Apply(php, "\"Привет\"", false, true, default).Output == "s:12:\"Привет\";",
+        CheckTransform(TextTransforms.Apply(php, "\"Привет\"", false, true, default).Output == "s:12:\"Привет\";",
             "PHP string length is UTF-8 bytes", ref state);
         foreach (string json in new[] { "null", "true", "false", "-42", "1.25", "1.0", "\"text\"", "[1,\"тест\",null]", "{\"ok\":true,\"items\":[1,2]}", "{\"0\":\"zero\",\"2\":\"two\",\"01\":\"padded\"}" })
         {
             TextTransformResult serialized = TextTransforms.Apply(php, json, false, true, default);
             TextTransformResult restored = TextTransforms.Apply(php, serialized.Output, true, true, default);
-            adp(serialized.Success && restored.Success && JsonNode.DeepEquals(JsonNode.Parse(json), JsonNode.Parse(restored.Output)),
+            CheckTransform(serialized.Success && restored.Success && JsonNode.DeepEquals(JsonNode.Parse(json), JsonNode.Parse(restored.Output)),
                 "PHP data roundtrip: " + json, ref state);
         }
-        adp(TextTransforms.Apply(php, "d:1;", true, true, default).Output == "1.0",
+        CheckTransform(TextTransforms.Apply(php, "d:1;", true, true, default).Output == "1.0",
             "PHP float type survives JSON conversion", ref state);
-        adp(TextTransforms.Apply(php, "i:-9223372036854775808;", true, true, default).Output == "-9223372036854775808",
+        CheckTransform(TextTransforms.Apply(php, "i:-9223372036854775808;", true, true, default).Output == "-9223372036854775808",
             "int64 lower boundary is exact", ref state);
         // 2^63 does not fit in a PHP int, so it must fail rather than become a double.
-        adp(!TextTransforms.Apply(php, "9223372036854775808", false, true, default).Success,
+        CheckTransform(!TextTransforms.Apply(php, "9223372036854775808", false, true, default).Success,
             "large JSON integer is not silently rounded", ref state);
         foreach (string input in new[] { "s:6:\"Привет\";", "a:2:{i:0;i:1;}", "N;garbage", "b:2;", "O:3:\"Foo\":0:{}", "R:1;", "d:NAN;", "a:2:{s:1:\"x\";i:1;s:1:\"x\";i:2;}" })
         {
-            adp(!TextTransforms.Apply(php, input, true, true, default).Success,
+            CheckTransform(!TextTransforms.Apply(php, input, true, true, default).Success,
                 "PHP unsupported or malformed data rejected: " + input, ref state);
         }
-        adp(!TextTransforms.Apply(php, "{\"a\":1,\"a\":2}", false, true, default).Success,
+        CheckTransform(!TextTransforms.Apply(php, "{\"a\":1,\"a\":2}", false, true, default).Success,
             "duplicate JSON keys cannot be lost in PHP array", ref state);
-        adp(!TextTransforms.Apply(url, new string('x', 2097153), false, true, default).Success,
+        CheckTransform(!TextTransforms.Apply(url, new string('x', 2097153), false, true, default).Success,
             "input size is bounded", ref state);
         using (CancellationTokenSource cancellation = new())
         {
@@ -387,7 +388,7 @@ public partial class MainWindow : Window
             {
                 cancelled = true;
             }
-            adp(cancelled, "cancelled operation stops", ref state);
+            CheckTransform(cancelled, "cancelled operation stops", ref state);
         }
         // When the environment variable names a file, each entry in it is an expected result from
         // real PHP. Reverse PHP output is compared as parsed JSON, because formatting may differ
@@ -406,7 +407,7 @@ public partial class MainWindow : Window
                 bool matches = result.Success && (isPhp && reverse
                     ? JsonNode.DeepEquals(JsonNode.Parse(result.Output), JsonNode.Parse(expected))
                     : result.Output == expected);
-                adp(matches, "native PHP oracle: " + item.GetProperty("label").GetString(), ref state);
+                CheckTransform(matches, "native PHP oracle: " + item.GetProperty("label").GetString(), ref state);
             }
         }
 
@@ -420,7 +421,7 @@ public partial class MainWindow : Window
                 Width = width;
                 UpdateLayout();
                 await Task.Delay(40);
-                adp(pane.Input.ActualWidth > 100.0 && pane.Output.ActualWidth > 100.0 &&
+                CheckTransform(pane.Input.ActualWidth > 100.0 && pane.Output.ActualWidth > 100.0 &&
                     pane.Input.ActualHeight > 50.0 && pane.Output.ActualHeight > 50.0,
                     "converter editors fit at " + width + ": " + kind, ref state);
                 // The label-overflow check runs only at widths above 950, so 720 and 900 are
@@ -430,7 +431,7 @@ public partial class MainWindow : Window
                     TextBlock label = kind == url ? utilitiesPane.UrlNavigationLabel : utilitiesPane.PhpNavigationLabel;
                     Button button = kind == url ? utilitiesPane.UrlNavigation : utilitiesPane.PhpNavigation;
                     Point corner = label.TranslatePoint(new Point(label.ActualWidth, 0.0), button);
-                    adp(corner.X <= button.ActualWidth - 5.0,
+                    CheckTransform(corner.X <= button.ActualWidth - 5.0,
                         "navigation label fits without font shrinking: " + kind, ref state);
                 }
             }
@@ -462,7 +463,7 @@ public partial class MainWindow : Window
         utilitiesPane.ShowTransformPreview(php);
         // The PHP pane instance is kept, and its text must be unchanged after switching to URL and
         // back.
-        adp(phpPane.Input.Text == draft, "switching tools preserves each draft", ref state);
+        CheckTransform(phpPane.Input.Text == draft, "switching tools preserves each draft", ref state);
         File.WriteAllText(Path.Combine(output, "text-transforms-results.json"), JsonSerializer.Serialize(new
         {
             ok = true,
@@ -477,7 +478,7 @@ public partial class MainWindow : Window
     /// Records a converter check in state.checks; the first failure throws, so the results file is
     /// written only when every check held.
     /// </summary>
-    private static void adp(bool passed, string name, ref fj state)
+    private static void CheckTransform(bool passed, string name, ref TextTransformChecks state)
     {
         if (!passed) throw new InvalidOperationException("Text transform check failed: " + name);
         state.checks.Add(name);
@@ -525,7 +526,7 @@ public partial class MainWindow : Window
         public List<string> checks;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct fj
+    private struct TextTransformChecks
     {
         public List<string> checks;
     }

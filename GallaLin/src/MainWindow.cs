@@ -327,11 +327,11 @@ public partial class MainWindow : Window
         button.ToolTip = (category ? "Перетащите сюда заметку." : "Перетащите сюда задачу.") +
             (bucket.System ? "" : " Правый клик — переименовать и другие действия.");
         // Original brushes are captured here, so the highlight of a passing drag can be undone.
-        fz drop = new() { button = button, background = button.Background, border = button.BorderBrush, insertion = new InsertionHint(), category = category, bucket = bucket, bim = this };
-        button.DragEnter += drop.bio;
-        button.DragOver += drop.bio;
-        button.DragLeave += drop.bip;
-        button.Drop += drop.biq;
+        BucketDropHandler drop = new() { button = button, background = button.Background, border = button.BorderBrush, insertion = new InsertionHint(), category = category, bucket = bucket, window = this };
+        button.DragEnter += drop.DragOver;
+        button.DragOver += drop.DragOver;
+        button.DragLeave += drop.DragLeave;
+        button.Drop += drop.Drop;
     }
 
     /// <summary>
@@ -715,8 +715,8 @@ public partial class MainWindow : Window
         await measure("passwords", vault, entries, actions, prompt);
         await shoot("passwords-acrylic");
         // The cursor is moved over the picker to capture its hover state, then always restored.
-        Point162 oldCursor;
-        GetCursorPosition162(out oldCursor);
+        ScreenPoint oldCursor;
+        GetCursorPosition(out oldCursor);
         try
         {
             FrameworkElement picker = passwordPane.GlassPreviewPicker();
@@ -724,10 +724,10 @@ public partial class MainWindow : Window
             // free.
             if (picker.ActualHeight > 36.1 || picker.ActualWidth >= actions.ActualWidth - 36) throw new Exception("Folder picker hover is oversized");
             Point point = picker.PointToScreen(new Point(picker.ActualWidth / 2, picker.ActualHeight / 2));
-            SetCursorPosition162((int)point.X, (int)point.Y);
+            SetCursorPosition((int)point.X, (int)point.Y);
             await shoot("passwords-picker-hover");
         }
-        finally { SetCursorPosition162(oldCursor.X, oldCursor.Y); }
+        finally { SetCursorPosition(oldCursor.X, oldCursor.Y); }
         await passwordPane.LockVaultAsync();
         SwitchSection(true);
         RefreshNotes();

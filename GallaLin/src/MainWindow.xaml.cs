@@ -98,19 +98,19 @@ public partial class MainWindow
     /// and CloseClipboard afterwards, or other programs cannot open the clipboard.
     /// </summary>
     [DllImport("user32.dll", EntryPoint = "OpenClipboard")]
-    private static extern bool OpenCodeClipboard163(IntPtr owner);
+    private static extern bool OpenCodeClipboard(IntPtr owner);
     [DllImport("user32.dll", EntryPoint = "CloseClipboard")]
-    private static extern bool CloseCodeClipboard163();
+    private static extern bool CloseCodeClipboard();
     [DllImport("user32.dll", EntryPoint = "GetClipboardData")]
-    private static extern IntPtr GetCodeClipboard163(uint format);
+    private static extern IntPtr GetCodeClipboard(uint format);
     /// <summary>
     /// A handle from GetClipboardData is locked to read its memory and must be unlocked again; the
     /// clipboard keeps ownership of the handle.
     /// </summary>
     [DllImport("kernel32.dll", EntryPoint = "GlobalLock")]
-    private static extern IntPtr LockCodeClipboard163(IntPtr handle);
+    private static extern IntPtr LockCodeClipboard(IntPtr handle);
     [DllImport("kernel32.dll", EntryPoint = "GlobalUnlock")]
-    private static extern bool UnlockCodeClipboard163(IntPtr handle);
+    private static extern bool UnlockCodeClipboard(IntPtr handle);
     [DllImport("user32.dll", EntryPoint = "PrintWindow")]
     private static extern bool PrintWindowForPreview(IntPtr handle, IntPtr dc, uint flags);
 
