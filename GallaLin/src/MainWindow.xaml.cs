@@ -1,13 +1,6 @@
 using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using ICSharpCode.AvalonEdit.Utils;
-using WpfFontWeights = System.Windows.FontWeights;
 
 namespace GallaLin;
 
