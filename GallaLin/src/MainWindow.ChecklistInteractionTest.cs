@@ -158,8 +158,7 @@ public partial class MainWindow
             Check(store.Task(second.Id).Description == "Не изменять", "clicks never modify another task");
             // A separate editor built read-only must render its checkboxes disabled.
             var disabled = new TaskEditor { IsReadOnly = true, Text = store.Task(first.Id).Description };
-            var readonlyParagraphs = disabled.Document.Blocks.OfType<Paragraph>();
-            Check(readonlyParagraphs.SelectMany(p => p.Inlines.OfType<InlineUIContainer>()).Select(c => c.Child).OfType<CheckBox>().All(c => !c.IsEnabled), "read-only editor keeps inline checkboxes disabled");
+            Check(disabled.Document.Blocks.OfType<Paragraph>().SelectMany(p => p.Inlines.OfType<InlineUIContainer>()).Select(c => c.Child).OfType<CheckBox>().All(c => !c.IsEnabled), "read-only editor keeps inline checkboxes disabled");
             File.WriteAllText(Path.Combine(output, "results.json"), JsonSerializer.Serialize(new { success = true, checks }, new JsonSerializerOptions { WriteIndented = true }));
             return 0;
         }

@@ -176,7 +176,7 @@ namespace GallaLin {
                     for(int settle=0;settle<8&&!AuditDesc<ScrollBar>(viewScroll).Any(b=>b.Orientation==orientation&&b.IsVisible);settle++){viewScroll.InvalidateMeasure();viewer.InvalidateMeasure();Settle(40);}
                     File.AppendAllText(Path.Combine(output,"scroll-layout.jsonl"),JsonSerializer.Serialize(new{mode,orientation=orientation.ToString(),viewerVisible=viewer.IsVisible,viewerWidth=viewer.ActualWidth,viewerHeight=viewer.ActualHeight,extentHeight=viewScroll.ExtentHeight,extentWidth=viewScroll.ExtentWidth,viewportHeight=viewScroll.ViewportHeight,viewportWidth=viewScroll.ViewportWidth,lineHeight=viewer.Document.LineHeight,count=viewer.Text.Length,bars=AuditDesc<ScrollBar>(viewScroll).Select(b=>new{orientation=b.Orientation.ToString(),visible=b.IsVisible,visibility=b.Visibility,width=b.ActualWidth,height=b.ActualHeight})})+Environment.NewLine);
                     var bar=AuditDesc<ScrollBar>(viewScroll).Single(b=>b.Orientation==orientation&&b.IsVisible);Assert(bar.IsVisible&&bar.Cursor==Cursors.Arrow&&bar.ForceCursor,(mode?"preview ":"editor ")+orientation +" scrollbar forces arrow cursor");
-                    var thumb=(System.Windows.Controls.Primitives.Thumb)((System.Windows.Controls.Primitives.Track)bar.Template.FindName("PART_Track",bar)!).Thumb;
+                    var thumb=((System.Windows.Controls.Primitives.Track)bar.Template.FindName("PART_Track",bar)!).Thumb;
                     Point thumbCenter=thumb.PointToScreen(new Point(thumb.ActualWidth/2,thumb.ActualHeight/2));
                     var cursor=new CursorInfo{Size=Marshal.SizeOf<CursorInfo>()};
                     for(int attempt=0;attempt<8;attempt++){

@@ -164,10 +164,10 @@ public partial class MainWindow : Window
                 foreach (ChoiceDialog open in Application.Current.Windows.OfType<ChoiceDialog>().ToArray())
                     open.Close();
             });
-            ((Selector)NoteRows).SelectedItem = NoteRows.Items.OfType<NoteSummary>().Single(n => n.Id == otherId);
+            NoteRows.SelectedItem = NoteRows.Items.OfType<NoteSummary>().Single(n => n.Id == otherId);
             // The selection must snap back to the note whose save failed, and that note must stay
             // dirty so a later retry can commit it.
-            Check(note.Id == committedId && ((NoteSummary)((Selector)NoteRows).SelectedItem).Id == committedId && noteDirty, "failed write cancels note switch");
+            Check(note.Id == committedId && ((NoteSummary)NoteRows.SelectedItem).Id == committedId && noteDirty, "failed write cancels note switch");
             Check(NoteText.Text == expected[committedId].Text && NoteTitle.Text == expected[committedId].Title, "failed write retains exact editor draft");
             // The lock is released before the retry, and the failed write must have left the
             // stored note untouched.
@@ -247,13 +247,12 @@ public partial class MainWindow : Window
                     return;
             // Only editable tasks and note rows can be dragged. Any other row leaves pending null,
             // so no drag starts.
-            RowTransfer? transfer = item.DataContext switch
+            pending = item.DataContext switch
             {
                 TaskItem task when task.CanEdit => new RowTransfer(false, task.Id, task.ListId, task.Group, task.IsDone),
                 NoteSummary note => new RowTransfer(true, note.Id, note.CategoryId, "", false),
                 _ => null
             };
-            pending = transfer;
             start = e.GetPosition(rows);
         };
         rows.PreviewMouseLeftButtonUp += (_, _) => pending = null;
@@ -309,8 +308,8 @@ public partial class MainWindow : Window
     {
         button.AllowDrop = true;
         // Custom category buttons can themselves be dragged to reorder.
-        if (button is Button rename && !bucket.System)
-            EnableBucketDragging(rename, bucket, category);
+        if (button is Button custom && !bucket.System)
+            EnableBucketDragging(custom, bucket, category);
         // The tag records which bucket the control stands for.
         button.Tag = new BucketTarget(category, bucket.Id);
         button.ToolTip = (category ? "Перетащите сюда заметку." : "Перетащите сюда задачу.") +
@@ -497,9 +496,8 @@ public partial class MainWindow : Window
         rows.Drop += (_, e) =>
         {
             insertion.Hide(rows);
-            var request = e.Data.GetData(typeof(RowTransfer));
             // A drop with no predicted move leaves the order untouched.
-            if (request is not RowTransfer transfer || !transfer.PredictionMoved)
+            if (e.Data.GetData(typeof(RowTransfer)) is not RowTransfer transfer || !transfer.PredictionMoved)
                 return;
             var ordered = transfer.Presentation.Select(x => x.Id).ToArray();
             Mouse.Capture(null);
@@ -658,13 +656,12 @@ public partial class MainWindow : Window
             // Throws if every surface is null, since Max of an empty sequence fails. The panes are
             // read now, while this page is shown, not when the results are written.
             double height = surfaces.Where(s => s != null).Max(s => s!.ActualHeight);
-            object measured = new { page, first = alignment.Count, panes = surfaces.Select((s, i) => new
+            alignment.Add(new { page, first = alignment.Count, panes = surfaces.Select((s, i) => new
             {
                 index = i, visible = s != null, top = s?.ActualHeight ?? 0d,
                 gap = surfaces.Take(i).LastOrDefault(p => p != null) is { } previous && s != null ? s.ActualHeight - previous.ActualHeight : 0d,
                 stretch = s != null ? s.ActualHeight - height : 0d
-            }).ToArray() };
-            alignment.Add(measured);
+            }).ToArray() });
         }
         async Task shoot(string name)
         {
