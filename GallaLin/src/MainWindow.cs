@@ -138,8 +138,7 @@ public partial class MainWindow : Window
         RefreshNotes();
         EditDraft(55);
         HideSafely();
-        // base.IsVisible reads the Window property directly.
-        Check(!base.IsVisible, "hide saves before hiding");
+        Check(!IsVisible, "hide saves before hiding");
         VerifyDrafts();
         Reveal();
         EditDraft(56);
