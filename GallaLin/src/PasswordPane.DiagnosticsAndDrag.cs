@@ -104,7 +104,7 @@ public partial class PasswordPane : UserControl
         }
     }
 
-    private sealed partial class ht
+    private sealed partial class SelfTestScope
     {
         internal DragEventArgs RaiseFolderDrag(object payload, RoutedEvent routedEvent)
         {
@@ -129,7 +129,7 @@ public partial class PasswordPane : UserControl
 
         internal bool AllRowsInDestination()
         {
-            return !bvb.busy && bvb.snapshot.Entries.All(bvc ??= RowInDestination);
+            return !pane.busy && pane.snapshot.Entries.All(rowInDestination ??= RowInDestination);
         }
 
         internal bool RowInDestination(VaultRow row)
@@ -160,12 +160,12 @@ public partial class PasswordPane : UserControl
         internal bool FolderRowIsTall(object item)
         {
             // A folder row counts as tall at 42 device-independent pixels or more.
-            return ((ListBoxItem)bvb.Folders.ItemContainerGenerator.ContainerFromItem(item)).ActualHeight >= 42;
+            return ((ListBoxItem)pane.Folders.ItemContainerGenerator.ContainerFromItem(item)).ActualHeight >= 42;
         }
 
         internal bool SiteHasTemporaryAccount(VaultSiteCard s)
         {
-            return s.Accounts.Any(bvd ??= IsTemporaryAccount);
+            return s.Accounts.Any(isTemporaryAccount ??= IsTemporaryAccount);
         }
 
         internal bool IsTemporaryAccount(VaultRow account)
@@ -175,7 +175,7 @@ public partial class PasswordPane : UserControl
 
         internal bool HistoryDialogOpen()
         {
-            return bvb.secretDialog is VaultHistoryDialog;
+            return pane.secretDialog is VaultHistoryDialog;
         }
 
         internal bool HistorySecretVisible()
@@ -185,12 +185,12 @@ public partial class PasswordPane : UserControl
 
         internal bool FirstIdle()
         {
-            return !bvb.busy;
+            return !pane.busy;
         }
 
         internal bool SecondIdle()
         {
-            return !bvb.busy;
+            return !pane.busy;
         }
 
         internal void CountCopy(object sender, ExecutedRoutedEventArgs e)
@@ -201,83 +201,83 @@ public partial class PasswordPane : UserControl
         internal void PressPinKey(string key)
         {
             // Exactly one keypad button must carry the tag; Single throws otherwise.
-            bvb.PinKeypad.Children.Cast<Button>()
+            pane.PinKeypad.Children.Cast<Button>()
                 .Single(b => (string)b.Tag == key)
                 .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
         internal bool ThirdIdle()
         {
-            return !bvb.busy;
+            return !pane.busy;
         }
 
         internal bool FourthIdle()
         {
-            return !bvb.busy;
+            return !pane.busy;
         }
 
         internal bool FifthIdle()
         {
-            return !bvb.busy;
+            return !pane.busy;
         }
 
         internal bool SixthIdle()
         {
-            return !bvb.busy;
+            return !pane.busy;
         }
 
         internal async Task ReopenWithMasterAsync()
         {
             // Fixed master password used by the built-in checks to reopen the vault.
-            bvb.Master.Password = "test-123";
-            bvb.Unlock(bvb, new RoutedEventArgs());
-            await PasswordPane.afu(() => !bvb.busy);
-            bvf(bvb.vault.IsOpen, "master reopens locked vault");
+            pane.Master.Password = "test-123";
+            pane.Unlock(pane, new RoutedEventArgs());
+            await PasswordPane.WaitUntilAsync(() => !pane.busy);
+            check(pane.vault.IsOpen, "master reopens locked vault");
         }
 
         internal bool SeventhIdle()
         {
-            return !bvb.busy;
+            return !pane.busy;
         }
 
         internal bool FirstLocked()
         {
-            return !bvb.vault.IsOpen && !bvb.locking;
+            return !pane.vault.IsOpen && !pane.locking;
         }
 
         internal bool SecondLocked()
         {
-            return !bvb.vault.IsOpen && !bvb.locking;
+            return !pane.vault.IsOpen && !pane.locking;
         }
 
         internal bool ThirdLocked()
         {
-            return !bvb.vault.IsOpen && !bvb.locking;
+            return !pane.vault.IsOpen && !pane.locking;
         }
 
         internal bool FirstNotLocking()
         {
-            return !bvb.locking;
+            return !pane.locking;
         }
 
         internal bool FourthLocked()
         {
-            return !bvb.vault.IsOpen && !bvb.locking;
+            return !pane.vault.IsOpen && !pane.locking;
         }
 
         internal bool FifthLocked()
         {
-            return !bvb.vault.IsOpen && !bvb.locking;
+            return !pane.vault.IsOpen && !pane.locking;
         }
 
         internal bool SecondNotLocking()
         {
-            return !bvb.locking;
+            return !pane.locking;
         }
 
         internal bool IdleAndHidden()
         {
-            return !bvb.busy && !bvb.IsVisible;
+            return !pane.busy && !pane.IsVisible;
         }
     }
 
@@ -286,15 +286,15 @@ public partial class PasswordPane : UserControl
     /// the folder a site is moved to and the folder row it is dropped on, the second account of a
     /// site, the element showing a revealed password, and how often a copy escaped to the pane.
     /// </summary>
-    private sealed partial class ht
+    private sealed partial class SelfTestScope
     {
-        public PasswordPane bvb;
+        public PasswordPane pane;
 
-        public Func<VaultRow, bool>? bvc;
+        public Func<VaultRow, bool>? rowInDestination;
 
-        public Func<VaultRow, bool>? bvd;
+        public Func<VaultRow, bool>? isTemporaryAccount;
 
-        public Action<bool, string> bvf;
+        public Action<bool, string> check;
 
         public VaultGroup destination;
 
@@ -318,8 +318,8 @@ public partial class PasswordPane : UserControl
     internal async Task<List<string>> RunDiagnostics(string output)
     {
         var checks = new List<string>();
-        var test = new ht { bvb = this };
-        test.bvf = (passed, name) =>
+        var test = new SelfTestScope { pane = this };
+        test.check = (passed, name) =>
         {
             if (!passed) throw new InvalidOperationException("Password UI check failed: " + name);
             checks.Add(name);
@@ -339,8 +339,8 @@ public partial class PasswordPane : UserControl
             await ready.readyFrame.Task.WaitAsync(TimeSpan.FromSeconds(30));
         }
         finally { CompositionTarget.Rendering -= ready.OnRendering; }
-        test.bvf(File.Exists(file) && UnlockScreen.Visibility == Visibility.Collapsed, "a new vault is created and its workspace drawn");
-        test.bvf(Master.SecurePassword.Length == 0 && MasterConfirm.SecurePassword.Length == 0, "the master phrases are cleared from the unlock card");
+        test.check(File.Exists(file) && UnlockScreen.Visibility == Visibility.Collapsed, "a new vault is created and its workspace drawn");
+        test.check(Master.SecurePassword.Length == 0 && MasterConfirm.SecurePassword.Length == 0, "the master phrases are cleared from the unlock card");
 
         await RunAsync(async () =>
         {
@@ -348,29 +348,29 @@ public partial class PasswordPane : UserControl
             snapshot = await vault.AddGroupAsync("Работа");
             UpdateLists();
         });
-        await afu(test.FirstIdle);
+        await WaitUntilAsync(test.FirstIdle);
         UpdateLayout();
-        test.bvf(Folders.Items.Count == 3 && Folders.Items.Cast<object>().All(test.FolderRowIsTall), "new folders are listed at full row height");
+        test.check(Folders.Items.Count == 3 && Folders.Items.Cast<object>().All(test.FolderRowIsTall), "new folders are listed at full row height");
 
         NewPassword();
-        await afu(test.SecondIdle);
-        test.bvf(DetailsPanel.Visibility == Visibility.Visible && selectedId.Length == 0 && dirty, "a new account opens as an unsaved draft");
+        await WaitUntilAsync(test.SecondIdle);
+        test.check(DetailsPanel.Visibility == Visibility.Visible && selectedId.Length == 0 && dirty, "a new account opens as an unsaved draft");
         Site.Text = "example.com";
         Login.Text = "alex@example.com";
         Secret.Password = "first-secret-1";
         await SaveAsync(true);
         VaultRow? first = snapshot.Entries.FirstOrDefault(row => row.Login == "alex@example.com");
-        test.bvf(!dirty && first is not null && selectedId == first.Id, "saving writes the account and keeps it open");
+        test.check(!dirty && first is not null && selectedId == first.Id, "saving writes the account and keeps it open");
         using (SecureString stored = await vault.ReadPasswordAsync(first!.Id))
-            test.bvf(Plain(stored) == "first-secret-1", "the password is stored exactly as typed");
+            test.check(Plain(stored) == "first-secret-1", "the password is stored exactly as typed");
 
         AddAccount();
-        await afu(test.ThirdIdle);
+        await WaitUntilAsync(test.ThirdIdle);
         Login.Text = "temp@example.com";
         Secret.Password = "temp-secret";
         await SaveAsync(true);
         test.temporaryId = selectedId;
-        test.bvf(test.temporaryId.Length > 0 && test.temporaryId != first.Id && Rows.Items.Count == 1
+        test.check(test.temporaryId.Length > 0 && test.temporaryId != first.Id && Rows.Items.Count == 1
             && Rows.Items.Cast<VaultSiteCard>().Any(test.SiteHasTemporaryAccount), "a second account of the site joins its card");
 
         // A copy that escaped the field's own binding would reach this binding on the pane.
@@ -381,8 +381,8 @@ public partial class PasswordPane : UserControl
             Login.Focus();
             Login.SelectAll();
             ApplicationCommands.Copy.Execute(null, Login);
-            test.bvf(ReadTestClipboardText() == "temp@example.com" && test.copyHits == 0, "copying a field goes through the secret clipboard only");
-            test.bvf(TestClipboardZeroFlag("CanIncludeInClipboardHistory") && TestClipboardZeroFlag("CanUploadToCloudClipboard")
+            test.check(ReadTestClipboardText() == "temp@example.com" && test.copyHits == 0, "copying a field goes through the secret clipboard only");
+            test.check(TestClipboardZeroFlag("CanIncludeInClipboardHistory") && TestClipboardZeroFlag("CanUploadToCloudClipboard")
                 && TestClipboardHasFormat("ExcludeClipboardContentFromMonitorProcessing"),
                 "a copied secret is kept out of clipboard history, cloud sync and clipboard monitors");
         }
@@ -392,118 +392,118 @@ public partial class PasswordPane : UserControl
         VaultSiteCard site = Rows.Items.Cast<VaultSiteCard>().Single();
         UpdateLayout();
         test.folderItem = (FrameworkElement)Folders.ItemContainerGenerator.ContainerFromItem(Folders.Items.Cast<VaultGroup>().First(test.IsDestinationFolder));
-        test.bvf(test.RaiseFolderDrag(site.Key, DragDrop.DropEvent).Effects == DragDropEffects.None
+        test.check(test.RaiseFolderDrag(site.Key, DragDrop.DropEvent).Effects == DragDropEffects.None
             && !snapshot.Entries.Any(test.EntryInDestination), "plain text dropped on a folder is refused");
-        test.bvf(test.RaiseFolderDrag(new VaultSiteTransfer(dragScope, epoch - 1, site.Key), DragDrop.DropEvent).Effects == DragDropEffects.None,
+        test.check(test.RaiseFolderDrag(new VaultSiteTransfer(dragScope, epoch - 1, site.Key), DragDrop.DropEvent).Effects == DragDropEffects.None,
             "a site dragged before the vault was reopened is refused");
         var transfer = new VaultSiteTransfer(dragScope, epoch, site.Key);
-        test.bvf(test.RaiseFolderDrag(transfer, DragDrop.DragOverEvent).Effects == DragDropEffects.Move, "a folder accepts a site dragged over it");
+        test.check(test.RaiseFolderDrag(transfer, DragDrop.DragOverEvent).Effects == DragDropEffects.Move, "a folder accepts a site dragged over it");
         test.RaiseFolderDrag(transfer, DragDrop.DropEvent);
-        await afu(test.AllRowsInDestination);
-        test.bvf(editingGroupId == test.destination.Id, "the open account follows its site into the folder");
+        await WaitUntilAsync(test.AllRowsInDestination);
+        test.check(editingGroupId == test.destination.Id, "the open account follows its site into the folder");
         SelectVaultFolder(test.destination.Id, false);
-        await afu(test.FourthIdle);
-        test.bvf(Folders.SelectedItem is VaultGroup opened && test.MatchesDestination(opened) && Rows.Items.Count == 1,
+        await WaitUntilAsync(test.FourthIdle);
+        test.check(Folders.SelectedItem is VaultGroup opened && test.MatchesDestination(opened) && Rows.Items.Count == 1,
             "opening the folder shows the moved site");
         SelectVaultFolder("", false);
-        await afu(test.FifthIdle);
+        await WaitUntilAsync(test.FifthIdle);
 
         var move = new SelfTestMoveScope { test = test, destinationId = test.destination.Id };
         await ReorderVaultAsync(new VaultOrderTransfer(dragScope, epoch, true, test.destination.Id), snapshot.Groups[0].Id, false);
-        await afu(move.FolderMovedToTop);
-        test.bvf(test.IsDestinationGroup(Folders.Items.Cast<VaultGroup>().First()), "a folder dropped before the first one takes its place");
+        await WaitUntilAsync(move.FolderMovedToTop);
+        test.check(test.IsDestinationGroup(Folders.Items.Cast<VaultGroup>().First()), "a folder dropped before the first one takes its place");
 
         NewPassword();
-        await afu(test.SixthIdle);
+        await WaitUntilAsync(test.SixthIdle);
         Site.Text = "github.com";
         Login.Text = "alex-demo";
         Secret.Password = "second-secret";
         await SaveAsync(true);
         move.siteSource = Rows.Items.Cast<VaultSiteCard>().First(card => card.Key != VaultRow.Domain("github.com"));
-        test.bvf(Rows.Items.Count == 2 && ((VaultSiteCard)Rows.Items[0]).Key != move.siteSource.Key, "the newest site is listed first");
+        test.check(Rows.Items.Count == 2 && ((VaultSiteCard)Rows.Items[0]).Key != move.siteSource.Key, "the newest site is listed first");
         await ReorderSiteAsync(new VaultSiteTransfer(dragScope, epoch, move.siteSource.Key), ((VaultSiteCard)Rows.Items[0]).Key, false);
-        await afu(move.SiteMovedToTop);
-        test.bvf(Rows.Items.Count == 2, "a site dropped before the first one takes its place");
+        await WaitUntilAsync(move.SiteMovedToTop);
+        test.check(Rows.Items.Count == 2, "a site dropped before the first one takes its place");
 
         await OpenEntryAsync(test.temporaryId, true);
         await DeleteSelectionAsync(snapshot.Entries.First(test.IsTemporaryAccount), false);
-        test.bvf(!snapshot.Entries.Any(test.IsTemporaryAccount) && !Rows.Items.Cast<VaultSiteCard>().Any(test.SiteHasTemporaryAccount)
+        test.check(!snapshot.Entries.Any(test.IsTemporaryAccount) && !Rows.Items.Cast<VaultSiteCard>().Any(test.SiteHasTemporaryAccount)
             && snapshot.Trash.Count == 1, "a deleted account leaves its site card for the trash");
 
         await OpenEntryAsync(first.Id, true);
         Secret.Password = "first-secret-2";
         await SaveAsync(true);
-        test.bvf((await vault.HistoryAsync(first.Id)).Count >= 1, "a changed password keeps the old one in its history");
+        test.check((await vault.HistoryAsync(first.Id)).Count >= 1, "a changed password keeps the old one in its history");
         test.historySecret = Revealed;
         RevealSecret(RevealButton, new RoutedEventArgs());
-        test.bvf(test.HistorySecretVisible() && Revealed.Text == "first-secret-2", "reveal shows the current password");
+        test.check(test.HistorySecretVisible() && Revealed.Text == "first-secret-2", "reveal shows the current password");
         Task history = LoadHistoryAsync();
-        await afu(test.HistoryDialogOpen);
+        await WaitUntilAsync(test.HistoryDialogOpen);
         await LockVaultAsync();
         await history;
-        await afu(test.FirstLocked);
-        test.bvf(!test.HistoryDialogOpen() && !test.HistorySecretVisible() && Revealed.Text.Length == 0,
+        await WaitUntilAsync(test.FirstLocked);
+        test.check(!test.HistoryDialogOpen() && !test.HistorySecretVisible() && Revealed.Text.Length == 0,
             "locking closes the history dialog and hides the revealed password");
-        test.bvf(ReadTestClipboardText() != "temp@example.com", "locking takes the copied secret off the clipboard");
+        test.check(ReadTestClipboardText() != "temp@example.com", "locking takes the copied secret off the clipboard");
 
         await test.ReopenWithMasterAsync();
         await RunAsync(() => vault.EnablePinAsync("2468"));
-        await afu(test.SeventhIdle);
-        test.bvf(vault.HasPin(file), "a PIN can be set for the vault");
+        await WaitUntilAsync(test.SeventhIdle);
+        test.check(vault.HasPin(file), "a PIN can be set for the vault");
         await LockVaultAsync();
-        await afu(test.SecondLocked);
-        test.bvf(pinMode && PinKeypad.Visibility == Visibility.Visible, "a vault with a PIN offers the keypad when locked");
+        await WaitUntilAsync(test.SecondLocked);
+        test.check(pinMode && PinKeypad.Visibility == Visibility.Visible, "a vault with a PIN offers the keypad when locked");
         test.PressPinKey("1");
         test.PressPinKey("⌫");
-        test.bvf(Master.SecurePassword.Length == 0, "the keypad's backspace removes the last digit");
+        test.check(Master.SecurePassword.Length == 0, "the keypad's backspace removes the last digit");
         foreach (string key in new[] { "2", "4", "6", "8" }) test.PressPinKey(key);
-        await afu(test.FirstIdle);
-        test.bvf(vault.IsOpen, "four keypad digits unlock the vault");
+        await WaitUntilAsync(test.FirstIdle);
+        test.check(vault.IsOpen, "four keypad digits unlock the vault");
         await LockVaultAsync();
-        await afu(test.ThirdLocked);
+        await WaitUntilAsync(test.ThirdLocked);
         int attempts = 0;
         while (pinMode && attempts < 5)
         {
             attempts++;
             foreach (string key in new[] { "0", "0", "0", "0" }) test.PressPinKey(key);
-            await afu(test.SecondIdle);
-            test.bvf(!vault.IsOpen, "wrong PIN " + attempts + " is refused");
+            await WaitUntilAsync(test.SecondIdle);
+            test.check(!vault.IsOpen, "wrong PIN " + attempts + " is refused");
         }
-        test.bvf(attempts == 5 && !pinMode && !vault.HasPin(file) && PinKeypad.Visibility != Visibility.Visible,
+        test.check(attempts == 5 && !pinMode && !vault.HasPin(file) && PinKeypad.Visibility != Visibility.Visible,
             "the fifth wrong PIN turns the PIN off and asks for the master password");
         await test.ReopenWithMasterAsync();
 
         await OpenEntryAsync(first.Id, true);
         Memo.Text = "Черновик перед блокировкой";
         Task firstLock = LockVaultAsync(), secondLock = LockVaultAsync();
-        test.bvf(ReferenceEquals(firstLock, secondLock), "lock requests made together share one lock");
+        test.check(ReferenceEquals(firstLock, secondLock), "lock requests made together share one lock");
         await firstLock;
-        await afu(test.FirstNotLocking);
-        test.bvf(LastLockSaved && !vault.IsOpen, "locking with an unsaved draft saves it first");
+        await WaitUntilAsync(test.FirstNotLocking);
+        test.check(LastLockSaved && !vault.IsOpen, "locking with an unsaved draft saves it first");
         await test.ReopenWithMasterAsync();
         using (VaultEntry entry = await vault.ReadAsync(first.Id))
-            test.bvf(entry.Notes == "Черновик перед блокировкой", "the draft saved by the lock is in the vault");
+            test.check(entry.Notes == "Черновик перед блокировкой", "the draft saved by the lock is in the vault");
 
         SessionChanged(this, new Microsoft.Win32.SessionSwitchEventArgs(Microsoft.Win32.SessionSwitchReason.SessionLock));
-        await afu(test.FourthLocked);
-        test.bvf(UnlockScreen.Visibility == Visibility.Visible, "locking the Windows session locks the vault");
+        await WaitUntilAsync(test.FourthLocked);
+        test.check(UnlockScreen.Visibility == Visibility.Visible, "locking the Windows session locks the vault");
         await test.ReopenWithMasterAsync();
         PowerChanged(this, new Microsoft.Win32.PowerModeChangedEventArgs(Microsoft.Win32.PowerModes.Suspend));
-        await afu(test.FifthLocked);
-        test.bvf(snapshot is null, "suspending the computer locks the vault");
+        await WaitUntilAsync(test.FifthLocked);
+        test.check(snapshot is null, "suspending the computer locks the vault");
 
         await test.ReopenWithMasterAsync();
-        test.bvf(await PrepareHideAsync(300) && vault.IsOpen && hideGraceUntil > 0, "hiding with a grace period keeps the vault open");
+        test.check(await PrepareHideAsync(300) && vault.IsOpen && hideGraceUntil > 0, "hiding with a grace period keeps the vault open");
         ResumeVault();
-        test.bvf(vault.IsOpen && hideGraceUntil == 0, "coming back within the grace period needs no PIN");
-        test.bvf(await PrepareHideAsync(0) && !vault.IsOpen, "hiding without a grace period locks at once");
-        await afu(test.SecondNotLocking);
+        test.check(vault.IsOpen && hideGraceUntil == 0, "coming back within the grace period needs no PIN");
+        test.check(await PrepareHideAsync(0) && !vault.IsOpen, "hiding without a grace period locks at once");
+        await WaitUntilAsync(test.SecondNotLocking);
 
         await test.ReopenWithMasterAsync();
         var window = (MainWindow)Window.GetWindow(this);
         window.HideForTest();
-        await afu(test.IdleAndHidden);
-        test.bvf(!vault.IsOpen && UnlockScreen.Visibility == Visibility.Visible, "hiding the window locks the vault");
+        await WaitUntilAsync(test.IdleAndHidden);
+        test.check(!vault.IsOpen && UnlockScreen.Visibility == Visibility.Visible, "hiding the window locks the vault");
         window.Reveal();
         return checks;
     }
@@ -551,18 +551,18 @@ public partial class PasswordPane : UserControl
         Type(MasterConfirm, "test-123");
         Check(Master.Password == "test-123" && MasterConfirm.Password == "test-123", "the master phrase is typed into the unlock card");
         Press(Master, Key.Enter);
-        await afu(() => vault.IsOpen && !busy);
+        await WaitUntilAsync(() => vault.IsOpen && !busy);
         Check(Master.SecurePassword.Length == 0 && Workspace.Visibility == Visibility.Visible, "Enter creates and opens the vault");
 
         NewPassword();
-        await afu(() => !busy && DetailsPanel.Visibility == Visibility.Visible);
+        await WaitUntilAsync(() => !busy && DetailsPanel.Visibility == Visibility.Visible);
         const string site = "typing.example", login = "пользователь@typing.example", password = "Pa$$w0rd-Ёж_№1 \"'<>";
         Type(Site, site);
         Type(Login, login);
         Type(Secret, password);
         Check(Site.Text == site && Login.Text == login && Secret.Password == password, "every typed character lands in its field");
         Check(dirty && SaveButton.IsEnabled, "typing marks the account unsaved");
-        await afu(() => !dirty && !busy);
+        await WaitUntilAsync(() => !dirty && !busy);
         VaultRow? saved = snapshot.Entries.FirstOrDefault(row => row.Login == login);
         Check(saved is not null && saved.Site == site, "autosave stores the typed site and login");
         using (SecureString stored = await vault.ReadPasswordAsync(saved!.Id))
@@ -573,7 +573,7 @@ public partial class PasswordPane : UserControl
         Check(busy && Editor.IsEnabled && Memo.IsEnabled, "the fields stay editable while a save runs");
         Type(Memo, " и вторая");
         await saving;
-        await afu(() => !dirty && !busy);
+        await WaitUntilAsync(() => !dirty && !busy);
         using (VaultEntry entry = await vault.ReadAsync(saved.Id))
             Check(entry.Notes == "первая строка и вторая" && Memo.Text == entry.Notes, "text typed during a save is saved too");
 
@@ -583,7 +583,7 @@ public partial class PasswordPane : UserControl
         Type(Master, "1x3");
         Check(Master.Password == "13", "the PIN field ignores letters");
         Type(Master, "57");
-        await afu(() => vault.IsOpen && !busy);
+        await WaitUntilAsync(() => vault.IsOpen && !busy);
         Check(Master.SecurePassword.Length == 0, "typing the fourth PIN digit unlocks the vault");
         return checks;
     }
@@ -615,7 +615,7 @@ public partial class PasswordPane : UserControl
     /// Lets the dispatcher run until the condition holds, checking every 20 ms. A state not reached
     /// within 30 seconds throws, so a stuck step fails the run instead of hanging it.
     /// </summary>
-    private static async Task afu(Func<bool> condition)
+    private static async Task WaitUntilAsync(Func<bool> condition)
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
         while (!condition())
@@ -644,31 +644,31 @@ public partial class PasswordPane : UserControl
     {
         public string destinationId;
         public VaultSiteCard siteSource;
-        public ht test;
+        public SelfTestScope test;
 
         internal bool FolderMovedToTop()
         {
             // True once the pane is idle and the destination folder is first in the snapshot.
-            return !test.bvb.busy && test.bvb.snapshot.Groups[0].Id == destinationId;
+            return !test.pane.busy && test.pane.snapshot.Groups[0].Id == destinationId;
         }
 
         internal bool SiteMovedToTop()
         {
             // True once the pane is idle and the first list item is the dragged site.
-            return !test.bvb.busy && ((VaultSiteCard)test.bvb.Rows.Items[0]).Key == siteSource.Key;
+            return !test.pane.busy && ((VaultSiteCard)test.pane.Rows.Items[0]).Key == siteSource.Key;
         }
     }
 
     private sealed class SelfTestReadyScope
     {
         public TaskCompletionSource readyFrame;
-        public ht test;
+        public SelfTestScope test;
 
         internal void OnRendering(object sender, EventArgs e)
         {
             // The ready signal fires on the first rendered frame where the pane is idle, open and
             // its workspace is visible; TrySetResult keeps later frames harmless.
-            if (!test.bvb.busy && test.bvb.vault.IsOpen && test.bvb.Workspace.IsVisible)
+            if (!test.pane.busy && test.pane.vault.IsOpen && test.pane.Workspace.IsVisible)
                 readyFrame.TrySetResult();
         }
     }
@@ -869,7 +869,7 @@ public partial class PasswordPane : UserControl
         {
             var source = e.OriginalSource as DependencyObject;
             ListBoxItem? item = RowFrom(source);
-            pending = e.ClickCount == 1 && item is not null && CanStartDrag(source, item) ? PasswordPane.aed(item) : null;
+            pending = e.ClickCount == 1 && item is not null && CanStartDrag(source, item) ? PasswordPane.RowId(item) : null;
             start = e.GetPosition(list);
         }
 
@@ -961,7 +961,7 @@ public partial class PasswordPane : UserControl
             // A drop onto the dragged item itself or onto a row without an id or target element is
             // refused.
             if (RowFrom(e.OriginalSource as DependencyObject) is not ListBoxItem row
-                || PasswordPane.aed(row) is not string targetId
+                || PasswordPane.RowId(row) is not string targetId
                 || targetId == transfer.Id
                 || DropTarget(row) is not FrameworkElement target)
             {

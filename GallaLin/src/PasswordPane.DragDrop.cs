@@ -165,7 +165,7 @@ public partial class PasswordPane
                 : MainWindow.FindAncestor<Button>(e.OriginalSource as DependencyObject) is { Tag: string reason }
                   && reason is "collapse" or "favorite" or "add-account" or "select" or "drag-handle";
             // The transfer carries the id of the pressed folder or account.
-            if (!owned || MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) is not { } item || aed(item) is not { } id) { pending = null; return; }
+            if (!owned || MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) is not { } item || RowId(item) is not { } id) { pending = null; return; }
             pressed = id;
             start = e.GetPosition(list); pending = new VaultDragEvent(dragScope, epoch, folder, start.X); list.CaptureMouse();
         };
@@ -223,7 +223,7 @@ public partial class PasswordPane
             double dx = VaultDragVisuals.HorizontalCorrection(start.X, e.GetPosition(list).X);
             // The move applies only when the drop lands on an item of the list and the dragged
             // folder, or the owning folder of the dragged account, still exists in the snapshot.
-            if (MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) is { } row && aed(row) is { } target
+            if (MainWindow.FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) is { } row && RowId(row) is { } target
                 && (folder ? snapshot.Groups.Cast<VaultGroup?>().FirstOrDefault(g => g?.Id == transfer.Id)
                     : snapshot.Entries.Cast<VaultRow?>().FirstOrDefault(r => r?.Id == transfer.Id)?.GroupId is { } owner
                         ? snapshot.Groups.Cast<VaultGroup?>().FirstOrDefault(g => g?.Id == owner) : null) is { } owned)
@@ -261,7 +261,7 @@ public partial class PasswordPane
     /// <summary>
     /// The id a folder or account row stands for; null for any other row.
     /// </summary>
-    static string? aed(ListBoxItem item) => item.Content switch { VaultGroup group => group.Id, VaultAccountRow account => account.Id, _ => null };
+    static string? RowId(ListBoxItem item) => item.Content switch { VaultGroup group => group.Id, VaultAccountRow account => account.Id, _ => null };
 
     bool AcceptTransfer(VaultSiteTransfer transfer) => transfer != null && transfer.Scope == dragScope && transfer.Epoch == epoch && vault.IsOpen && !locking;
 
