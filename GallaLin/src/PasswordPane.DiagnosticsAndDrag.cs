@@ -137,22 +137,7 @@ public partial class PasswordPane : UserControl
             return row.GroupId == destination.Id;
         }
 
-        internal bool IsDestinationGroup(VaultGroup g)
-        {
-            return g.Id == destination.Id;
-        }
-
-        internal bool IsDestinationFolder(VaultGroup g)
-        {
-            return g.Id == destination.Id;
-        }
-
-        internal bool EntryInDestination(VaultRow e)
-        {
-            return e.GroupId == destination.Id;
-        }
-
-        internal bool MatchesDestination(VaultGroup g)
+        internal bool IsDestination(VaultGroup g)
         {
             return g.Id == destination.Id;
         }
@@ -183,12 +168,7 @@ public partial class PasswordPane : UserControl
             return historySecret.Visibility == Visibility.Visible;
         }
 
-        internal bool FirstIdle()
-        {
-            return !pane.busy;
-        }
-
-        internal bool SecondIdle()
+        internal bool Idle()
         {
             return !pane.busy;
         }
@@ -206,26 +186,6 @@ public partial class PasswordPane : UserControl
                 .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
-        internal bool ThirdIdle()
-        {
-            return !pane.busy;
-        }
-
-        internal bool FourthIdle()
-        {
-            return !pane.busy;
-        }
-
-        internal bool FifthIdle()
-        {
-            return !pane.busy;
-        }
-
-        internal bool SixthIdle()
-        {
-            return !pane.busy;
-        }
-
         internal async Task ReopenWithMasterAsync()
         {
             // Fixed master password used by the built-in checks to reopen the vault.
@@ -235,42 +195,12 @@ public partial class PasswordPane : UserControl
             check(pane.vault.IsOpen, "master reopens locked vault");
         }
 
-        internal bool SeventhIdle()
-        {
-            return !pane.busy;
-        }
-
-        internal bool FirstLocked()
+        internal bool VaultLocked()
         {
             return !pane.vault.IsOpen && !pane.locking;
         }
 
-        internal bool SecondLocked()
-        {
-            return !pane.vault.IsOpen && !pane.locking;
-        }
-
-        internal bool ThirdLocked()
-        {
-            return !pane.vault.IsOpen && !pane.locking;
-        }
-
-        internal bool FirstNotLocking()
-        {
-            return !pane.locking;
-        }
-
-        internal bool FourthLocked()
-        {
-            return !pane.vault.IsOpen && !pane.locking;
-        }
-
-        internal bool FifthLocked()
-        {
-            return !pane.vault.IsOpen && !pane.locking;
-        }
-
-        internal bool SecondNotLocking()
+        internal bool NotLocking()
         {
             return !pane.locking;
         }
@@ -348,12 +278,12 @@ public partial class PasswordPane : UserControl
             snapshot = await vault.AddGroupAsync("Работа");
             UpdateLists();
         });
-        await WaitUntilAsync(test.FirstIdle);
+        await WaitUntilAsync(test.Idle);
         UpdateLayout();
         test.check(Folders.Items.Count == 3 && Folders.Items.Cast<object>().All(test.FolderRowIsTall), "new folders are listed at full row height");
 
         NewPassword();
-        await WaitUntilAsync(test.SecondIdle);
+        await WaitUntilAsync(test.Idle);
         test.check(DetailsPanel.Visibility == Visibility.Visible && selectedId.Length == 0 && dirty, "a new account opens as an unsaved draft");
         Site.Text = "example.com";
         Login.Text = "alex@example.com";
@@ -365,7 +295,7 @@ public partial class PasswordPane : UserControl
             test.check(Plain(stored) == "first-secret-1", "the password is stored exactly as typed");
 
         AddAccount();
-        await WaitUntilAsync(test.ThirdIdle);
+        await WaitUntilAsync(test.Idle);
         Login.Text = "temp@example.com";
         Secret.Password = "temp-secret";
         await SaveAsync(true);
@@ -391,9 +321,9 @@ public partial class PasswordPane : UserControl
         test.destination = snapshot.Groups.First(group => group.LeafName == "Работа");
         VaultSiteCard site = Rows.Items.Cast<VaultSiteCard>().Single();
         UpdateLayout();
-        test.folderItem = (FrameworkElement)Folders.ItemContainerGenerator.ContainerFromItem(Folders.Items.Cast<VaultGroup>().First(test.IsDestinationFolder));
+        test.folderItem = (FrameworkElement)Folders.ItemContainerGenerator.ContainerFromItem(Folders.Items.Cast<VaultGroup>().First(test.IsDestination));
         test.check(test.RaiseFolderDrag(site.Key, DragDrop.DropEvent).Effects == DragDropEffects.None
-            && !snapshot.Entries.Any(test.EntryInDestination), "plain text dropped on a folder is refused");
+            && !snapshot.Entries.Any(test.RowInDestination), "plain text dropped on a folder is refused");
         test.check(test.RaiseFolderDrag(new VaultSiteTransfer(dragScope, epoch - 1, site.Key), DragDrop.DropEvent).Effects == DragDropEffects.None,
             "a site dragged before the vault was reopened is refused");
         var transfer = new VaultSiteTransfer(dragScope, epoch, site.Key);
@@ -402,19 +332,19 @@ public partial class PasswordPane : UserControl
         await WaitUntilAsync(test.AllRowsInDestination);
         test.check(editingGroupId == test.destination.Id, "the open account follows its site into the folder");
         SelectVaultFolder(test.destination.Id, false);
-        await WaitUntilAsync(test.FourthIdle);
-        test.check(Folders.SelectedItem is VaultGroup opened && test.MatchesDestination(opened) && Rows.Items.Count == 1,
+        await WaitUntilAsync(test.Idle);
+        test.check(Folders.SelectedItem is VaultGroup opened && test.IsDestination(opened) && Rows.Items.Count == 1,
             "opening the folder shows the moved site");
         SelectVaultFolder("", false);
-        await WaitUntilAsync(test.FifthIdle);
+        await WaitUntilAsync(test.Idle);
 
         var move = new SelfTestMoveScope { test = test, destinationId = test.destination.Id };
         await ReorderVaultAsync(new VaultOrderTransfer(dragScope, epoch, true, test.destination.Id), snapshot.Groups[0].Id, false);
         await WaitUntilAsync(move.FolderMovedToTop);
-        test.check(test.IsDestinationGroup(Folders.Items.Cast<VaultGroup>().First()), "a folder dropped before the first one takes its place");
+        test.check(test.IsDestination(Folders.Items.Cast<VaultGroup>().First()), "a folder dropped before the first one takes its place");
 
         NewPassword();
-        await WaitUntilAsync(test.SixthIdle);
+        await WaitUntilAsync(test.Idle);
         Site.Text = "github.com";
         Login.Text = "alex-demo";
         Secret.Password = "second-secret";
@@ -441,32 +371,32 @@ public partial class PasswordPane : UserControl
         await WaitUntilAsync(test.HistoryDialogOpen);
         await LockVaultAsync();
         await history;
-        await WaitUntilAsync(test.FirstLocked);
+        await WaitUntilAsync(test.VaultLocked);
         test.check(!test.HistoryDialogOpen() && !test.HistorySecretVisible() && Revealed.Text.Length == 0,
             "locking closes the history dialog and hides the revealed password");
         test.check(ReadTestClipboardText() != "temp@example.com", "locking takes the copied secret off the clipboard");
 
         await test.ReopenWithMasterAsync();
         await RunAsync(() => vault.EnablePinAsync("2468"));
-        await WaitUntilAsync(test.SeventhIdle);
+        await WaitUntilAsync(test.Idle);
         test.check(vault.HasPin(file), "a PIN can be set for the vault");
         await LockVaultAsync();
-        await WaitUntilAsync(test.SecondLocked);
+        await WaitUntilAsync(test.VaultLocked);
         test.check(pinMode && PinKeypad.Visibility == Visibility.Visible, "a vault with a PIN offers the keypad when locked");
         test.PressPinKey("1");
         test.PressPinKey("⌫");
         test.check(Master.SecurePassword.Length == 0, "the keypad's backspace removes the last digit");
         foreach (string key in new[] { "2", "4", "6", "8" }) test.PressPinKey(key);
-        await WaitUntilAsync(test.FirstIdle);
+        await WaitUntilAsync(test.Idle);
         test.check(vault.IsOpen, "four keypad digits unlock the vault");
         await LockVaultAsync();
-        await WaitUntilAsync(test.ThirdLocked);
+        await WaitUntilAsync(test.VaultLocked);
         int attempts = 0;
         while (pinMode && attempts < 5)
         {
             attempts++;
             foreach (string key in new[] { "0", "0", "0", "0" }) test.PressPinKey(key);
-            await WaitUntilAsync(test.SecondIdle);
+            await WaitUntilAsync(test.Idle);
             test.check(!vault.IsOpen, "wrong PIN " + attempts + " is refused");
         }
         test.check(attempts == 5 && !pinMode && !vault.HasPin(file) && PinKeypad.Visibility != Visibility.Visible,
@@ -478,18 +408,18 @@ public partial class PasswordPane : UserControl
         Task firstLock = LockVaultAsync(), secondLock = LockVaultAsync();
         test.check(ReferenceEquals(firstLock, secondLock), "lock requests made together share one lock");
         await firstLock;
-        await WaitUntilAsync(test.FirstNotLocking);
+        await WaitUntilAsync(test.NotLocking);
         test.check(LastLockSaved && !vault.IsOpen, "locking with an unsaved draft saves it first");
         await test.ReopenWithMasterAsync();
         using (VaultEntry entry = await vault.ReadAsync(first.Id))
             test.check(entry.Notes == "Черновик перед блокировкой", "the draft saved by the lock is in the vault");
 
         SessionChanged(this, new Microsoft.Win32.SessionSwitchEventArgs(Microsoft.Win32.SessionSwitchReason.SessionLock));
-        await WaitUntilAsync(test.FourthLocked);
+        await WaitUntilAsync(test.VaultLocked);
         test.check(UnlockScreen.Visibility == Visibility.Visible, "locking the Windows session locks the vault");
         await test.ReopenWithMasterAsync();
         PowerChanged(this, new Microsoft.Win32.PowerModeChangedEventArgs(Microsoft.Win32.PowerModes.Suspend));
-        await WaitUntilAsync(test.FifthLocked);
+        await WaitUntilAsync(test.VaultLocked);
         test.check(snapshot is null, "suspending the computer locks the vault");
 
         await test.ReopenWithMasterAsync();
@@ -497,7 +427,7 @@ public partial class PasswordPane : UserControl
         ResumeVault();
         test.check(vault.IsOpen && hideGraceUntil == 0, "coming back within the grace period needs no PIN");
         test.check(await PrepareHideAsync(0) && !vault.IsOpen, "hiding without a grace period locks at once");
-        await WaitUntilAsync(test.SecondNotLocking);
+        await WaitUntilAsync(test.NotLocking);
 
         await test.ReopenWithMasterAsync();
         var window = (MainWindow)Window.GetWindow(this);
