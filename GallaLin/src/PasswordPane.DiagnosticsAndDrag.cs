@@ -9,21 +9,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using GallaLin.Passwords;
-using Button = System.Windows.Controls.Button;
 using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using DataFormats = System.Windows.DataFormats;
-using DataObject = System.Windows.DataObject;
-using DragDropEffects = System.Windows.DragDropEffects;
-using DragEventArgs = System.Windows.DragEventArgs;
-using IDataObject = System.Windows.IDataObject;
-using ListBox = System.Windows.Controls.ListBox;
-using MenuItem = System.Windows.Controls.MenuItem;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using Point = System.Windows.Point;
 using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
 using TextBoxBase = System.Windows.Controls.Primitives.TextBoxBase;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace GallaLin;
 
@@ -869,16 +857,16 @@ public partial class PasswordPane : UserControl
             // Auto-scroll during drag-over is throttled to at most one line per 80 milliseconds,
             // and only inside the 24-pixel bands at the top and bottom of the nearest enclosing
             // scroll viewer.
-            if (!drop && Environment.TickCount64 - lastScroll >= 80)
+            if (!drop && Environment.TickCount64 - lastScroll >= VaultDragVisuals.ScrollIntervalTicks)
             {
                 for (DependencyObject? parent = VisualTreeHelper.GetParent(list); parent is not null; parent = VisualTreeHelper.GetParent(parent))
                 {
                     if (parent is ScrollViewer viewer)
                     {
                         double offset = e.GetPosition(viewer).Y;
-                        if (offset < 24)
+                        if (offset < VaultDragVisuals.ScrollZone)
                             viewer.LineUp();
-                        else if (offset > viewer.ActualHeight - 24)
+                        else if (offset > viewer.ActualHeight - VaultDragVisuals.ScrollZone)
                             viewer.LineDown();
                         // The timestamp is updated even when no scroll happened, so the viewer is
                         // looked up at most once per interval.

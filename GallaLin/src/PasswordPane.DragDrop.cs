@@ -1,15 +1,10 @@
 using System;
-using System.ComponentModel;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
-using Microsoft.Win32;
 using GallaLin.Passwords;
 
 namespace GallaLin;
@@ -291,7 +286,7 @@ public partial class PasswordPane
         e.Handled = true;
         e.Effects = DragDropEffects.None;
         var group = TargetGroup(sender);
-        if (!e.AllowedEffects.HasFlag(DragDropEffects.Move) || group is null || e.Data.GetData(typeof(VaultSiteTransfer)) as VaultSiteTransfer is not { } transfer || !AcceptTransfer(transfer)) return;
+        if (!e.AllowedEffects.HasFlag(DragDropEffects.Move) || group is null || e.Data.GetData(typeof(VaultSiteTransfer)) is not VaultSiteTransfer transfer || !AcceptTransfer(transfer)) return;
         folderDropMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
         e.Effects = DragDropEffects.Move;
         await MoveSiteAsync(transfer, group.Id);
