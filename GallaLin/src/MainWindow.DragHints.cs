@@ -1,11 +1,6 @@
-using System;
-using System.ComponentModel;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using System.Windows.Threading;
 namespace GallaLin;
 public partial class MainWindow : Window
 {

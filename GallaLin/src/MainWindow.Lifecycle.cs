@@ -1,20 +1,11 @@
-using System.Text.Json;
 using System.Globalization;
-using System.Media;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Toolkit.Uwp.Notifications;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Highlighting;
-using Microsoft.Win32;
-using GallaLin.Passwords;
 
 namespace GallaLin;
 public partial class MainWindow : Window

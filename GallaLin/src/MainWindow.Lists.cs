@@ -1,32 +1,13 @@
 namespace GallaLin;
 
-using Microsoft.Toolkit.Uwp.Notifications;
 using System.Globalization;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Data;
 using System.Windows.Controls;
-using System.Windows.Forms;
 using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using Application=System.Windows.Application;
-using Color=System.Windows.Media.Color;
-using Clipboard=System.Windows.Clipboard;
-using DataFormats=System.Windows.DataFormats;
-using DataObject=System.Windows.DataObject;
-using DragDropEffects=System.Windows.DragDropEffects;
-using DragEventArgs=System.Windows.DragEventArgs;
-using Button=System.Windows.Controls.Button;
-using CheckBox=System.Windows.Controls.CheckBox;
 using ContextMenu=System.Windows.Controls.ContextMenu;
-using Cursors=System.Windows.Input.Cursors;
 using KeyEventArgs=System.Windows.Input.KeyEventArgs;
-using ListBox=System.Windows.Controls.ListBox;
 using MenuItem=System.Windows.Controls.MenuItem;
 using MouseButtonEventArgs=System.Windows.Input.MouseButtonEventArgs;
 

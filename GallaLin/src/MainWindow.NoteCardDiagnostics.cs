@@ -1,14 +1,7 @@
-using System.IO;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
-using SQLitePCL;
 using System.Windows;
-using System.Windows.Documents;
-using ICSharpCode.AvalonEdit;
 using System.Windows.Media;
 using System.Windows.Controls;
-using ICSharpCode.AvalonEdit.Rendering;
 using System.Windows.Media.Imaging;
 
 namespace GallaLin;

@@ -1,7 +1,3 @@
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Highlighting;
-using System.ComponentModel;
-using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -10,20 +6,13 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Forms = System.Windows.Forms;
-using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
-using DragEventArgs = System.Windows.DragEventArgs;
 using FontFamily = System.Windows.Media.FontFamily;
-using GlyphTypeface = System.Windows.Media.GlyphTypeface;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
-using Rectangle = System.Windows.Shapes.Rectangle;
 using RichTextBox = System.Windows.Controls.RichTextBox;
 using Size = System.Windows.Size;
-using TextBox = System.Windows.Controls.TextBox;
-using TreeViewItem = System.Windows.Controls.TreeViewItem;
 using Typeface = System.Windows.Media.Typeface;
 
 namespace GallaLin;

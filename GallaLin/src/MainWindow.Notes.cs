@@ -1,9 +1,5 @@
-using System.Diagnostics;using System.IO;using System.Text;
 using System.Text.Json;
-using System.Windows;using System.Windows.Controls;using System.Windows.Input;using System.Windows.Media;using System.Windows.Documents;using System.Windows.Threading;
-using System.Windows.Automation;
-using System.Windows.Media.Animation;
-using WinForms=System.Windows.Forms;
+using System.Windows;using System.Windows.Controls;using System.Windows.Input;using System.Windows.Documents;
 namespace GallaLin;
 public partial class MainWindow:Window{
  /// <summary>

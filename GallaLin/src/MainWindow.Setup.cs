@@ -1,21 +1,13 @@
 using Microsoft.Data.Sqlite;
-using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using System.Runtime.InteropServices;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfToolTip = System.Windows.Controls.ToolTip;
 
 namespace GallaLin;
 
