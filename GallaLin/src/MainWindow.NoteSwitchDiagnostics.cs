@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         var checks = new List<string>();
         // Records a passed check; the first failure throws, so no results file follows a failed
         // run.
-        void row(bool passed, string name)
+        void Check(bool passed, string name)
         {
             if (!passed) throw new InvalidOperationException("Rich formatting check failed: " + name);
             checks.Add(name);
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         }
         // The vertical middle of a cell's text, from the top of its first character to the bottom
         // of its last, in the coordinates of the table's editor.
-        double Ack(TableCell cell)
+        double TextMiddle(TableCell cell)
         {
             var paragraph = (Paragraph)cell.Blocks.FirstBlock;
             var first = paragraph.ContentStart.GetCharacterRect(LogicalDirection.Forward);
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         var typeface = new Typeface(UiTheme.NoteFont, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
         // Checks that the note font resolves to a real glyph typeface containing a Cyrillic
         // letter; glyph is reused later for the resolved font URI in the results file.
-        row(
+        Check(
             typeface.TryGetGlyphTypeface(out var glyph)
             && glyph.CharacterToGlyphMap.ContainsKey('\u042F'),
             "embedded Source Code Pro resolves with Cyrillic");
@@ -73,57 +73,57 @@ public partial class MainWindow : Window
         // Formatting acts on the selection, so the whole text is reselected before each Format
         // call.
         NoteText.Format("numbered");
-        row(NoteText.Text == "1. Первый\r\n2. Второй\r\n3. Третий",
+        Check(NoteText.Text == "1. Первый\r\n2. Второй\r\n3. Третий",
             "numbered button numbers the selected lines");
         NoteText.Select(0, NoteText.Text.Length);
         NoteText.Format("bullet");
-        row(NoteText.Text == "- Первый\r\n- Второй\r\n- Третий",
+        Check(NoteText.Text == "- Первый\r\n- Второй\r\n- Третий",
             "bullet button converts a numbered list");
         // A second bullet action on a bullet list toggles the markers off rather than adding
         // another set.
         NoteText.Select(0, NoteText.Text.Length);
         NoteText.Format("bullet");
-        row(NoteText.Text == "Первый\r\nВторой\r\nТретий", "second bullet action removes list markers");
+        Check(NoteText.Text == "Первый\r\nВторой\r\nТретий", "second bullet action removes list markers");
         NoteText.Text = "7. Седьмой";
         NoteText.CaretIndex = NoteText.Text.Length;
         // The first call appends the next number (7 becomes 8); the second call on that empty item
         // removes it and ends the list instead.
-        row(NoteText.ContinueMarkdownList() && NoteText.Text == "7. Седьмой\r\n8. ", "Enter continues numbering");
-        row(NoteText.ContinueMarkdownList() && NoteText.Text == "7. Седьмой\r\n", "Enter on empty item ends the list");
+        Check(NoteText.ContinueMarkdownList() && NoteText.Text == "7. Седьмой\r\n8. ", "Enter continues numbering");
+        Check(NoteText.ContinueMarkdownList() && NoteText.Text == "7. Седьмой\r\n", "Enter on empty item ends the list");
         NoteText.Text = "- Пункт";
         NoteText.CaretIndex = NoteText.Text.Length;
-        row(NoteText.ContinueMarkdownList() && NoteText.Text == "- Пункт\r\n- ", "Enter continues bullet list");
+        Check(NoteText.ContinueMarkdownList() && NoteText.Text == "- Пункт\r\n- ", "Enter continues bullet list");
         NoteText.Text = "```\r\n1. literal";
         NoteText.CaretIndex = NoteText.Text.Length;
         // The caret sits inside an open code fence, so the numbered line must be left as literal
         // text and the call must report no change.
-        row(!NoteText.ContinueMarkdownList(), "list continuation never changes fenced code");
+        Check(!NoteText.ContinueMarkdownList(), "list continuation never changes fenced code");
         NoteText.Text = "";
         // Three columns and two body rows; with the header that gives the three rendered rows
         // checked below.
         NoteText.InsertMarkdownTable(3, 2);
         var tableView = NoteFormatting.Render(NoteText.Text, false);
-        row(tableView.Styles.Count(style => style.Table != null) == 1
+        Check(tableView.Styles.Count(style => style.Table != null) == 1
                 && tableView.Styles.Single(style => style.Table != null).Table!.Rows.Count == 3,
             "table insertion creates a header and requested body rows");
         SetMarkdownMode(true);
         UpdateLayout();
-        row(NotePreview.TableFrames.Count == 1 && NotePreview.Text == tableView.Text,
+        Check(NotePreview.TableFrames.Count == 1 && NotePreview.Text == tableView.Text,
             "WPF table preserves all rendered plain text");
         // The preview hosts each table in a framed RichTextBox whose first block is the native
         // Table.
         var plainTable = (Table)((RichTextBox)NotePreview.TableFrames[0].Child).Document.Blocks.FirstBlock;
-        row(plainTable.Columns.Count == 3 && plainTable.RowGroups[0].Rows.Count == 3,
+        Check(plainTable.Columns.Count == 3 && plainTable.RowGroups[0].Rows.Count == 3,
             "preview has native table cells and rows");
-        row(NoteFormatting.Render("```\r\n| A | B |\r\n| --- | --- |\r\n```", false).Styles.All(s => s.Table == null),
+        Check(NoteFormatting.Render("```\r\n| A | B |\r\n| --- | --- |\r\n```", false).Styles.All(s => s.Table == null),
             "fenced code never becomes a table");
         var escaped = NoteFormatting.Render(
             "| A | B |\r\n| --- | :---: |\r\n| a\\|b | `x|y` |", false);
-        row(escaped.Styles.Single(style => style.Table != null).Table!.Rows[1][0] == "a|b",
+        Check(escaped.Styles.Single(style => style.Table != null).Table!.Rows[1][0] == "a|b",
             "escaped pipes do not split table cells");
-        row(NoteFormatting.RenderInline("# label").Text == "# label",
+        Check(NoteFormatting.RenderInline("# label").Text == "# label",
             "table cells retain literal heading-like content");
-        row(NoteText.FontFamily.Source == UiTheme.NoteFont.Source
+        Check(NoteText.FontFamily.Source == UiTheme.NoteFont.Source
             && NotePreview.FontFamily.Source == UiTheme.NoteFont.Source
             && NoteText.FontSize == 15 && NotePreview.FontSize == 15,
             "editor and preview use identical Source Code Pro 15");
@@ -142,16 +142,16 @@ public partial class MainWindow : Window
         RefreshNotes();
         await Snap("notes-source-code-pro-editor");
         SetMarkdownMode(true);
-        row(NoteText.Text == demo, "preview leaves Markdown source unchanged");
+        Check(NoteText.Text == demo, "preview leaves Markdown source unchanged");
         await Snap("notes-source-code-pro-preview");
         var table = (RichTextBox)NotePreview.TableFrames[0].Child;
         var tableDocument = (Table)table.Document.Blocks.FirstBlock;
         var wrappedRow = tableDocument.RowGroups[0].Rows[2];
         // Row 2 is the first body row whose second cell wraps; the short cell must get extra top
-        // padding (more than 10 above its neighbour) while Ack stays equal for both cells within
-        // 0.1.
-        row(wrappedRow.Cells[1].Padding.Top > wrappedRow.Cells[0].Padding.Top + 10
-            && Math.Abs(Ack(wrappedRow.Cells[0]) - Ack(wrappedRow.Cells[1])) < 0.1,
+        // padding (more than 10 above its neighbour) while TextMiddle stays equal for both cells
+        // within 0.1.
+        Check(wrappedRow.Cells[1].Padding.Top > wrappedRow.Cells[0].Padding.Top + 10
+            && Math.Abs(TextMiddle(wrappedRow.Cells[0]) - TextMiddle(wrappedRow.Cells[1])) < 0.1,
             "short cell is vertically centered beside wrapped content");
         Width = 1100;
         UpdateLayout();
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         // recomputed.
         await Dispatcher.InvokeAsync(UpdateLayout, DispatcherPriority.ApplicationIdle);
         await Task.Delay(80);
-        row(Math.Abs(Ack(wrappedRow.Cells[0]) - Ack(wrappedRow.Cells[1])) < .1,
+        Check(Math.Abs(TextMiddle(wrappedRow.Cells[0]) - TextMiddle(wrappedRow.Cells[1])) < .1,
             "vertical centering follows table width changes");
         // Width is restored so the detail bitmap and table-layout.json are taken at the same size
         // as the preview screenshot.
@@ -188,11 +188,11 @@ public partial class MainWindow : Window
         tableBitmap.Render(tableVisual);
         var pixels = new byte[tableWidth * tableHeight * 4];
         tableBitmap.CopyPixels(pixels, tableWidth * 4, 0);
-        row(mark(3) && mark(tableWidth - 4), "header background reaches both outer edges");
+        Check(HeaderFilledAt(3) && HeaderFilledAt(tableWidth - 4), "header background reaches both outer edges");
         // Samples rows 3..24 at column x for a dark, nearly opaque pixel, i.e. the header
         // background; checking both x = 3 and x = width - 4 proves the fill spans the full table
         // width.
-        bool mark(int x) => Enumerable.Range(3, 22).Any(y => {
+        bool HeaderFilledAt(int x) => Enumerable.Range(3, 22).Any(y => {
             // Pixels are Pbgra32 with stride width * 4, so byte o is blue, o + 1 green, o + 2 red
             // and o + 3 alpha.
             int o = (y * tableWidth + x) * 4;
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
         // The inset above the first match (top - 1) and below the last (firstBaseline - 1 -
         // bottom) may differ by at most 2 pixels; bottom staying 0 means nothing matched and the
         // check fails.
-        row(bottom > 0 && Math.Abs((top - 1) - (firstBaseline - 1 - bottom)) <= 2,
+        Check(bottom > 0 && Math.Abs((top - 1) - (firstBaseline - 1 - bottom)) <= 2,
             "header visible glyphs have equal optical top and bottom insets");
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(tableBitmap));
@@ -248,8 +248,8 @@ public partial class MainWindow : Window
         SwitchSection(false);
         // Reads back the stored text after leaving the notes section to confirm the switch saved
         // it byte for byte.
-        row(store.GetNote(noteId, false)?.Text == demo, "switching sections saves lists and tables without changes");
-        var festivalTask = new TaskItem
+        Check(store.GetNote(noteId, false)?.Text == demo, "switching sections saves lists and tables without changes");
+        var backupTask = new TaskItem
         {
             Title = "Проверить резервные копии", ListId = 2, Due = Dates.Today,
             Reminder = Dates.Now + 3600,
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                 + "Файлы: https://example.com/backups"
         };
         // The saved id is kept so LoadTask can open this task after the list refresh.
-        festivalTask.Id = store.SaveTask(festivalTask);
+        backupTask.Id = store.SaveTask(backupTask);
         store.SaveTask(new TaskItem
         {
             Title = "Оплатить сервер", ListId = 2, Due = Dates.Today,
@@ -271,9 +271,9 @@ public partial class MainWindow : Window
             Due = Dates.Today
         });
         SelectView("today", 1);
-        LoadTask(festivalTask.Id);
+        LoadTask(backupTask.Id);
         RefreshTasks(false);
-        row(TaskText.Document.FontFamily.Source == UiTheme.NoteFont.Source
+        Check(TaskText.Document.FontFamily.Source == UiTheme.NoteFont.Source
             && TaskText.Document.FontSize == 15,
             "reminder description uses Source Code Pro 15");
         await Snap("reminders-source-code-pro");
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
     {
         var checks = new List<string>();
         // Records a passed check; the first failure throws.
-        void row(bool passed, string name)
+        void Check(bool passed, string name)
         {
             if (!passed) throw new InvalidOperationException("Note switch check failed: " + name);
             checks.Add(name);
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
         summary.PropertyChanged += (_, _) => { };
         summary.ShowTitle("После", null);
         summary.ShowIcon("server");
-        row(summary.GetHashCode() == identity && rememberedCards.Contains(summary),
+        Check(summary.GetHashCode() == identity && rememberedCards.Contains(summary),
             "live card binding preserves selection identity");
         SwitchSection(true);
         FlushNote();
@@ -414,10 +414,10 @@ public partial class MainWindow : Window
         // Preview is turned on once; later Open calls must rebuild it for each selected note.
         ToggleMarkdownPreview(this, new RoutedEventArgs());
         Open(first);
-        row(new TextRange(NotePreview.Document.ContentStart, NotePreview.Document.ContentEnd).Text
+        Check(new TextRange(NotePreview.Document.ContentStart, NotePreview.Document.ContentEnd).Text
             .Contains(first.Text), "preview changes with selection");
         Open(second);
-        row(NotePreview.Text.Contains(second.Text) && !NotePreview.Text.Contains(first.Text),
+        Check(NotePreview.Text.Contains(second.Text) && !NotePreview.Text.Contains(first.Text),
             "preview does not retain previous note");
         ShowMarkdownSource();
         NoteText.Select(0, NoteText.Text.Length);
@@ -426,7 +426,7 @@ public partial class MainWindow : Window
         // matches what the switch should save.
         second.Text = NoteText.Text;
         Open(first);
-        row(store.GetNote(second.Id, false).Text == second.Text, "switch saves outgoing dirty text");
+        Check(store.GetNote(second.Id, false).Text == second.Text, "switch saves outgoing dirty text");
         Open(second);
         foreach (var width in new double[] { 720, 1100 })
         {
@@ -437,7 +437,7 @@ public partial class MainWindow : Window
             // The first character's box midpoint must lie within 1.5 pixels of the box's vertical
             // centre at both a narrow and a wide window.
             var glyph = NoteSearch.GetRectFromCharacterIndex(0);
-            row(!glyph.IsEmpty && Math.Abs(glyph.Y + glyph.Height / 2
+            Check(!glyph.IsEmpty && Math.Abs(glyph.Y + glyph.Height / 2
                 - NoteSearch.ActualHeight / 2) <= 1.5,
                 "search typed text vertically centered at width " + width);
         }
