@@ -95,7 +95,7 @@ public partial class MainWindow {
         if (resetDestination) QuickDate.SelectedDate = view == "today" ? DateTime.Today : null;
         // If the kept id is not among the current lists (for example, it was archived or deleted),
         // SelectedIndex is -1 and the choice falls back to list 1. The 1L literal is a long,
-        // matching the SelectedValue type tested on line 101.
+        // matching the SelectedValue type tested above.
         if (QuickList.SelectedIndex < 0) QuickList.SelectedValue = 1L;
         // On first fill only (TaskRows has no source yet) the today view seeds the quick-add date
         // with today, unless resetDestination already set it or a date is already chosen.
@@ -109,8 +109,8 @@ public partial class MainWindow {
             ? store.Tasks(view, listId, TaskSearch.Text, true, DoneExpander.IsExpanded ? null : lingering.Keys.ToArray())
             : [];
         // Lingering completed tasks are appended to the open rows, so they stay in their group
-        // until their moment passes. Line 116 leaves them out of DoneRows so the same task is
-        // never shown twice.
+        // until their moment passes. DoneRows below leaves them out so the same task is never
+        // shown twice.
         rows.AddRange(completed.Where(t => lingering.ContainsKey(t.Id)));
         var tasks = new ListCollectionView(rows); tasks.GroupDescriptions.Add(new PropertyGroupDescription("Group"));
         TaskRows.ItemsSource = tasks;
@@ -174,7 +174,7 @@ public partial class MainWindow {
     });
     void TaskMenu(object s, RoutedEventArgs e) { if (s is FrameworkElement f && f.DataContext is TaskItem t) OpenTaskMenu(t, f); }
     void TaskRightClick(object s, MouseButtonEventArgs e) {
-        if ((e.OriginalSource as DependencyObject) is not { } item) return;
+        if (e.OriginalSource is not DependencyObject item) return;
         if (ItemsControl.ContainerFromElement(TaskRows, item) is not ListBoxItem row || row.DataContext is not TaskItem t) return;
         OpenTaskMenu(t, row); e.Handled = true;
     }
@@ -286,7 +286,7 @@ public partial class MainWindow {
             if (NotePreviewHost.Visibility == Visibility.Visible) UpdateMarkdownPreview();
             NoteText.IsUndoEnabled = true;
         }
-        if (NoteCategory.ItemsSource == null) { var items = store.Buckets(true); NoteCategory.ItemsSource = items; }
+        if (NoteCategory.ItemsSource == null) NoteCategory.ItemsSource = store.Buckets(true);
         NoteCategory.SelectedValue = note?.CategoryId;
         // The saved caret is restored only when the stored "note" setting names this same note. It
         // is clamped to the text length, since the text may have shrunk since it was saved.

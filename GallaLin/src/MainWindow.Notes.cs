@@ -81,7 +81,7 @@ public partial class MainWindow:Window{
  categoryId=long.TryParse(store.Setting("category",""),out long ci)?ci:null;if(categoryId.HasValue&&!store.Buckets(true).Any(b=>b.Id==categoryId))categoryId=null;if((view is "list" or "archive")&&!store.Buckets(false,view=="archive").Any(b=>b.Id==listId))view="today";
  Topmost=store.Setting("topmost","")=="1";UpdatePin();ReadGeometry(false,1100,740);ReadGeometry(true,1100,740);RestoreGeometry();
  // A missing note id loads -1 and a missing task id loads 0.
- LoadNote(long.TryParse(store.Setting("note",""),out long ci2)?ci2:-1);LoadTask(long.TryParse(store.Setting("task",""),out long t)?t:0);ApplySection(true);}
+ LoadNote(long.TryParse(store.Setting("note",""),out long ni)?ni:-1);LoadTask(long.TryParse(store.Setting("task",""),out long t)?t:0);ApplySection(true);}
  /// <summary>
  /// Shortcuts are resolved per section in this order: utilities, then passwords, then notes and
  /// tasks. Each branch returns so keys never reach the later handlers.
