@@ -25,17 +25,17 @@ public partial class MainWindow : Window
         await Dispatcher.InvokeAsync(UpdateLayout, DispatcherPriority.ApplicationIdle);
 
         Check(NoteTitle.Text.Length == 0 && NoteTitlePlaceholder.IsVisible,
-            "empty new title displays Новая заметка", ref checks);
+            "empty new title displays Новая заметка", checks);
         Check(!NoteTitlePlaceholder.IsHitTestVisible && NoteTitle.IsHitTestVisible,
-            "hint does not intercept typing or clicks", ref checks);
+            "hint does not intercept typing or clicks", checks);
 
         NoteTitle.Text = "Мой заголовок";
         UpdateLayout();
-        Check(!NoteTitlePlaceholder.IsVisible, "typing hides hint immediately", ref checks);
+        Check(!NoteTitlePlaceholder.IsVisible, "typing hides hint immediately", checks);
 
         NoteTitle.Clear();
         UpdateLayout();
-        Check(NoteTitlePlaceholder.IsVisible, "clearing title restores hint", ref checks);
+        Check(NoteTitlePlaceholder.IsVisible, "clearing title restores hint", checks);
 
         NoteText.Text = "Первая строка текста";
         SaveCurrentNote();
@@ -43,10 +43,10 @@ public partial class MainWindow : Window
         // The placeholder is display-only; saving an empty title must not write the hint text into
         // the store.
         Check(store.GetNote(note.Id, false)?.Title != "Новая заметка",
-            "hint is not stored as note title", ref checks);
+            "hint is not stored as note title", checks);
         var saved = NoteRows.SelectedItem as NoteSummary;
         Check(saved is not null && saved.DisplayTitle == "Первая строка текста",
-            "untitled card still uses first body line", ref checks);
+            "untitled card still uses first body line", checks);
 
         NewNote();
         SetMarkdownMode(false);
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
     /// Records a passed check in checks. The first failure throws with its name, so the results
     /// files written with ok = true only ever follow a complete run.
     /// </summary>
-    private static void Check(bool passed, string name, ref List<string> checks)
+    private static void Check(bool passed, string name, List<string> checks)
     {
         if (!passed) throw new InvalidOperationException("Check failed: " + name);
         checks.Add(name);
@@ -143,18 +143,18 @@ public partial class MainWindow : Window
             sample.SetFavorite("task", 1, true);
             sample.SetFavorite("task", 10001, true);
 
-            var beforeNotes = sample.MaterializedNoteRows;
+            var materializedBefore = sample.MaterializedNoteRows;
             var linked = sample.LinkedNotes(10001);
             // Only the two linked notes out of 5000 may be materialized, and the order keys 0 and
             // 1 set above must come back as 4999 then 5000.
-            Check(sample.MaterializedNoteRows - beforeNotes == 2 &&
+            Check(sample.MaterializedNoteRows - materializedBefore == 2 &&
                 linked.Select(n => n.Id).SequenceEqual(new long[] { 4999, 5000 }),
-                "two linked notes materialize exactly two of 5000 rows and retain manual order", ref checks);
+                "two linked notes materialize exactly two of 5000 rows and retain manual order", checks);
             Check(sample.LinkedTasks(4999).Single().Description == "- [x] Done",
-                "reverse link query preserves task description and checklist metadata", ref checks);
+                "reverse link query preserves task description and checklist metadata", checks);
             sample.DeleteNote(4999);
             Check(sample.LinkedNotes(10001).Single().Id == 5000,
-                "targeted link query excludes trashed notes", ref checks);
+                "targeted link query excludes trashed notes", checks);
             // The note is restored so the timing and UI checks below see both linked notes again.
             sample.RestoreNote(4999);
 
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
             foreach (var query in new[] { "", "first", "Completed 99" })
             foreach (var hideCompleted in new[] { false, true })
                 Check(sample.TaskCount(view, 1, query, hideCompleted) == sample.Tasks(view, 1, query, hideCompleted).Count,
-                    "count shares filters " + view + "/" + query + "/" + hideCompleted, ref checks);
+                    "count shares filters " + view + "/" + query + "/" + hideCompleted, checks);
 
             // Each full-list timing is paired with the targeted query it is compared against, so
             // the report can show what the cheaper path saves.
@@ -180,10 +180,10 @@ public partial class MainWindow : Window
                 window.Reveal();
                 window.UpdateLayout();
                 Check(window.taskView is null && window.taskEditor is null && window.noteSource is null,
-                    "empty selection builds no hidden task workspace or rich text editor", ref checks);
+                    "empty selection builds no hidden task workspace or rich text editor", checks);
                 window.SaveUi();
                 Check(window.taskView is null && window.noteSource is null,
-                    "saving window state does not instantiate unused controls", ref checks);
+                    "saving window state does not instantiate unused controls", checks);
                 // The bounds are taken before the first tasks visit so that building the deferred
                 // workspace can be shown not to move or resize the window.
                 var initialBounds = (window.Width, window.Height, window.Left, window.Top);
@@ -191,42 +191,42 @@ public partial class MainWindow : Window
                 window.SelectView("all", 1);
                 window.UpdateLayout();
                 Check(window.taskView is not null && window.taskEditor is null,
-                    "first tasks visit creates workspace but defers empty editor", ref checks);
-                beforeNotes = sample.MaterializedTaskRows;
+                    "first tasks visit creates workspace but defers empty editor", checks);
+                materializedBefore = sample.MaterializedTaskRows;
                 window.RefreshTasks(false);
                 // Only the three active tasks 10001-10003 should be read into objects while the
                 // completed section is collapsed; the header must still show the full count of
                 // 10000 completed rows.
-                Check(sample.MaterializedTaskRows - beforeNotes == 3 &&
+                Check(sample.MaterializedTaskRows - materializedBefore == 3 &&
                     window.DoneRows.ItemsSource is null && window.DoneExpander.Header.ToString() == "Выполнено · 10000",
-                    "collapsed completed section materializes only three active tasks, with exact count", ref checks);
+                    "collapsed completed section materializes only three active tasks, with exact count", checks);
                 // Marking completed task 1 as lingering for another minute should pull exactly
                 // that one completed row into the active list, giving 3 + 1 = 4 materialized rows
                 // and 4 visible items.
                 window.lingering[1] = DateTime.UtcNow.AddMinutes(1);
-                beforeNotes = sample.MaterializedTaskRows;
+                materializedBefore = sample.MaterializedTaskRows;
                 window.RefreshTasks(false);
-                Check(sample.MaterializedTaskRows - beforeNotes == 4 && window.TaskRows.Items.Count == 4,
-                    "completion grace period loads only the lingering completed row", ref checks);
+                Check(sample.MaterializedTaskRows - materializedBefore == 4 && window.TaskRows.Items.Count == 4,
+                    "completion grace period loads only the lingering completed row", checks);
                 window.lingering.Clear();
                 window.DoneExpander.IsExpanded = true;
-                Check(window.DoneRows.Items.Count == 10000, "expanding completed section loads its records on demand", ref checks);
+                Check(window.DoneRows.Items.Count == 10000, "expanding completed section loads its records on demand", checks);
                 window.DoneExpander.IsExpanded = false;
-                Check(window.DoneRows.ItemsSource is null, "collapsing completed section releases its row collection", ref checks);
+                Check(window.DoneRows.ItemsSource is null, "collapsing completed section releases its row collection", checks);
                 // Switching sections straight after an edit, with no explicit save, checks that
                 // the switch itself flushes pending text in both directions.
                 window.LoadTask(10001);
                 window.TaskTitle.Text = "Pending task edit";
                 window.SwitchSection(true);
                 Check(sample.Task(10001).Title == "Pending task edit",
-                    "switch away from deferred task editor saves pending text", ref checks);
+                    "switch away from deferred task editor saves pending text", checks);
                 Check((window.Width, window.Height, window.Left, window.Top) == initialBounds,
-                    "deferred workspace preserves window size and position", ref checks);
+                    "deferred workspace preserves window size and position", checks);
                 window.LoadNote(5000);
                 window.NoteText.Selection.Text = "Pending note edit";
                 window.SwitchSection(false);
                 Check(sample.GetNote(5000, false).Text.Contains("Pending note edit"),
-                    "switch to deferred task workspace saves pending note text", ref checks);
+                    "switch to deferred task workspace saves pending note text", checks);
             }
             finally
             {
