@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         Check(!error.Success && error.ErrorOffset == broken.IndexOf('?'), "UTF-8 error byte offset maps to WPF character position");
         // One character over a two-mebibyte limit (2 × 1024 × 1024 + 1), so this checks the
         // boundary rather than a vastly oversized input.
-        Check(!JsonUtility.Process(new string(' ', 2097153), false, 2, default, false).Success, "input size is bounded");
+        Check(!JsonUtility.Process(new string(' ', JsonUtility.MaximumCharacters + 1), false, 2, default, false).Success, "input size is bounded");
         // 129 levels of nesting, one more than a depth limit of 128.
         var deep = new string('[', 129) + "0" + new string(']', 129);
         Check(!JsonUtility.Process(deep, false, 2, default, false).Success, "nesting depth is bounded");

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         SwitchSection(false);
         SelectView("all", 1);
         UpdateLayout();
-        ContextMenu listMenu = ((FrameworkElement)Target(false, list)).ContextMenu;
+        ContextMenu listMenu = Target(false, list).ContextMenu;
         Expect(listMenu is not null && AutomationProperties.GetName((MenuItem)listMenu.Items[0]) == "Переименовать…",
                "list context menu offers rename");
         string dialogError = null;
@@ -126,8 +126,8 @@ public partial class MainWindow : Window
         int selectionStart = NoteText.SelectionStart, selectionLength = NoteText.SelectionLength;
         BuildNavigation();
         source = Target(true, category);
-        Expect(((FrameworkElement)source).ContextMenu is not null &&
-               AutomationProperties.GetName((MenuItem)((FrameworkElement)source).ContextMenu.Items[0]) == "Переименовать…",
+        Expect(source.ContextMenu is not null &&
+               AutomationProperties.GetName((MenuItem)source.ContextMenu.Items[0]) == "Переименовать…",
                "category context menu offers rename");
         Expect(Drag(source, new RowTransfer(true, noteId, 1, "", false), DragDrop.DropEvent).Effects == DragDropEffects.Move,
                "routed note drop flushes pending editor text");
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         // nothing.
         Expect(Drag(Target(true, 1), new RowTransfer(true, noteId, 1, "", false), DragDrop.DropEvent).Effects == DragDropEffects.None,
                "same category drop is a no-op");
-        Expect(((FrameworkElement)Target(true, 1)).ContextMenu is null, "system category keeps protected name");
+        Expect(Target(true, 1).ContextMenu is null, "system category keeps protected name");
 
         // Real mouse input moves the user's cursor, so it only runs when
         // explicitly requested with --test-mouse.
@@ -156,9 +156,9 @@ public partial class MainWindow : Window
             // before its screen position is read.
             NoteRows.ScrollIntoView(NoteRows.Items.OfType<NoteSummary>().Single(row => row.Id == noteId));
             UpdateLayout();
-            var noteSource = (ListBoxItem)NoteRows.ItemContainerGenerator.ContainerFromItem(
+            var noteRow = (ListBoxItem)NoteRows.ItemContainerGenerator.ContainerFromItem(
                 NoteRows.Items.OfType<NoteSummary>().Single(row => row.Id == noteId));
-            NativeDrag(noteSource, new Point(30, 20), Target(true, category));
+            NativeDrag(noteRow, new Point(30, 20), Target(true, category));
             Expect(store.GetNote(noteId, false).CategoryId == category, "native mouse drag moves note into category");
 
             SwitchSection(false);
@@ -171,10 +171,10 @@ public partial class MainWindow : Window
             TaskItem queued = TaskRows.Items.OfType<TaskItem>().Single(item => item.Id == nativeTask.Id);
             TaskRows.ScrollIntoView(queued);
             UpdateLayout();
-            var taskSource = (ListBoxItem)TaskRows.ItemContainerGenerator.ContainerFromItem(queued);
+            var taskRow = (ListBoxItem)TaskRows.ItemContainerGenerator.ContainerFromItem(queued);
             // The grab point lies on the task title, checking that dragging from the title moves
             // the task and does not open its card window.
-            NativeDrag(taskSource, new Point(110, 25), Target(false, list));
+            NativeDrag(taskRow, new Point(110, 25), Target(false, list));
             Expect(store.Task(nativeTask.Id).ListId == list && OwnedWindows.Count == 0,
                    "native mouse drag from task title moves without opening card");
         }
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
         // The checkbox sits in an InlineUIContainer, so leaving the paragraph undecorated and
         // striking only the Runs keeps it clear of the line.
         Expect(taskParagraph.TextDecorations is null && taskParagraph.Inlines.OfType<Run>().All(r =>
-            ((Inline)r).TextDecorations == TextDecorations.Strikethrough),
+            r.TextDecorations == TextDecorations.Strikethrough),
                "completion strikes only checklist text and never the checkbox");
         Expect(TaskText.Padding == NotePreview.Padding, "task and note editor page insets match");
         await ConfirmRenderedSurface((FrameworkElement)EnsureTaskPane().FindName("TaskEditorSurface"), "typography-task");

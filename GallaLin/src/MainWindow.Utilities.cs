@@ -217,8 +217,8 @@ public partial class MainWindow : Window
         {
             // The maximized state gets a different corner value from the normal state. It is
             // recomputed on every StateChanged.
-            var squareCorners = WindowState == WindowState.Maximized ? 1 : 2;
-            DwmSetWindowAttribute(handle, 33, ref squareCorners, sizeof(int));
+            var cornerPreference = WindowState == WindowState.Maximized ? 1 : 2;
+            DwmSetWindowAttribute(handle, 33, ref cornerPreference, sizeof(int));
             var border = 0x00DADADA;
             DwmSetWindowAttribute(handle, 34, ref border, sizeof(int));
         }
