@@ -1,19 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Resources;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Shell;
 using System.Windows.Threading;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Rendering;
 
 namespace GallaLin;
 
@@ -229,8 +217,8 @@ public partial class MainWindow : Window
         {
             // The maximized state gets a different corner value from the normal state. It is
             // recomputed on every StateChanged.
-            var squareCorners = WindowState == WindowState.Maximized ? 1 : 2;
-            DwmSetWindowAttribute(handle, 33, ref squareCorners, sizeof(int));
+            var cornerPreference = WindowState == WindowState.Maximized ? 1 : 2;
+            DwmSetWindowAttribute(handle, 33, ref cornerPreference, sizeof(int));
             var border = 0x00DADADA;
             DwmSetWindowAttribute(handle, 34, ref border, sizeof(int));
         }
