@@ -1,7 +1,3 @@
-using KeePassLib.Cryptography.PasswordGenerator;
-using KeePassLib.Security;
-using System.Security.Cryptography;
-
 namespace GallaLin;
 
 /// <summary>

@@ -1,12 +1,5 @@
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using GallaLin.Passwords;
 
 namespace GallaLin;
 

@@ -1,9 +1,4 @@
 using System.ComponentModel;
-using System.Security.Cryptography;
-using Microsoft.Data.Sqlite;
-using KeePassLib;
-using KeePassLib.Keys;
-using KeePassLib.Serialization;
 
 namespace GallaLin;
 internal sealed class VaultAccountRow : INotifyPropertyChanged

@@ -1,19 +1,11 @@
 using System.Security;
-using System.Security.Cryptography;
-using System.IO;
-using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Diagnostics;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using GallaLin.Passwords;
-using KeePassLib;
-using KeePassLib.Cryptography;
 using KeePassLib.Cryptography.Cipher;
 using KeePassLib.Cryptography.KeyDerivation;
 using KeePassLib.Keys;
-using KeePassLib.Resources;
 using KeePassLib.Serialization;
 using lib = KeePassLib;
 
