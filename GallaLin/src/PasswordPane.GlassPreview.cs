@@ -161,8 +161,8 @@ public partial class PasswordPane : UserControl
     async Task<bool> CopyAccountAsync(string id, bool password)
     {
         int request = ++accountCopyRequest;
-        string action = await vault.GetEntryTextAsync(id, password ? VaultEntryText.Password : VaultEntryText.Login);
-        return request == accountCopyRequest && clipboard.Copy(action);
+        string text = await vault.GetEntryTextAsync(id, password ? VaultEntryText.Password : VaultEntryText.Login);
+        return request == accountCopyRequest && clipboard.Copy(text);
     }
 
     /// <summary>

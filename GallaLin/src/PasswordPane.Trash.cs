@@ -8,11 +8,11 @@ public partial class PasswordPane : UserControl
     private async void DeleteSelection(bool site)
     {
         var id = selectedId;
-        var epoch = this.epoch;
+        var current = epoch;
         await SaveAsync(true);
         // The save awaits, so the vault may have changed meanwhile; stop unless it is clean, idle,
         // on the same epoch and the same selection as before.
-        if (dirty || busy || locking || this.epoch != epoch || selectedId != id) return;
+        if (dirty || busy || locking || epoch != current || selectedId != id) return;
         var account = snapshot?.Entries.FirstOrDefault(item => item.Id == id);
         if (account is null) return;
         // Counts every account sharing the site key, including this one, so the site prompt shows
@@ -26,7 +26,7 @@ public partial class PasswordPane : UserControl
             return;
         // The modal prompt lets other work run, so the epoch and selection are checked again
         // before deleting.
-        if (this.epoch != epoch || selectedId != id) return;
+        if (epoch != current || selectedId != id) return;
         await DeleteSelectionAsync(account, site);
     }
 

@@ -631,7 +631,7 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
         // A zero grace time, or a value not offered by PinGracePeriod.Options, locks at once
         // instead of keeping the vault open while hidden; the result then reports whether that
         // lock managed to save.
-        if (seconds == 0 || !PinGracePeriod.Options.Any(o => o.Item1 == seconds))
+        if (seconds == 0 || !PinGracePeriod.Options.Any(o => o.Seconds == seconds))
         {
             await LockVaultAsync();
             return LastLockSaved;

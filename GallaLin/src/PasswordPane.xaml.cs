@@ -224,7 +224,7 @@ public partial class PasswordPane : UserControl
         finally{loadingFields=false;}
         siteContextMenu?.SetCurrentValue(ContextMenu.IsOpenProperty,false);
         var menu=new ContextMenu();
-        var renamedSite=site;Add(menu,"Переименовать сайт…",()=>RenameSite(renamedSite));
+        Add(menu,"Переименовать сайт…",()=>RenameSite(site));
         var move=new MenuItem{Header="Переместить сайт в папку"};
         foreach(var group in snapshot!.Groups)
         {

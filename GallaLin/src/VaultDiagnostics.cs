@@ -152,19 +152,19 @@ static class VaultDiagnostics
         Ok(vault.IsOpen, "PIN opens original master-protected KDBX");
         await vault.LockAsync();
         await vault.OpenAsync(file, master);
-        using (var draft2 = new VaultEntry { Title = "New\r\naccount", Site = "https://multiline.example/", Login = "user\rname",
+        using (var multilineDraft = new VaultEntry { Title = "New\r\naccount", Site = "https://multiline.example/", Login = "user\rname",
             Notes = "Первая строка\r\nВторая строка\nТретья\rЧетвёртая 😀", GroupId = snapshot.Groups.Last().Id,
             Password = Secret("password\r\nwith-newline") })
         {
-            snapshot = await vault.SaveAsync(draft2);
+            snapshot = await vault.SaveAsync(multilineDraft);
             string multilineId = snapshot.SavedEntryId;
             Ok(multilineId.Length > 0, "new multiline account saves after reopening vault");
             await vault.LockAsync();
             await vault.OpenAsync(file, master);
             using (var read = await vault.ReadAsync(multilineId))
             {
-                Ok(read.Title == draft2.Title && read.Login == draft2.Login && read.Notes == draft2.Notes
-                   && SameSecret(read.Password, draft2.Password),
+                Ok(read.Title == multilineDraft.Title && read.Login == multilineDraft.Login && read.Notes == multilineDraft.Notes
+                   && SameSecret(read.Password, multilineDraft.Password),
                    "reopened account preserves exact CR CRLF LF Unicode and password content");
                 read.Notes += "\r\nEdited after reopen";
                 await vault.SaveAsync(read);
@@ -172,12 +172,12 @@ static class VaultDiagnostics
             await vault.LockAsync();
             await vault.OpenAsync(file, master, "1234");
             using (var pinRead = await vault.ReadAsync(multilineId))
-                Ok(pinRead.Notes == draft2.Notes + "\r\nEdited after reopen", "PIN reopen retains multiline account edit");
+                Ok(pinRead.Notes == multilineDraft.Notes + "\r\nEdited after reopen", "PIN reopen retains multiline account edit");
             database.Open(IOConnectionInfo.FromPath(file), inspectionKey, null);
             try
             {
                 var saved = database.RootGroup.GetEntries(true).Single(e => e.Uuid.ToHexString() == multilineId);
-                Ok(saved.History.UCount == 1 && saved.History.GetAt(0).Strings.ReadSafe("Notes") == draft2.Notes,
+                Ok(saved.History.UCount == 1 && saved.History.GetAt(0).Strings.ReadSafe("Notes") == multilineDraft.Notes,
                     "multiline history is preserved exactly in encrypted KDBX");
                 Ok(new[] { "Title", "URL", "UserName", "Password", "Notes" }.All(field => saved.Strings.GetSafe(field).IsProtected),
                     "all standard fields remain internally protected after reopen and save");
