@@ -1,11 +1,6 @@
-using System;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Security;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -636,7 +631,7 @@ public partial class PasswordPane : UserControl, IComponentConnector, IStyleConn
         // A zero grace time, or a value not offered by PinGracePeriod.Options, locks at once
         // instead of keeping the vault open while hidden; the result then reports whether that
         // lock managed to save.
-        if (seconds == 0 || !PinGracePeriod.Options.Any(o => o.Item1 == seconds))
+        if (seconds == 0 || !PinGracePeriod.Options.Any(o => o.Seconds == seconds))
         {
             await LockVaultAsync();
             return LastLockSaved;
