@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using System.IO;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
