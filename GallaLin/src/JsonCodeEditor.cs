@@ -31,7 +31,7 @@ public sealed class JsonCodeEditor : TextEditor
     public JsonCodeEditor()
     {
         FontFamily = UiTheme.CodeFont;
-        FontSize = 13;
+        FontSize = UiTheme.CodeFontSize;
         FontWeight = FontWeights.Normal;
         Foreground = UiTheme.EditorInk;
         Background = Brushes.White;
@@ -74,7 +74,7 @@ public sealed class JsonCodeEditor : TextEditor
     /// still succeed at the cap. The long cast keeps the sum from overflowing int.
     /// </summary>
     bool CanInsert(string text) =>
-        (long)(Document.TextLength - SelectionLength) + text.Length <= 2097152L;
+        (long)(Document.TextLength - SelectionLength) + text.Length <= JsonUtility.MaximumCharacters;
     internal void SetJsonSyntax(bool enabled) => SyntaxHighlighting = enabled ? JsonSyntax.Value : null;
     static SolidColorBrush Brush(string color)
     {

@@ -14,8 +14,7 @@ internal static class JsonUtility
     internal static JsonUtilityResult Process(string text, bool compact, int indent,
         CancellationToken cancellation = default, bool validateOnly = false)
     {
-        const int Maximum = MaximumCharacters;
-        if (text.Length > Maximum)
+        if (text.Length > MaximumCharacters)
             return new(false, null, "Максимальный размер — 2 млн символов.");
         if (string.IsNullOrWhiteSpace(text))
             return new(false, null, "Вставьте JSON или откройте файл.");

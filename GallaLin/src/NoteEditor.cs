@@ -41,7 +41,7 @@ public sealed partial class NoteEditor : RichTextBox
     {
         SetResourceReference(TextBoxBase.CaretBrushProperty, "Ink");
         FontFamily = UiTheme.NoteFont;
-        FontSize = 15;
+        FontSize = UiTheme.NoteFontSize;
         FontWeight = FontWeights.Normal;
         FontStyle = FontStyles.Normal;
         Foreground = UiTheme.EditorInk;
@@ -204,7 +204,7 @@ public sealed partial class NoteEditor : RichTextBox
             {
                 // Code segments are measured in the note font at size 15, matching the embedded
                 // code boxes, not the formatting of the surrounding text.
-                if (item.Code && item.Length > 0) { text.SetFontFamily(UiTheme.NoteFont, item.Start, item.Length); text.SetFontSize(15, item.Start, item.Length); continue; }
+                if (item.Code && item.Length > 0) { text.SetFontFamily(UiTheme.NoteFont, item.Start, item.Length); text.SetFontSize(UiTheme.NoteFontSize, item.Start, item.Length); continue; }
                 if (item.Run is not { } run || item.Length == 0) continue;
                 // Only locally set fonts are applied; runs without them are measured with the
                 // editor's defaults set on the FormattedText.
@@ -302,11 +302,11 @@ public sealed partial class NoteEditor : RichTextBox
                         Document = new FlowDocument(new Paragraph(new Run(code)) { Margin = new Thickness(0) })
                         {
                             PagePadding = new Thickness(0),
-                            FontFamily = UiTheme.NoteFont, FontSize = 15, FontWeight = FontWeights.Normal, FontStyle = FontStyles.Normal,
-                            LineHeight = 24, LineStackingStrategy = LineStackingStrategy.BlockLineHeight
+                            FontFamily = UiTheme.NoteFont, FontSize = UiTheme.NoteFontSize, FontWeight = FontWeights.Normal, FontStyle = FontStyles.Normal,
+                            LineHeight = UiTheme.NoteLineHeight, LineStackingStrategy = LineStackingStrategy.BlockLineHeight
                         },
                         IsReadOnly = true, IsUndoEnabled = false, AcceptsReturn = true, AcceptsTab = true,
-                        FontFamily = UiTheme.NoteFont, FontSize = 15, FontWeight = FontWeights.Normal, FontStyle = FontStyles.Normal,
+                        FontFamily = UiTheme.NoteFont, FontSize = UiTheme.NoteFontSize, FontWeight = FontWeights.Normal, FontStyle = FontStyles.Normal,
                         Foreground = new SolidColorBrush(Color.FromRgb(43, 53, 70)), Background = Brushes.Transparent,
                         BorderThickness = new Thickness(0), Padding = new Thickness(0), Margin = new Thickness(0), MinHeight = 0,
                         HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
@@ -339,12 +339,12 @@ public sealed partial class NoteEditor : RichTextBox
                     copyButton.VerticalAlignment = VerticalAlignment.Center;
                     var codeBox = new TextBox { Text = code,
                         IsReadOnly = true, IsUndoEnabled = false, AcceptsReturn = true, AcceptsTab = true,
-                        FontFamily = UiTheme.NoteFont, FontSize = 15, FontWeight = FontWeights.Normal, FontStyle = FontStyles.Normal,
+                        FontFamily = UiTheme.NoteFont, FontSize = UiTheme.NoteFontSize, FontWeight = FontWeights.Normal, FontStyle = FontStyles.Normal,
                         Foreground = new SolidColorBrush(Color.FromRgb(43, 53, 70)), Background = Brushes.Transparent,
                         BorderThickness = new Thickness(0), Padding = new Thickness(0), Margin = new Thickness(0), MinHeight = 0,
                         HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
                     };
-                    codeBox.SetValue(Block.LineHeightProperty, 24d);
+                    codeBox.SetValue(Block.LineHeightProperty, UiTheme.NoteLineHeight);
                     codeBox.SetValue(Block.LineStackingStrategyProperty, LineStackingStrategy.BlockLineHeight);
                     var codeFrame = new Border
                     {
@@ -861,7 +861,7 @@ public sealed partial class NoteEditor : RichTextBox
 
     private RichTextBox BuildTable(NoteTable model)
     {
-        var table = new Table { CellSpacing = 0, Margin = new Thickness(0), FontFamily = UiTheme.NoteFont, FontSize = 15 };
+        var table = new Table { CellSpacing = 0, Margin = new Thickness(0), FontFamily = UiTheme.NoteFont, FontSize = UiTheme.NoteFontSize };
         foreach (var _ in model.Alignments) table.Columns.Add(new TableColumn());
         var rows = new TableRowGroup();
         table.RowGroups.Add(rows);
@@ -875,7 +875,7 @@ public sealed partial class NoteEditor : RichTextBox
             {
                 var run = new Run(value)
                 {
-                    FontFamily = UiTheme.NoteFont, FontSize = 15,
+                    FontFamily = UiTheme.NoteFont, FontSize = UiTheme.NoteFontSize,
                     FontWeight = style?.Code == true ? FontWeights.Normal : index == 0 || style?.Bold == true ? FontWeights.SemiBold : FontWeights.Normal,
                     FontStyle = style?.Code == true ? FontStyles.Normal : style?.Italic == true ? FontStyles.Italic : FontStyles.Normal
                 };
@@ -894,7 +894,7 @@ public sealed partial class NoteEditor : RichTextBox
             {
                 paragraph = new Paragraph
                 {
-                    Margin = new Thickness(0), LineHeight = 24,
+                    Margin = new Thickness(0), LineHeight = UiTheme.NoteLineHeight,
                     TextAlignment = model.Alignments[column] == "right" ? TextAlignment.Right
                         : model.Alignments[column] == "center" ? TextAlignment.Center : TextAlignment.Left
                 };
@@ -920,7 +920,7 @@ public sealed partial class NoteEditor : RichTextBox
         }
         var editor = new RichTextBox
         {
-            Document = new FlowDocument(table) { PagePadding = new Thickness(0), FontFamily = UiTheme.NoteFont, FontSize = 15, Foreground = UiTheme.EditorInk },
+            Document = new FlowDocument(table) { PagePadding = new Thickness(0), FontFamily = UiTheme.NoteFont, FontSize = UiTheme.NoteFontSize, Foreground = UiTheme.EditorInk },
             IsReadOnly = true, IsDocumentEnabled = true, IsUndoEnabled = false,
             BorderThickness = new Thickness(0), Padding = new Thickness(0), MinHeight = 0, Margin = new Thickness(-5, 0, -5, 0),
             Background = Brushes.Transparent,

@@ -149,7 +149,7 @@ internal static class NoteFormatting
         // web addresses are still linked, which bounds recursion on deeply nested input.
         if (depth > 8) { AddInline(value, style, ref output, ref styles); return; }
         var pending = new StringBuilder();
-        var tokens = Urls.Matches(value).Cast<Match>().ToDictionary(m => m.Index);
+        var tokens = Urls.Matches(value).ToDictionary(m => m.Index);
         int linkListEnd = -2, linkTargetEnd = -1, linkLabelStop = -1; Uri? linkTarget = null;
         for (int i = 0; i < value.Length;)
         {

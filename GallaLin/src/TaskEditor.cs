@@ -42,7 +42,7 @@ public sealed partial class TaskEditor : RichTextBox
     {
         SetResourceReference(CaretBrushProperty, "Ink");
         FontFamily = UiTheme.NoteFont;
-        FontSize = 15;
+        FontSize = UiTheme.NoteFontSize;
         FontWeight = FontWeights.Normal;
         FontStyle = FontStyles.Normal;
         Foreground = UiTheme.EditorInk;
@@ -73,11 +73,11 @@ public sealed partial class TaskEditor : RichTextBox
     {
         PagePadding = new Thickness(0),
         FontFamily = UiTheme.NoteFont,
-        FontSize = 15,
+        FontSize = UiTheme.NoteFontSize,
         FontWeight = FontWeights.Normal,
         FontStyle = FontStyles.Normal,
         Foreground = UiTheme.EditorInk,
-        LineHeight = 24,
+        LineHeight = UiTheme.NoteLineHeight,
         LineStackingStrategy = LineStackingStrategy.MaxHeight
     };
 
@@ -226,8 +226,7 @@ public sealed partial class TaskEditor : RichTextBox
             // Only a leading Run is checked. A marker split across runs, or placed after other
             // inlines, stays as plain text.
             if (paragraph.Inlines.FirstInline is not Run run || !ChecklistProgress.Marker(run.Text, out var done)) continue;
-            var rest = run.Text[6..];
-            run.Text = rest;
+            run.Text = run.Text[6..];
             paragraph.Inlines.InsertBefore(run, CreateMarker(done));
             // A pasted ticked item is greyed and struck through like one loaded or clicked.
             StyleChecklistParagraph(paragraph, done);

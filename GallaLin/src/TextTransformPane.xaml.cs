@@ -170,7 +170,7 @@ public partial class TextTransformPane : UserControl
     private void ClearInput(object sender, RoutedEventArgs e) { Input.Clear(); Input.Focus(); }
     private void UseOutput(object sender, RoutedEventArgs e)
     {
-        if (UseOutputButton.IsEnabled) { var value = Output.Text; Input.Text = value; Input.Focus(); }
+        if (UseOutputButton.IsEnabled) { Input.Text = Output.Text; Input.Focus(); }
     }
     private void GoToError(object sender, RoutedEventArgs e)
     {
@@ -210,11 +210,11 @@ public partial class TextTransformPane : UserControl
             // Invalid UTF-8 throws a decoder error instead of being replaced silently. A byte
             // order mark, when present, selects the encoding.
             using var reader = new StreamReader(stream, new System.Text.UTF8Encoding(false, true), true);
-            // One slot more than the 2,000,000-character limit. Filling that extra slot shows the
+            // One slot more than the character limit. Filling that extra slot shows the
             // file is too long without reading all of it.
-            var buffer = new char[2 * 1024 * 1024 + 1];
+            var buffer = new char[JsonUtility.MaximumCharacters + 1];
             var count = await reader.ReadBlockAsync(buffer);
-            if (count > 2 * 1024 * 1024) { StatusText.Text = "Максимум — 2 млн символов."; return; }
+            if (count > JsonUtility.MaximumCharacters) { StatusText.Text = "Максимум — 2 млн символов."; return; }
             Input.Text = new string(buffer, 0, count);
         }
         catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is DecoderFallbackException)
