@@ -30,16 +30,16 @@ public readonly record struct ChecklistProgress( int Done, int Total )
         var remaining = text.AsSpan();
         while( !remaining.IsEmpty )
         {
-            var break_at = remaining.IndexOfAny( ['\r', '\n'] );
-            var line = break_at < 0 ? remaining : remaining[..break_at];
-            if( Marker( line, out var checked_item ) )
+            var breakAt = remaining.IndexOfAny( ['\r', '\n'] );
+            var line = breakAt < 0 ? remaining : remaining[..breakAt];
+            if( Marker( line, out var checkedItem ) )
             {
                 total++;
-                if( checked_item ) done++;
+                if( checkedItem ) done++;
             }
-            if( break_at < 0 )
+            if( breakAt < 0 )
                 break;
-            remaining = remaining[( break_at + 1 )..];
+            remaining = remaining[( breakAt + 1 )..];
             // Consumes the LF of a CRLF pair so that it doesn't produce an extra empty line.
             if( !remaining.IsEmpty && line.Length < text.Length && remaining[0] == '\n' )
                 remaining = remaining[1..];

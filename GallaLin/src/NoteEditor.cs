@@ -272,11 +272,11 @@ public sealed partial class NoteEditor : RichTextBox
                     var grid = BuildTable(table);
                     var frame = new Border { BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Color.FromRgb(216, 224, 235)), CornerRadius = new CornerRadius(6), Child = grid };
                     RoundedFrame.SetEnabled(frame, true);
-                    var stableBlock = new BlockUIContainer(frame) { Margin = new Thickness(0) };
-                    doc.Blocks.Add(stableBlock);
+                    var tableContainer = new BlockUIContainer(frame) { Margin = new Thickness(0) };
+                    doc.Blocks.Add(tableContainer);
                     // The table keeps its exact Markdown source, which Snapshot writes back into
                     // the plain text in place of the rendered grid.
-                    tableBlocks.Add(new TableBlockView(stableBlock, frame, grid, text[style.Start..(style.Start + style.Length)]));
+                    tableBlocks.Add(new TableBlockView(tableContainer, frame, grid, text[style.Start..(style.Start + style.Length)]));
                     paragraph = new Paragraph { Margin = new Thickness(0) }; doc.Blocks.Add(paragraph);
                     previous = style.Start + style.Length;
                     // A table is treated like a code block so that the "\r\n" following its source
@@ -323,8 +323,8 @@ public sealed partial class NoteEditor : RichTextBox
                     copyRail.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                     copyRail.Children.Add(copyButton);
                     Grid.SetColumn(codeFrame, 1); copyRail.Children.Add(codeFrame);
-                    var stable = new BlockUIContainer(copyRail) { Margin = new Thickness(0) };
-                    doc.Blocks.Add(stable); codeBlocks.Add(new CodeBlockView(stable, codeFrame, body, code));
+                    var codeBlockContainer = new BlockUIContainer(copyRail) { Margin = new Thickness(0) };
+                    doc.Blocks.Add(codeBlockContainer); codeBlocks.Add(new CodeBlockView(codeBlockContainer, codeFrame, body, code));
                     paragraph = new Paragraph { Margin = new Thickness(0) }; doc.Blocks.Add(paragraph);
                     // The consumed text runs to the end of the whole code block, not just this
                     // style.

@@ -150,7 +150,7 @@ internal static class NoteFormatting
         if (depth > 8) { AddInline(value, style, ref output, ref styles); return; }
         var pending = new StringBuilder();
         var tokens = Urls.Matches(value).ToDictionary(m => m.Index);
-        int linkListEnd = -2, linkTargetEnd = -1, linkLabelStop = -1; Uri? linkTarget = null;
+        int linkSeparator = -2, linkTargetEnd = -1, linkLabelStop = -1; Uri? linkTarget = null;
         for (int i = 0; i < value.Length;)
         {
             // A bare address is copied whole before any delimiter check, so underscores or
@@ -165,22 +165,22 @@ internal static class NoteFormatting
                 // means nothing has been searched yet. The label ends at its first ']', so only a '['
                 // after the last ']' before "](" opens the link; a bracketed word before it stays
                 // text.
-                if (linkListEnd == -2 || linkListEnd >= 0 && linkListEnd < i)
+                if (linkSeparator == -2 || linkSeparator >= 0 && linkSeparator < i)
                 {
-                    linkListEnd = value.IndexOf("](", i, StringComparison.Ordinal);
-                    linkTargetEnd = linkListEnd < 0 ? -1 : value.IndexOf(')', linkListEnd + 2);
-                    linkLabelStop = linkListEnd < 0 ? -1 : value.LastIndexOf(']', linkListEnd - 1);
+                    linkSeparator = value.IndexOf("](", i, StringComparison.Ordinal);
+                    linkTargetEnd = linkSeparator < 0 ? -1 : value.IndexOf(')', linkSeparator + 2);
+                    linkLabelStop = linkSeparator < 0 ? -1 : value.LastIndexOf(']', linkSeparator - 1);
                     linkTarget = null;
                     // Only absolute http or https targets make a link; otherwise the '[' falls
                     // through as ordinary text. 4098 allows a 4096-character target plus the two
                     // characters of "](".
-                    if (linkTargetEnd > linkListEnd && linkTargetEnd - linkListEnd <= 4098 && Uri.TryCreate(value[(linkListEnd + 2)..linkTargetEnd], UriKind.Absolute, out var parsed) && parsed.Scheme is "http" or "https") linkTarget = parsed;
+                    if (linkTargetEnd > linkSeparator && linkTargetEnd - linkSeparator <= 4098 && Uri.TryCreate(value[(linkSeparator + 2)..linkTargetEnd], UriKind.Absolute, out var parsed) && parsed.Scheme is "http" or "https") linkTarget = parsed;
                 }
-                int listEnd = linkListEnd, targetEnd = linkTargetEnd;
-                if (listEnd > i && targetEnd > listEnd && linkTarget is not null && linkLabelStop < i)
+                int separator = linkSeparator, targetEnd = linkTargetEnd;
+                if (separator > i && targetEnd > separator && linkTarget is not null && linkLabelStop < i)
                 {
                     Flush(ref pending, style, ref output, ref styles);
-                    AddInline(value[(i + 1)..listEnd], style with { Underline = true, Url = linkTarget.AbsoluteUri }, depth + 1, ref output, ref styles);
+                    AddInline(value[(i + 1)..separator], style with { Underline = true, Url = linkTarget.AbsoluteUri }, depth + 1, ref output, ref styles);
                     i = targetEnd + 1; continue;
                 }
             }

@@ -162,9 +162,9 @@ public partial class TextTransformPane : UserControl
     {
         // Only Ctrl+Enter and Ctrl+Shift+Enter are handled. Shift selects the reverse direction,
         // and any other modifier lets the key through.
-        var reverse = e.Key == Key.Enter
+        var shortcut = e.Key == Key.Enter
             && (Keyboard.Modifiers is ModifierKeys.Control or (ModifierKeys.Control | ModifierKeys.Shift));
-        if (!reverse) return;
+        if (!shortcut) return;
         e.Handled = true; await ConvertAsync(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
     }
     private void ClearInput(object sender, RoutedEventArgs e) { Input.Clear(); Input.Focus(); }

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using WpfClipboardData = System.Windows.Clipboard;
 
 namespace GallaLin;
 
@@ -123,7 +122,7 @@ public partial class UtilitiesPane : UserControl
             if (button.Content is StackPanel panel && panel.Children[0] is Icon glyph) glyph.Margin = new Thickness(0, 0, collapsed ? 0 : 12, 0);
         // The settings button lives outside the list above, so it is reached through its label's
         // parent.
-        if (UtilitySettingsLabel.Parent is StackPanel footer && footer.Children[0] is Icon glyph2) glyph2.Margin = new Thickness(0, 0, collapsed ? 0 : 12, 0);
+        if (UtilitySettingsLabel.Parent is StackPanel footer && footer.Children[0] is Icon settingsGlyph) settingsGlyph.Margin = new Thickness(0, 0, collapsed ? 0 : 12, 0);
     }
 
     private void SelectUnixUtility(object sender, RoutedEventArgs e) => SelectUtility("unix");
@@ -251,11 +250,11 @@ public partial class UtilitiesPane : UserControl
         int delta = e.Key == Key.Up ? 1 : -1;
         // The base date is fixed and only the time of day is written back. Stepping therefore
         // wraps within the day: 00:00:00 minus one second gives 23:59:59.
-        var base00 = new DateTime(2000, 1, 2).Add(time.TimeOfDay);
+        var baseTime = new DateTime(2000, 1, 2).Add(time.TimeOfDay);
         // Caret 0–2 changes hours, 3–5 minutes, 6–8 seconds, and 9 or later milliseconds. This
         // matches the HH:mm:ss.fff layout.
-        var adjusted = caret < 3 ? base00.AddHours(delta) : caret < 6 ? base00.AddMinutes(delta)
-                     : caret < 9 ? base00.AddSeconds(delta) : base00.AddMilliseconds(delta);
+        var adjusted = caret < 3 ? baseTime.AddHours(delta) : caret < 6 ? baseTime.AddMinutes(delta)
+                     : caret < 9 ? baseTime.AddSeconds(delta) : baseTime.AddMilliseconds(delta);
         // Milliseconds are kept only if the text already contained them.
         TimeInput.Text = adjusted.ToString(TimeInput.Text.Contains('.') ? "HH:mm:ss.fff" : "HH:mm:ss",
             System.Globalization.CultureInfo.InvariantCulture);
@@ -289,7 +288,7 @@ public partial class UtilitiesPane : UserControl
         if (text is null) return;
         // A clipboard held by another process raises COMException. In that case the copy is
         // dropped and the icon stays unchanged.
-        try { WpfClipboardData.SetText(text); }
+        try { Clipboard.SetText(text); }
         catch (System.Runtime.InteropServices.COMException) { return; }
         ResetCopyIcons();
         icon.Kind = "check";
