@@ -1,25 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Media3D;
-using System.Windows.Media.TextFormatting;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Xml;
 using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Folding;
 using ICSharpCode.AvalonEdit.Highlighting;
@@ -48,7 +31,7 @@ public sealed class JsonCodeEditor : TextEditor
     public JsonCodeEditor()
     {
         FontFamily = UiTheme.CodeFont;
-        FontSize = 13;
+        FontSize = UiTheme.CodeFontSize;
         FontWeight = FontWeights.Normal;
         Foreground = UiTheme.EditorInk;
         Background = Brushes.White;
@@ -91,7 +74,7 @@ public sealed class JsonCodeEditor : TextEditor
     /// still succeed at the cap. The long cast keeps the sum from overflowing int.
     /// </summary>
     bool CanInsert(string text) =>
-        (long)(Document.TextLength - SelectionLength) + text.Length <= 2097152L;
+        (long)(Document.TextLength - SelectionLength) + text.Length <= JsonUtility.MaximumCharacters;
     internal void SetJsonSyntax(bool enabled) => SyntaxHighlighting = enabled ? JsonSyntax.Value : null;
     static SolidColorBrush Brush(string color)
     {
