@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using GallaLin.Passwords;
 
 namespace GallaLin;
 
@@ -15,8 +14,8 @@ internal sealed class BucketDialog : FormDialog
     {
         // 64 limits typed input only; the store sees whatever Text holds.
         var name = Field("Название", new TextBox { MaxLength = 64, Text = bucket?.Name ?? "" });
-        var colors = Field("Цвет", new ComboBox { Tag = "Цвет", ItemsSource = (category ? (IEnumerable<object>)Colors.Categories : Colors.Filters), DisplayMemberPath = "Label", SelectedIndex = 0 });
-        if (bucket is not null) colors.SelectedItem = (category ? (IEnumerable<object>)Colors.Categories : Colors.Filters).First(item => bucket.Color.EndsWith(((dynamic)item).Value, StringComparison.Ordinal));
+        var colors = Field("Цвет", new ComboBox { Tag = "Цвет", ItemsSource = category ? Colors.Categories : Colors.Filters, DisplayMemberPath = "Label", SelectedIndex = 0 });
+        if (bucket is not null) colors.SelectedItem = (category ? Colors.Categories : Colors.Filters).First(item => bucket.Color.EndsWith(((dynamic)item).Value, StringComparison.Ordinal));
         Action("Отмена", Close);
         Action("Сохранить", () =>
         {

@@ -1,4 +1,3 @@
-using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
 

@@ -1,8 +1,6 @@
 using Microsoft.Toolkit.Uwp.Notifications;
 using System.Diagnostics;
-using System.IO;
 using System.Text.Json;
-using Windows.UI.Notifications;
 using System.Windows.Forms;
 namespace GallaLin
 {

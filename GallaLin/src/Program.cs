@@ -1,5 +1,4 @@
 using Microsoft.Toolkit.Uwp.Notifications;
-using System.IO.Pipes;
 using System.Windows.Forms;
 
 namespace GallaLin;

@@ -1,8 +1,6 @@
 using System.Drawing;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Windows.Forms;
-using Forms = System.Windows.Forms.Screen;
 
 namespace GallaLin;
 
@@ -59,7 +57,7 @@ internal readonly record struct StartupPlacement( Rectangle Bounds, double Scale
         var width = Value( "w", 1100 );
         var height = Value( "h", 740 );
         // The saved monitor name wins; otherwise the monitor holding the saved position, then the primary one.
-        var screens = Forms.AllScreens.Select( screen => (screen, scale: ScreenScale( screen ))).ToArray();
+        var screens = Screen.AllScreens.Select( screen => (screen, scale: ScreenScale( screen ))).ToArray();
         var name = store.Setting( "window.monitor", "" );
         var matched = screens.FirstOrDefault( s => s.screen.DeviceName == name );
         // Only a match by monitor name lets the saved offsets re-anchor the position to that
@@ -98,7 +96,7 @@ internal readonly record struct StartupPlacement( Rectangle Bounds, double Scale
         return new StartupPlacement( new Rectangle( left, top, w, h ), scale );
     }
 
-    static double ScreenScale( Forms screen )
+    static double ScreenScale( Screen screen )
     {
         var point = new NativePoint { X = screen.Bounds.Left + screen.Bounds.Width / 2,
             Y = screen.Bounds.Top + screen.Bounds.Height / 2 };

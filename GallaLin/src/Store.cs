@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using System.Globalization;
-using System.IO;
 
 namespace GallaLin;
 
