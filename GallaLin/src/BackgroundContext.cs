@@ -44,7 +44,7 @@ internal sealed class BackgroundContext : ApplicationContext {
             if (Environment.GetEnvironmentVariable("GALLALIN_TEST_SECTION") == "notes")
                 store.Set("section", "notes");
             string fastOpen = Environment.GetEnvironmentVariable("GALLALIN_TEST_FAST_OPEN") ?? "";
-            if (fastOpen is "0" or "1") store.Set("ui.fastOpen", Environment.GetEnvironmentVariable("GALLALIN_TEST_FAST_OPEN")!);
+            if (fastOpen is "0" or "1") store.Set("ui.fastOpen", fastOpen);
         }
         this.store = store;
         // Forces the handle to exist now so BeginInvoke in Post works before any window is shown;
@@ -143,10 +143,10 @@ internal sealed class BackgroundContext : ApplicationContext {
             if (!args.Contains("--hidden")
                 && !ToastNotificationManagerCompat.WasCurrentProcessToastActivated()) Reveal();
             else if (args.Contains("--hidden") && store.Setting("ui.fastOpen", "1") == "1") ShowUi("preload");
-            int reveal = Array.IndexOf(args, "--ready-file");
+            int readyIndex = Array.IndexOf(args, "--ready-file");
             // The ready-file value is only read when a path actually follows the flag.
-            if (reveal >= 0 && reveal + 1 < args.Length)
-                File.WriteAllText(args[reveal + 1], DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
+            if (readyIndex >= 0 && readyIndex + 1 < args.Length)
+                File.WriteAllText(args[readyIndex + 1], DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
         };
         Application.Idle += idle;
     }

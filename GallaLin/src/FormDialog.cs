@@ -38,8 +38,7 @@ internal class FormDialog : Window
         FontFamily = UiTheme.BodyFont;
         FontSize = 15;
         // Content taller than MaxHeight scrolls inside the dialog instead of being clipped.
-        var scrollArea = new ScrollViewer { Content = Fields, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        Content = scrollArea;
+        Content = new ScrollViewer { Content = Fields, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Fields.Children.Add(new TextBlock { Text = title, FontSize = 22, FontWeight = FontWeights.SemiBold, Margin = new(0, 0, 0, 14), TextWrapping = TextWrapping.Wrap });
     }
 

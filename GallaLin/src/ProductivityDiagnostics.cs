@@ -18,7 +18,7 @@ internal static class ProductivityDiagnostics
    s.RestoreNoteVersion(n.Id,s.NoteHistory(n.Id)[0].Id);Expect(s.GetNote(n.Id)!.Text=="Original text"&&s.NoteHistory(n.Id)[0].Text=="Typing 9","restore keeps current content as a recoverable version",checks);
    // Each restore adds the current content as a version, so 35 restores would exceed the limit;
    // the count must stay at 30.
-   for(int i=0;i<35;i++){var latest=s.NoteHistory(n.Id)[0];s.RestoreNoteVersion(n.Id,latest.Id);}Expect(s.NoteHistory(n.Id).Count==30,"history is bounded to 30 versions",checks);
+   for(int i=0;i<35;i++){s.RestoreNoteVersion(n.Id,s.NoteHistory(n.Id)[0].Id);}Expect(s.NoteHistory(n.Id).Count==30,"history is bounded to 30 versions",checks);
    s.SetFavorite("note",n.Id,true);Expect(s.Notes(null,"",true).Single().Id==n.Id,"notes favorite filter",checks);
 
    var t=new TaskItem{Title="Recurring",Description="Before\n- [x] Done\n- [ ] Waiting\nAfter",Due=Dates.Today,ListId=1,Reminder=Dates.Now+3600};t.Id=s.SaveTask(t);

@@ -48,8 +48,8 @@ internal sealed class TaskDialog : FormDialog
 
     private void Save()
     {
-        long? reminder = null;
-        if (this.reminder.IsChecked == true)
+        long? moment = null;
+        if (reminder.IsChecked == true)
         {
             if (reminderDate.SelectedDate is not DateTime date ||
                 !TimeSpan.TryParseExact(time.Text.Trim(), "hh\\:mm", System.Globalization.CultureInfo.InvariantCulture, out var schedule))
@@ -61,13 +61,12 @@ internal sealed class TaskDialog : FormDialog
                 throw new ArgumentException("Это время отсутствует при переводе часов. Выберите другое.");
             if (TimeZoneInfo.Local.IsAmbiguousTime(scheduled))
                 throw new ArgumentException("Это время встречается дважды при переводе часов. Выберите другое время.");
-            var instant = new DateTimeOffset(scheduled, TimeZoneInfo.Local.GetUtcOffset(scheduled));
             // Stored as Unix seconds in UTC.
-            reminder = instant.ToUnixTimeSeconds();
+            moment = new DateTimeOffset(scheduled, TimeZoneInfo.Local.GetUtcOffset(scheduled)).ToUnixTimeSeconds();
         }
         // Checked after the reminder, so a bad time is reported before a missing list.
         long listId = list.SelectedValue is long value ? value : throw new ArgumentException("Выберите список.");
-        store.SaveTask(new() { Id = task.Id, Title = title.Text, ListId = listId, Due = due.SelectedDate is DateTime day ? Dates.Day(day) : null, Description = description.Text, Reminder = reminder });
+        store.SaveTask(new() { Id = task.Id, Title = title.Text, ListId = listId, Due = due.SelectedDate is DateTime day ? Dates.Day(day) : null, Description = description.Text, Reminder = moment });
         committed = true;
         DialogResult = true;
     }

@@ -51,10 +51,9 @@ internal static class UiProcess
             string? initial = index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
             UiBridge bridge = new(keyCombination);
             StartupTrace.Mark("ui-bridge-ready");
-            MainWindow? window = null;
             // A null draft kind means no new item; the last flag is false only for the newnote and
             // newtask starts.
-            window = new MainWindow(store, bridge,
+            MainWindow window = new(store, bridge,
                 initial == "newnote" ? true : initial == "newtask" ? false : null,
                 initial is not ("newnote" or "newtask"));
             app.MainWindow = window;

@@ -29,7 +29,7 @@ internal static class UiTheme
 
     public static void Ensure()
     {
-        // The "GallaLin.Theme" key is expected to come from the merged dictionary, so its presence
+        // The "GallaLinTheme" key is expected to come from the merged dictionary, so its presence
         // means the controls theme is already loaded and is not merged twice.
         if (Application.Current.Resources.Contains("GallaLinTheme")) return;
         Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary
