@@ -63,7 +63,7 @@ public partial class MainWindow
                     // This cast relies on UpdateLayout having generated a container for every one
                     // of the three rows.
                     var row = (ListBoxItem)NoteRows.ItemContainerGenerator.ContainerFromIndex(i);
-                    var elements = AuditDesc<FrameworkElement>(row).ToArray();
+                    var elements = Descendants<FrameworkElement>(row).ToArray();
                     Assert(Math.Abs(row.ActualHeight - 52) < .1,
                         "compact 52 DIP row at width " + width);
                     Assert(elements.OfType<TextBlock>().Count() == 2,

@@ -62,7 +62,7 @@ namespace GallaLin {
             }
             Point modeSwitch=NoteModeSegment.TranslatePoint(new Point(),NoteModeBar);
             Assert(Math.Abs(modeSwitch.X-9)<1&&NoteModeBar.ActualHeight==48,"mode switch is on the left with even spacing and 48px toolbar");
-            Assert(AuditDesc<Icon>(SourceMarkdownButton).Any(i=>i.Kind=="edit")&&AuditDesc<Icon>(PreviewMarkdownButton).Any(i=>i.Kind=="eye"),"both modes include approved vector icons");
+            Assert(Descendants<Icon>(SourceMarkdownButton).Any(i=>i.Kind=="edit")&&Descendants<Icon>(PreviewMarkdownButton).Any(i=>i.Kind=="eye"),"both modes include approved vector icons");
             Assert(PreviewMarkdownButton.Tag as string=="active"&&ReferenceEquals(PreviewMarkdownButton.Foreground,FindResource("Ink")),"selected mode uses neutral text and custom active style");
             Assert(NotePreview.CodeBlockFrames.Count==1&&NotePreview.CodeBlockFrames[0].CornerRadius.TopLeft==5&&NotePreview.CodeBlockFrames[0].Padding.Left==12,"fenced code uses full-width padded rounded frame matching mockup");
             Assert(((RichTextBox)NotePreview.CodeBlockFrames[0].Child).IsReadOnly,"framed code stays selectable and read only");
@@ -173,9 +173,9 @@ namespace GallaLin {
                     // Scrollbars can appear only after several layout passes. Measure is forced up
                     // to eight times, 40 ms apart, before Single below requires exactly one
                     // visible bar of this orientation.
-                    for(int settle=0;settle<8&&!AuditDesc<ScrollBar>(viewScroll).Any(b=>b.Orientation==orientation&&b.IsVisible);settle++){viewScroll.InvalidateMeasure();viewer.InvalidateMeasure();Settle(40);}
-                    File.AppendAllText(Path.Combine(output,"scroll-layout.jsonl"),JsonSerializer.Serialize(new{mode,orientation=orientation.ToString(),viewerVisible=viewer.IsVisible,viewerWidth=viewer.ActualWidth,viewerHeight=viewer.ActualHeight,extentHeight=viewScroll.ExtentHeight,extentWidth=viewScroll.ExtentWidth,viewportHeight=viewScroll.ViewportHeight,viewportWidth=viewScroll.ViewportWidth,lineHeight=viewer.Document.LineHeight,count=viewer.Text.Length,bars=AuditDesc<ScrollBar>(viewScroll).Select(b=>new{orientation=b.Orientation.ToString(),visible=b.IsVisible,visibility=b.Visibility,width=b.ActualWidth,height=b.ActualHeight})})+Environment.NewLine);
-                    var bar=AuditDesc<ScrollBar>(viewScroll).Single(b=>b.Orientation==orientation&&b.IsVisible);Assert(bar.IsVisible&&bar.Cursor==Cursors.Arrow&&bar.ForceCursor,(mode?"preview ":"editor ")+orientation +" scrollbar forces arrow cursor");
+                    for(int settle=0;settle<8&&!Descendants<ScrollBar>(viewScroll).Any(b=>b.Orientation==orientation&&b.IsVisible);settle++){viewScroll.InvalidateMeasure();viewer.InvalidateMeasure();Settle(40);}
+                    File.AppendAllText(Path.Combine(output,"scroll-layout.jsonl"),JsonSerializer.Serialize(new{mode,orientation=orientation.ToString(),viewerVisible=viewer.IsVisible,viewerWidth=viewer.ActualWidth,viewerHeight=viewer.ActualHeight,extentHeight=viewScroll.ExtentHeight,extentWidth=viewScroll.ExtentWidth,viewportHeight=viewScroll.ViewportHeight,viewportWidth=viewScroll.ViewportWidth,lineHeight=viewer.Document.LineHeight,count=viewer.Text.Length,bars=Descendants<ScrollBar>(viewScroll).Select(b=>new{orientation=b.Orientation.ToString(),visible=b.IsVisible,visibility=b.Visibility,width=b.ActualWidth,height=b.ActualHeight})})+Environment.NewLine);
+                    var bar=Descendants<ScrollBar>(viewScroll).Single(b=>b.Orientation==orientation&&b.IsVisible);Assert(bar.IsVisible&&bar.Cursor==Cursors.Arrow&&bar.ForceCursor,(mode?"preview ":"editor ")+orientation +" scrollbar forces arrow cursor");
                     var thumb=((System.Windows.Controls.Primitives.Track)bar.Template.FindName("PART_Track",bar)!).Thumb;
                     Point thumbCenter=thumb.PointToScreen(new Point(thumb.ActualWidth/2,thumb.ActualHeight/2));
                     var cursor=new CursorInfo{Size=Marshal.SizeOf<CursorInfo>()};
@@ -222,7 +222,7 @@ namespace GallaLin {
             noteRow.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(Mouse.PrimaryDevice,Environment.TickCount,System.Windows.Input.MouseButton.Right){RoutedEvent=Mouse.PreviewMouseUpEvent,Source=noteRow});Settle();
             // The search covers every presentation source, because a context menu opens in its own
             // popup root and is not in the main window's visual tree.
-            var noteMenus=PresentationSource.CurrentSources.OfType<PresentationSource>().Where(s=>s.RootVisual!=null).SelectMany(s=>AuditDesc<ContextMenu>(s.RootVisual)).Where(m=>m.IsOpen).ToList();
+            var noteMenus=PresentationSource.CurrentSources.OfType<PresentationSource>().Where(s=>s.RootVisual!=null).SelectMany(s=>Descendants<ContextMenu>(s.RootVisual)).Where(m=>m.IsOpen).ToList();
             Assert(noteMenus.Count==1,"right click on note opens exactly one native WPF context menu");
             var noteMenu=noteMenus.Single();var noteMenuPoint=noteMenu.PointToScreen(new Point());
             // The menu may be offset from the pointer by a few pixels: 8 px horizontally and 12 px

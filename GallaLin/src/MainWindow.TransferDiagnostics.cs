@@ -191,7 +191,7 @@ public partial class MainWindow : Window
     private Control Target(bool category, long id)
     {
         var tag = new BucketTarget(category, id);
-        return AuditDesc<Control>(Navigation).First(control => Equals(control.Tag, tag));
+        return Descendants<Control>(Navigation).First(control => Equals(control.Tag, tag));
     }
 
     private void NativeDrag(FrameworkElement source, Point offset, Control target)

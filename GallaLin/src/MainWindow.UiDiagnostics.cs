@@ -477,54 +477,7 @@ public partial class MainWindow : Window
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct ds
-    {
-        public List<string> checks;
-
-        public MainWindow bce;
-
-        public string output;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct dz
-    {
-        public DrawingContext dc;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct eg
-    {
-        public List<string> checks;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct ek
-    {
-        public List<string> checks;
-
-        public MainWindow bdt;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct em
-    {
-        public List<string> checks;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct es
-    {
-        public List<string> checks;
-    }
-    [StructLayout(LayoutKind.Auto)]
     private struct TextTransformChecks
-    {
-        public List<string> checks;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct ft
     {
         public List<string> checks;
     }

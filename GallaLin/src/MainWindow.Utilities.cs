@@ -156,8 +156,8 @@ public partial class MainWindow : Window
         Status.Text = "Утилиты · " + utilitiesPane?.CurrentUtilityName;
         AdaptLayout();
     }
-    private static IEnumerable<T> AuditDesc<T>(System.Windows.DependencyObject root) where T : System.Windows.DependencyObject
-    { for (var index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++) { var child = VisualTreeHelper.GetChild(root, index); if (child is T typed) yield return typed; foreach (var nested in AuditDesc<T>(child)) yield return nested; } }
+    private static IEnumerable<T> Descendants<T>(System.Windows.DependencyObject root) where T : System.Windows.DependencyObject
+    { for (var index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++) { var child = VisualTreeHelper.GetChild(root, index); if (child is T typed) yield return typed; foreach (var nested in Descendants<T>(child)) yield return nested; } }
     internal static int RunVisualAudit(string output)
     {
         Directory.CreateDirectory(output);
